@@ -1,0 +1,7 @@
+namespace TelmeVik.Model
+{
+    /// <summary>   Documentation holder for the model namespace.   </summary>
+    internal class NamespaceDoc
+    {
+    }
+}
