@@ -525,3 +525,42 @@ namespace System.Windows.Media
     {
     }
 }
+
+namespace System.Windows.Media
+{
+    /// <summary>Base of the image sources.</summary>
+    public partial class ImageSource : DependencyObject
+    {
+    }
+}
+
+namespace System.Windows.Media.Imaging
+{
+    /// <summary>Base of the bitmaps.</summary>
+    public partial class BitmapSource : ImageSource
+    {
+    }
+
+    /// <summary>A bitmap named by a URI; the file is not decoded.</summary>
+    public partial class BitmapImage : BitmapSource
+    {
+        public BitmapImage()
+        {
+        }
+
+        public BitmapImage(Uri uriSource)
+        {
+            this.UriSource = uriSource;
+        }
+
+        public Uri UriSource { get; set; }
+    }
+}
+
+namespace System.Windows.Media.Animation
+{
+    /// <summary>Base of the animations and storyboards.</summary>
+    public partial class Timeline : DependencyObject
+    {
+    }
+}
