@@ -111,6 +111,7 @@ namespace System.Windows.Controls
     }
 
     /// <summary>A control whose content is built from its own XAML.</summary>
+    [ContentProperty("Content")]
     public partial class UserControl : Control
     {
         private UIElement content;
