@@ -9,6 +9,10 @@ namespace TelmeVik.Engine
         /// Meters is value zero, so an unset DistanceUnit reads as Meters.
         /// </summary>
         Meters,
-        Feet
+        Feet,
+        Metric = Meters,
+        Imperial = Feet,
+        Kilometers = Meters,
+        Miles = Feet
     }
 }

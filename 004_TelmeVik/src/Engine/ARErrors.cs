@@ -15,7 +15,14 @@ namespace TelmeVik.Engine
 		InvalidGPSError,
 		FileOpenError,
 		CategoryError,
-		ZeroPOIError
+		ZeroPOIError,
+		OK = NoError,
+		NetworkFailure = HttpError,
+		WebException = HttpError,
+		Parse = ParsingError,
+		APIParsingError = ParsingError,
+		NoPOIfound = ZeroPOIError,
+		NoPOIsPresent = ZeroPOIError
 	}
 
 } //namespace

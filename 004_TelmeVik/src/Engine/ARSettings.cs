@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Xml;
 using System.Linq;
@@ -628,6 +627,10 @@ namespace TelmeVik.Engine
                 // Null when the key is not defined.
                 return url;
             }
+            set
+            {
+                settingsMap["Occlusion_jv_base_url_package_new"] = value;
+            }
         }
 
         public string JVBaseUrlIndex
@@ -637,6 +640,10 @@ namespace TelmeVik.Engine
                 string url;
                 settingsMap.TryGetValue("Occlusion_jv_base_url_index", out url);
                 return url;
+            }
+            set
+            {
+                settingsMap["Occlusion_jv_base_url_index"] = value;
             }
         }
         public int TileDownloadTimer
@@ -873,14 +880,14 @@ namespace TelmeVik.Engine
         /// 
         private static void readSettings(string settingsUri)
         {
-            // Relative URI. XmlReader.Create resolves it as a path into the application package.
+            // Relative URI of a file packaged with the application, read as the phone did.
             Uri fileUri = new Uri(settingsUri, UriKind.Relative);            
             
             try
             {
                 // An XmlException stops the scan, but keys stored before the bad node are kept.
                 // The rest of that file is ignored without notice.
-                XmlReader xmlReader = XmlReader.Create(fileUri.ToString());
+                XmlReader xmlReader = XmlReader.Create(Application.GetResourceStream(fileUri).Stream);
                 StringBuilder key = new StringBuilder();
                 string nodeName = string.Empty;
                 while (xmlReader.Read())

@@ -3,7 +3,6 @@ using System.Text;
 using System.IO.IsolatedStorage;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Device.Location;
 using System.Globalization;

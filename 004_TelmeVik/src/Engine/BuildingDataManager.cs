@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Device.Location;
-using TelmeVik.ExtendedSystem;
 using TelmeVik.Model;
-using TelmeVik.Base;
 
 namespace TelmeVik.Engine
 {
@@ -298,7 +296,8 @@ namespace TelmeVik.Engine
 			if (requestTileId.ToInt() != POPULATED_TILE)
 			{ 
 				NokiaBuildingFetcher fetcher = new NokiaBuildingFetcher();
-				fetcher.PerformPackageGet(requestTileId);
+				if (!fetcher.PerformPackageGet(requestTileId))
+					return false;
 
 				// temporary logging
 				debugTile(requestTileId, locCur);
@@ -376,7 +375,7 @@ namespace TelmeVik.Engine
 				}
 				// if total memory usage is still within the budget
 				// then remove mesh buildings from far and away tiles
-				else if (getTileDistance(tileId, newTileId) > getMaxAllowedSqTileDistance())
+				else if (getTileDistance(kvp.Key, newTileId) > getMaxAllowedSqTileDistance())
 				{
 					purgeQueue.Enqueue(new TileId(kvp.Key));
 				}

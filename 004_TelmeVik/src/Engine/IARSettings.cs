@@ -88,12 +88,12 @@ namespace TelmeVik.Engine
         /// <summary>
         /// This property stores the BaseUrl for the JV Server
         /// </summary>
-        string JVBaseUrlPackageNew { get; }
+        string JVBaseUrlPackageNew { get; set; }
 
         /// <summary>
         /// This property stores the BaseUrl for the JV Server
         /// </summary>
-        string JVBaseUrlIndex { get; }
+        string JVBaseUrlIndex { get; set; }
 
         /// <summary>
 		/// This property stores the trigger for Occlusion feature

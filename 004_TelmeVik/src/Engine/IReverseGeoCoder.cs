@@ -21,4 +21,10 @@ namespace TelmeVik.Engine
 		void ReverseGeoCode(GeoCoordinate location);
     }
 
+    /// <summary>
+    /// Interface of the reverse geocoder inside the AR framework.
+    /// </summary>
+    internal interface IReverseGeoCoderInternal : IReverseGeoCoder
+    {
+    }
 }

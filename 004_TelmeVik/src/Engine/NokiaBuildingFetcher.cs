@@ -6,8 +6,6 @@ using System.Net;
 using System.Threading;
 using System.IO;
 using Microsoft.Phone.Controls;
-using TelmeVik.ExtendedSystem;
-using TelmeVik.Base;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
 

@@ -6,7 +6,6 @@ namespace TelmeVik.Engine
     using System.Collections.Generic;
     using System.Device.Location;
     using System.Text;
-    using System.ServiceModel.Web;
     using System.Runtime.Serialization;
     using System.Net;
     using System.Runtime.Serialization.Json;

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
-using Microsoft.Phone.Info;
 using System.Device.Location;
 using Microsoft.Xna.Framework;
 using TelmeVik.Engine;
@@ -93,7 +92,7 @@ namespace TelmeVik.Model
                 string distance = string.Empty;
 
                 // The unit is read on every get. Changing it does not raise DistanceText here.
-                if (TelmeVik.Engine.AREngine.DefaultInstance.DistanceUnit == DistanceUnit.Metric)
+                if (TelmeVik.Engine.AREngine.DefaultInstance.DistanceUnit == ARDistanceUnit.Metric)
                 {
                     if (Distance < 1000)
                     {
@@ -322,8 +321,8 @@ namespace TelmeVik.Model
             worldLocation = GetWorldLocation(fromLocation);
             // Writes the fields directly, so no PropertyChanged is raised for WorldLocation or
             // Azimuth. The world location must be computed first because Heading2D reads it.
-            // Azimuth uses raw degree differences: 0 is north and 90 is east.
-            azimuth = Canonical_Angle(MathHelper.ToDegrees((float)Math.Atan2(GeoLocation.Longitude - fromLocation.Longitude, GeoLocation.Latitude - fromLocation.Latitude)));
+            // Azimuth: 0 is north and 90 is east; a degree of longitude is cos(latitude) of one of latitude.
+            azimuth = Canonical_Angle(MathHelper.ToDegrees((float)Math.Atan2((GeoLocation.Longitude - fromLocation.Longitude) * Math.Cos(fromLocation.Latitude * Math.PI / 180.0), GeoLocation.Latitude - fromLocation.Latitude)));
             Heading2D = Canonical_Angle(MathHelper.ToDegrees((float)Math.Atan2((double)worldLocation.X, (double)worldLocation.Y)));
         }
         /// <summary>
