@@ -149,12 +149,12 @@ namespace Nokia.CityLens.UI
             this.categoryLoaded = DateTime.Now;
             App currentApp = Application.Current as App;
 
+            this.initAppBarResources();
+
             // This block runs once per process, on the first Loaded after launch. Clearing
-            // App.AppLaunch stops the app bar and the subscriptions from being set up twice.
+            // App.AppLaunch stops the subscriptions from being set up twice.
             if (App.AppLaunch)
             {
-                this.initAppBarResources();
-
                 // Load cities list
                 currentApp.DelayLoad();
 
@@ -320,6 +320,10 @@ namespace Nokia.CityLens.UI
                         App.FileToken = this.NavigationContext.QueryString["FileToken"];
                         App.SelectedCategory = Categories.SharedFile;
                     }
+                }
+                else
+                {
+                    this.secondaryTileNavigationPlaceId = this.NavigationContext.QueryString["placeId"];
                 }
             }
 
@@ -532,6 +536,7 @@ namespace Nokia.CityLens.UI
             var menu = new CustomContextMenu();
             // The Tag holds the button name, so cm_Closed can find the button again.
             var item1 = new CustomMenuItem() { Header = "Pin To Start", Tag = categoryBtn.Name };
+            item1.Click += this.pinToStart_Click;
 
             menu.Items.Add(item1);
 
@@ -540,6 +545,22 @@ namespace Nokia.CityLens.UI
             menu.Opened += this.cm_Opened;
 
             menu.Style = (Style)Application.Current.Resources["CategoryContextMenuStyle"];
+        }
+
+        /// <summary>
+        /// Pins the category of the menu's button to Start: the tile opens this page with the
+        /// button's name as pinnedCategoryBtnName.
+        /// </summary>
+        /// <param name="sender">the menu item</param>
+        /// <param name="e">e</param>
+        private void pinToStart_Click(object sender, RoutedEventArgs e)
+        {
+            string btnName = (string)((CustomMenuItem)sender).Tag;
+            Categories category = categoryForCategoryBtnName(btnName);
+            ShellTile.Create(
+                new Uri("/UI/Category.xaml?pinnedCategoryBtnName=" + btnName, UriKind.Relative),
+                new StandardTileData { Title = labelForCategory(category), BackgroundImage = new Uri(Utility.categoryIconPath(category, Utility.CategoryIconSize.Large), UriKind.Relative) });
+            HacLogger.DefaultInstance.LogEvent(HacLogger.NACLogEvent.PinnedCategoryToStart, "Tile", btnName);
         }
 
         /// <summary>
@@ -632,12 +653,11 @@ namespace Nokia.CityLens.UI
                 case "CategoryFavoritesButton":
                     retval = Categories.Favorites;
                     break;
-                // Button names are matched case-sensitively. Names built in buildCategoryGrid
-                // always end in "Button", so a lowercase "button" case only matches a name passed
-                // in from elsewhere, such as a tile query string.
-                case "CategoryBusinessbutton":
+                case "CategoryBusinessButton":
                     retval = Categories.Business;
                     break;
+                // Button names are matched case-sensitively, so this lowercase "button" case only
+                // matches a name passed in from elsewhere, such as a tile query string.
                 case "CategorySightsbutton":
                     retval = Categories.Sights;
                     break;

@@ -1167,7 +1167,7 @@ namespace Nokia.CityLens.UI
 
         private static async Task<bool> IsChinaAccountAvailable()
         {
-            return await AccountManager.GetChinaOfflineUserAccount() == null;
+            return await AccountManager.GetChinaOfflineUserAccount() != null;
         }
 
         private async Task NavigateAwayIfLoginCancelled(bool isLoginCancelled)

@@ -55,8 +55,6 @@ namespace Nokia.CityLens.UI
             MySavedSearchItem selectedItem = GetMySavedSearchItem(selectedItemLabel);
             SavedSearches.DeleteSearch(selectedItemLabel);
             MySavedSearchItemList.Remove(selectedItem);
-            // Tiles are matched by substring, so deleting "Park" also matches a tile for
-            // "Parking"; FindTile returns only the first match.
             string partOfUri = "Search=" + selectedItemLabel;
             ShellTile tile = FindTile(partOfUri);
             if (tile != null)
@@ -123,7 +121,7 @@ namespace Nokia.CityLens.UI
         private ShellTile FindTile(String partOfUri)
         {
             ShellTile t1 = ShellTile.ActiveTiles
-                .FirstOrDefault(tile => tile.NavigationUri.ToString().Contains(partOfUri));
+                .FirstOrDefault(tile => tile.NavigationUri.ToString().EndsWith("?" + partOfUri));
             return t1;
         }
     }

@@ -81,10 +81,9 @@ namespace Nokia.CityLens.UI
                 address.Text = "";
             }
 
-            // Swaps the small icon for the large one by name; Icon must be an absolute URI or the
-            // Uri constructor throws.
+            // Swaps the small icon for the large one by name.
             string iconString = item.Icon.Replace("Small.png", "Large.png");
-            icon.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(iconString, UriKind.Absolute));
+            icon.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(iconString, UriKind.RelativeOrAbsolute));
 
             // Both the setting and the visibility chosen at construction must hold, so a control
             // built with favourites off never shows them later.
