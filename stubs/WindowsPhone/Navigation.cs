@@ -243,3 +243,97 @@ namespace Microsoft.Phone.Controls
         }
     }
 }
+
+namespace Microsoft.Phone.Controls
+{
+    using System;
+    using System.ComponentModel;
+    using Microsoft.Phone.Shell;
+
+    /// <summary>The orientation a page was turned to.</summary>
+    public class OrientationChangedEventArgs : EventArgs
+    {
+        public OrientationChangedEventArgs(PageOrientation orientation)
+        {
+            this.Orientation = orientation;
+        }
+
+        public PageOrientation Orientation { get; private set; }
+    }
+
+    public partial class PhoneApplicationFrame
+    {
+        /// <summary>
+        /// Host: the hardware back key. The page shown may cancel it, else the frame goes back;
+        /// false when there is no page to go back to (the key leaves the application).
+        /// </summary>
+        public bool PressBackKey()
+        {
+            PhoneApplicationPage page = this.Content as PhoneApplicationPage;
+            CancelEventArgs e = new CancelEventArgs();
+            if (page != null)
+            {
+                page.RaiseBackKeyPress(e);
+            }
+
+            if (e.Cancel)
+            {
+                return true;
+            }
+
+            if (!this.CanGoBack)
+            {
+                return false;
+            }
+
+            this.GoBack();
+            return true;
+        }
+
+        /// <summary>Host: the phone is turned; the page shown follows when it supports the orientation.</summary>
+        public void ChangeOrientation(PageOrientation orientation)
+        {
+            PhoneApplicationPage page = this.Content as PhoneApplicationPage;
+            if (page != null && page.Orientation != orientation && ((int)page.SupportedOrientations & (int)orientation) != 0)
+            {
+                page.Orientation = orientation;
+                page.OnOrientationChanged(new OrientationChangedEventArgs(orientation));
+            }
+        }
+    }
+
+    public partial class PhoneApplicationPage
+    {
+        public event EventHandler<CancelEventArgs> BackKeyPress;
+
+        public event EventHandler<OrientationChangedEventArgs> OrientationChanged;
+
+        public PageOrientation Orientation { get; set; }
+
+        public SupportedPageOrientation SupportedOrientations { get; set; }
+
+        public ApplicationBar ApplicationBar { get; set; }
+
+        protected virtual void OnBackKeyPress(CancelEventArgs e)
+        {
+        }
+
+        internal void RaiseBackKeyPress(CancelEventArgs e)
+        {
+            if (this.BackKeyPress != null)
+            {
+                this.BackKeyPress(this, e);
+            }
+
+            this.OnBackKeyPress(e);
+        }
+
+        protected internal virtual void OnOrientationChanged(OrientationChangedEventArgs e)
+        {
+            if (this.OrientationChanged != null)
+            {
+                this.OrientationChanged(this, e);
+            }
+        }
+    }
+}

@@ -93,3 +93,79 @@ namespace System.Windows
         public IList ApplicationLifetimeObjects { get; } = new List<object>();
     }
 }
+
+namespace Microsoft.Phone.Shell
+{
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Windows.Media;
+
+    public enum IdleDetectionMode
+    {
+        Enabled,
+        Disabled
+    }
+
+    public partial class PhoneApplicationService
+    {
+        public IdleDetectionMode UserIdleDetectionMode { get; set; }
+    }
+
+    public enum ApplicationBarMode
+    {
+        Default,
+        Minimized
+    }
+
+    /// <summary>Whether the application bar's menu is shown.</summary>
+    public class ApplicationBarStateChangedEventArgs : EventArgs
+    {
+        public bool IsMenuVisible { get; set; }
+    }
+
+    /// <summary>A page's application bar: icon buttons and menu items.</summary>
+    public class ApplicationBar
+    {
+        public ApplicationBar()
+        {
+            this.IsVisible = true;
+            this.Buttons = new List<object>();
+            this.MenuItems = new List<object>();
+        }
+
+        public event EventHandler<ApplicationBarStateChangedEventArgs> StateChanged;
+
+        public bool IsVisible { get; set; }
+        public double Opacity { get; set; }
+        public Color BackgroundColor { get; set; }
+        public Color ForegroundColor { get; set; }
+        public bool IsMenuEnabled { get; set; }
+        public ApplicationBarMode Mode { get; set; }
+        public IList Buttons { get; private set; }
+        public IList MenuItems { get; private set; }
+    }
+
+    /// <summary>A menu item of the application bar.</summary>
+    public class ApplicationBarMenuItem
+    {
+        public event EventHandler Click;
+
+        public string Text { get; set; }
+
+        /// <summary>Host: the item is tapped.</summary>
+        public void RaiseClick()
+        {
+            if (this.Click != null)
+            {
+                this.Click(this, EventArgs.Empty);
+            }
+        }
+    }
+
+    /// <summary>An icon button of the application bar.</summary>
+    public class ApplicationBarIconButton : ApplicationBarMenuItem
+    {
+        public Uri IconUri { get; set; }
+    }
+}
