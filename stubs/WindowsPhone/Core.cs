@@ -370,7 +370,7 @@ namespace System.Windows
     }
 
     /// <summary>The handle of the application's host surface.</summary>
-    public class SilverlightHost
+    public partial class SilverlightHost
     {
         internal SilverlightHost()
         {
