@@ -1,5 +1,5 @@
-// Stand-in for the phone platform's render transforms and plane projection (System.Windows.Media),
-// and VisualTreeHelper. Values are kept; nothing is drawn.
+// Stand-in for the phone platform's render transforms and plane projection (System.Windows.Media).
+// Values are kept; nothing is drawn.
 namespace System.Windows.Media
 {
     /// <summary>Scales an element.</summary>
@@ -65,17 +65,6 @@ namespace System.Windows.Media
         {
             get { return (double)this.GetValue(CenterOfRotationYProperty); }
             set { this.SetValue(CenterOfRotationYProperty, value); }
-        }
-    }
-
-    /// <summary>Walks the element tree.</summary>
-    public static class VisualTreeHelper
-    {
-        /// <summary>The element that holds the given one, or null.</summary>
-        public static DependencyObject GetParent(DependencyObject reference)
-        {
-            FrameworkElement element = reference as FrameworkElement;
-            return element == null ? null : element.Parent;
         }
     }
 }
