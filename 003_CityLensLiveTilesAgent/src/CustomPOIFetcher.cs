@@ -66,7 +66,7 @@ namespace CityLensLiveTilesAgent
             if (locationWatcher.Permission == GeoPositionPermission.Granted &&
                         !locationWatcher.Position.Location.IsUnknown)
             {
-                loc = locationWatcher.Position.Location;
+                loc = new GeoCoordinate(locationWatcher.Position.Location.Latitude, locationWatcher.Position.Location.Longitude, locationWatcher.Position.Location.Altitude);
                 // Also sets inChina, which BuildQueryString then uses to pick the China base URL
                 // and coordinate flag.
                 ShiftIfLocationInChina(ref loc);
@@ -96,8 +96,8 @@ namespace CityLensLiveTilesAgent
         }
 
         /// <summary>
-        /// Runs on a callback thread; every failure, including a null UpdateTile handler, is
-        /// swallowed, so the tile is simply left unchanged.
+        /// Runs on a callback thread; on a failure the tile is left unchanged and UpdateTile is
+        /// raised with a null list, so the tile still counts as answered.
         /// </summary>
         private void ReadCustomPOIFetcherResponse(IAsyncResult asyncResult)
         {
@@ -127,6 +127,7 @@ namespace CityLensLiveTilesAgent
             }
             catch (Exception)
             {
+                UpdateTile(localAsyncState.shellTile, null, localAsyncState.searchStr);
             }
         }
 

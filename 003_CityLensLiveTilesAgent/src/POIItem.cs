@@ -110,12 +110,12 @@ namespace CityLensLiveTilesAgent
             get
             {
                 string distanceText = string.Empty;
-                // Metric output is whole metres below 10. From 10 m up to 100 km it is kilometres
-                // with two decimals, so 850 m shows as 0.85. From 100 km up it is whole
+                // Metric output is whole metres below 1000. From 1000 m up to 100 km it is kilometres
+                // with two decimals. From 100 km up it is whole
                 // kilometres, truncated.
                 if (this.DistanceUnit == DistanceUnit.Meters)
                 {
-                    if (this.distance < 10)
+                    if (this.distance < 1000)
                     {
                         distanceText = this.distance.ToString(CultureInfo.CurrentCulture) + StringResources.wp_CLBA_MetersAbbreviation;
                     }

@@ -11,8 +11,8 @@ using System.Threading;
 namespace CityLensLiveTilesAgent
 {
     /// <summary>
-    /// The agent updates every pinned search tile, then calls NotifyComplete exactly when the last
-    /// response arrives or after 25 s, whichever comes first.
+    /// The agent updates every pinned search tile, then calls NotifyComplete once the last
+    /// response's tile update has run or after 25 s, whichever comes first.
     /// </summary>
     public class ScheduledAgent : ScheduledTaskAgent
     {
@@ -119,7 +119,7 @@ namespace CityLensLiveTilesAgent
             if(tmr!=null)
                 tmr.Dispose();
             // This can be reached both from the timer and from the last callback.
-            NotifyComplete();
+            Deployment.Current.Dispatcher.BeginInvoke(() => NotifyComplete());
         }
 
         void customPOIFetcher_UpdateTile(ShellTile sTile, Collection<POIItem> list, string searchStr)
