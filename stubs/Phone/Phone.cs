@@ -201,8 +201,8 @@ namespace Stubs
 
         /// <summary>
         /// What the screen shows: the page, then each visible element that shows something (texts
-        /// in quotes, buttons and items in brackets, boxes in braces, their x:Name first, a position
-        /// after @), indented under the element that holds it; the application bar; new message boxes.
+        /// in quotes, buttons and items in brackets, boxes in braces, named images in angle brackets,
+        /// their x:Name first, a position after @), indented under the element that holds it; the application bar; new message boxes.
         /// </summary>
         public string Screen()
         {
@@ -289,9 +289,10 @@ namespace Stubs
                 case CheckBox b: return name + "[" + TextOf(b) + "] " + (b.IsChecked == true ? "on" : "off");
                 case ButtonBase _:
                 case MenuItem _:
-                case ListPickerItem _: return name + "[" + TextOf(o) + "]" + (picker != null && picker.SelectedItem == o ? " selected" : string.Empty) + at;
+                case ListPickerItem _: return (TextOf(o) == null ? "[" + e.Name + "]" : name + "[" + TextOf(o) + "]") + (picker != null && picker.SelectedItem == o ? " selected" : string.Empty) + at;
                 case ApplicationBarMenuItem m: return (m is ApplicationBarIconButton ? "app bar [" : "app bar menu [") + m.Text + "]";
                 case ProgressBar _: return name + "(busy)";
+                case Image _: return e.Name == null ? null : "<" + e.Name + ">" + at;
                 case Map m: return name + "map centre " + m.Center + " zoom " + m.ZoomLevel.ToString("0.#", CultureInfo.InvariantCulture) + " heading " + m.Heading.ToString("0", CultureInfo.InvariantCulture);
                 default: return at.Length == 0 ? null : name + o.GetType().Name + at;
             }
