@@ -6,6 +6,7 @@ namespace CityLens.Tests
     using System.Device.Location;
     using System.IO;
     using System.Linq;
+    using System.Text;
     using System.Windows;
     using Microsoft.Devices.Sensors;
     using Microsoft.Phone.Controls;
@@ -142,6 +143,21 @@ namespace CityLens.Tests
             Assert.True(engine.NonOccludedPOIsAvailabile);
             Pump(() => updated != null);
             Assert.Equal(106, engine.DistanceNearest, 2.0);
+        }
+
+        [Fact]
+        public void PlacesParserAppliesTheIconAndGroupingDirectives()
+        {
+            string json = "{\"results\":{\"items\":[{\"position\":[52.5,13.4],\"distance\":7,\"title\":\"A\",\"id\":\"a\",\"category\":{\"id\":\"hotel\"}}]}}";
+            Func<Dictionary<string, object>, POIItem> parse = d => (POIItem)new ItemListParserJSON().ParseText(new MemoryStream(Encoding.UTF8.GetBytes(json)), d)[0];
+            ARSimpleIconHolder holder = new ARSimpleIconHolder();
+            holder.SetIcon("hotel", "/hotel.png");
+
+            Assert.Equal("/hotel.png", parse(new Dictionary<string, object> { { "CategoyIconHolder", holder } }).Icon);
+            POIItem item = parse(new Dictionary<string, object> { { "CategoryIconPath", "/all.png" }, { "AvoidGrouping", true } });
+            Assert.Equal("/all.png", item.Icon);
+            Assert.True(item.AvoidGrouping);
+            Assert.Equal(7, item.Distance);
         }
 
         [Fact]

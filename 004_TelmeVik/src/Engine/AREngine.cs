@@ -377,12 +377,13 @@ namespace TelmeVik.Engine
         }
 
         /// <summary>
-        /// A new fix: location callbacks that are due, the building coverage check on the first
-        /// fix and after moving RecheckCoverageDistance, and the building data update.
+        /// A new fix: the items' distances, location callbacks that are due, the building coverage
+        /// check on the first fix and after moving RecheckCoverageDistance, and the building data update.
         /// </summary>
         private void OnLocation(GeoCoordinate location)
         {
             Location = location;
+            ComputeDistancesAndAzimuth();
             foreach (KeyValuePair<NewLocation, LocationCallback> entry in locationCallbacks.ToList())
             {
                 LocationCallback callback = entry.Value;
