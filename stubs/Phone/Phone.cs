@@ -18,6 +18,7 @@ namespace Stubs
     using System.Windows.Controls.Primitives;
     using System.Windows.Input;
     using System.Windows.Media;
+    using System.Windows.Media.Imaging;
     using System.Windows.Xaml;
     using System.Xml.Linq;
     using HERE.Analytics;
@@ -166,7 +167,7 @@ namespace Stubs
                         this.Frame.Navigate(new Uri("/FileTypeAssociation?fileToken=" + SharedStorageAccessManager.AddFile(Path.GetFullPath(arg)), UriKind.Relative));
                         break;
                     case "tile":
-                        this.Frame.Navigate(new Uri(arg, UriKind.Relative));
+                        this.Frame.Navigate(arg.Length > 0 ? new Uri(arg, UriKind.Relative) : ShellTile.ActiveTiles.Last().NavigationUri);
                         break;
                     case "agent":
                         using (Stream manifest = XamlLoader.OpenResource("/CityLens;component/WMAppManifest.xml"))
@@ -225,7 +226,7 @@ namespace Stubs
             return text.ToString();
         }
 
-        /// <summary>What the app asked of the phone so far: launched URIs, e-mails, messages, vibrations, analytics events.</summary>
+        /// <summary>What the app asked of the phone so far: launched URIs, e-mails, messages, vibrations, tiles with their texts, analytics events.</summary>
         public string Requests()
         {
             StringBuilder text = new StringBuilder();
@@ -234,6 +235,12 @@ namespace Stubs
             SmsComposeTask.Shown.ForEach(m => text.AppendLine("text message: " + m.Body));
             ShareStatusTask.Shown.ForEach(m => text.AppendLine("status: " + m.Status));
             VibrateController.Default.Vibrations.ForEach(v => text.AppendLine("vibration " + v.TotalMilliseconds + " ms"));
+            foreach (ShellTile tile in ShellTile.ActiveTiles.Where(t => t.Data.Title != null || t.Data.Count != null))
+            {
+                StandardTileData d = tile.Data;
+                text.AppendLine("tile " + tile.NavigationUri + ": " + d.Title + " " + d.Count + " | " + d.BackTitle + " | " + string.Join(" | ", new[] { d.BackgroundImage, d.BackBackgroundImage }.Where(u => u != null && u.OriginalString.StartsWith("isostore:")).Select(u => string.Join(" / ", WriteableBitmap.TextsOf(u)))));
+            }
+
             Client.Events.ForEach(e => text.AppendLine("analytics " + e.Type + " " + e.EventId + " " + e.CurrentScreen + " " + string.Join(", ", (e.Parameters ?? new Dictionary<string, object>()).Select(p => p.Key + "=" + p.Value))));
             return text.ToString();
         }
