@@ -138,11 +138,10 @@ namespace Stubs
                         textBox.Text = box.Length > 1 ? box[1] : string.Empty;
                         break;
                     case "key":
-                        Key key;
                         UIElement focused = (UIElement)FocusManager.GetFocusedElement();
-                        bool named = Enum.TryParse(arg, out key);
-                        focused.RaiseKeyDown(named ? key : Key.Unknown, named ? 0 : (int)n[0]);
-                        focused.RaiseKeyUp(named ? key : Key.Unknown, named ? 0 : (int)n[0]);
+                        Key key = double.IsNaN(n[0]) ? (Key)Enum.Parse(typeof(Key), arg) : Key.Unknown;
+                        focused.RaiseKeyDown(key, double.IsNaN(n[0]) ? 0 : (int)n[0]);
+                        focused.RaiseKeyUp(key, double.IsNaN(n[0]) ? 0 : (int)n[0]);
                         break;
                     case "back":
                         this.Closed = !this.Frame.PressBackKey() && this.Quit();
@@ -283,9 +282,8 @@ namespace Stubs
             FrameworkElement e = o as FrameworkElement;
             string name = e == null || string.IsNullOrEmpty(e.Name) ? string.Empty : e.Name + " ";
             CompositeTransform c = e == null ? null : e.RenderTransform as CompositeTransform;
-            TranslateTransform t = e == null ? null : e.RenderTransform as TranslateTransform;
-            double x = e == null ? 0 : Canvas.GetLeft(e) + (c != null ? c.TranslateX : t != null ? t.X : 0);
-            double y = e == null ? 0 : Canvas.GetTop(e) + (c != null ? c.TranslateY : t != null ? t.Y : 0);
+            double x = e == null ? 0 : Canvas.GetLeft(e) + (c == null ? 0 : c.TranslateX);
+            double y = e == null ? 0 : Canvas.GetTop(e) + (c == null ? 0 : c.TranslateY);
             string at = x == 0 && y == 0 ? string.Empty : string.Format(CultureInfo.InvariantCulture, " @{0:0},{1:0}", x, y);
             ListPicker picker = e == null ? null : e.Parent as ListPicker;
             switch (o)
