@@ -96,7 +96,7 @@ namespace Nokia.CityLens.BL
         /// <returns>True if state information is available</returns>
         public bool HasCurrentState()
         {
-            return this.Location != GeoCoordinate.Unknown && !this.Category.Equals(string.Empty);
+            return this.Location != GeoCoordinate.Unknown && this.Category != Categories.None;
         }
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace Nokia.CityLens.BL
             }
             else
             {
-                this.categoryHistory = Nokia.CityLens.Utility.DefaultCategories;
+                this.categoryHistory = Utility.DefaultCategories;
             }
         }
 

@@ -332,7 +332,7 @@ namespace Nokia.CityLens.BL
         private void SynchronizeFromScbe<T>(bool refreshAccessTokenIfNeeded, Action<ScbeSynchronizeResponse<T>> callback) where T : DataModel.ScbeObject, new()
         {
             //Do not attempt to synchronize if we are not authenticated with tunnistus-backend
-            if (!AccountManager.AccountService.IsSignedInWithValidToken) return;
+            if (!AccountManager.AccountService.IsSignedInWithValidToken) { callback(new ScbeSynchronizeResponse<T> { Status = ScbeResponseStatus.Authentication }); return; }
 
             this.client.Synchronize<T>(async response =>
             {
@@ -393,13 +393,12 @@ namespace Nokia.CityLens.BL
                 return;
             }
 
-            // Get the bounding box around our current location
-            GeoCoordinate[] boundingBox = Utility.GetBoundingBox(this.arEngine.Location, boundingBoxLimit);
-
             ObservableCollection<DataModel.FavoritePlace> allFavsAvailable = new ObservableCollection<DataModel.FavoritePlace>();
             //For some reason, one occurrence is reporting null location even if proper GPS coordinates are already recognized
             if(this.arEngine.Location != null)
             {
+                // Get the bounding box around our current location
+                GeoCoordinate[] boundingBox = Utility.GetBoundingBox(this.arEngine.Location, boundingBoxLimit);
                 foreach (DataModel.FavoritePlace fav in FavoriteItems)
                 {
                     // Filter out favorites without position

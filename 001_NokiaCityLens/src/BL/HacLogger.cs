@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Navigation;
 using TelmeVik;
+using AR = TelmeVik;
 using HERE.Analytics;
 using HERE.Common;
 using System.Device.Location;

@@ -18,13 +18,9 @@ namespace Nokia.CityLens.BL
     using System.Threading.Tasks;
     using System.Windows;
     using System.Windows.Resources;
-    using Windows.Networking.Connectivity;
     using Windows.Phone.Storage.SharedAccess;
     using Windows.Storage;
-    using Windows.Storage.Streams;
 
-    public delegate void FetchCompletionHandler(ARErrors errCode, string errMsg);
-    public delegate void NetworkStateHandler();
 
     public class POIFetcher
     {

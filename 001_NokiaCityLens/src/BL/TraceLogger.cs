@@ -303,9 +303,8 @@ namespace Nokia.CityLens.BL
 		void connect()
 		{
 
-			// A null host name means the setting is missing, and the log then goes straight to a
-			// file.
-			if (HostName != null)
+			// An empty or missing host name means the log goes straight to a file.
+			if (!string.IsNullOrEmpty(HostName))
 			{
 
 				// Specify an async op on socket to connect to server

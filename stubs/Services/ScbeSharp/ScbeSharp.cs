@@ -57,8 +57,8 @@ namespace ScbeSharp
     /// <summary>The outcome of a synchronization: objects new and deleted since the last one.</summary>
     public class ScbeSynchronizeResponse<T> : ScbeResponseBase
     {
-        public List<T> New { get; set; }
-        public List<T> Deleted { get; set; }
+        public List<T> New { get; set; } = new List<T>();
+        public List<T> Deleted { get; set; } = new List<T>();
     }
 
     /// <summary>
