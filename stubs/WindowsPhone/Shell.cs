@@ -1,6 +1,7 @@
 // Stand-in for the phone's application lifetime service (Microsoft.Phone.Shell): the host (the
 // phone program or a test) raises launching, activation, deactivation and closing through it, as
-// the OS does; the application hears them through the events declared in its App.xaml.
+// the OS does; the application hears them through the events declared in its App.xaml. Also the
+// controls' theme style key (kept only).
 namespace Microsoft.Phone.Shell
 {
     using System;
@@ -91,5 +92,14 @@ namespace System.Windows
     {
         /// <summary>Services living as long as the application (its PhoneApplicationService).</summary>
         public IList ApplicationLifetimeObjects { get; } = new List<object>();
+    }
+}
+
+namespace System.Windows.Controls
+{
+    public partial class Control
+    {
+        /// <summary>The key of the theme style that gives the control its template (kept only).</summary>
+        protected object DefaultStyleKey { get; set; }
     }
 }

@@ -54,7 +54,7 @@ namespace CityLens.Tests
         {
             App app = Phone.Launch();
             Assert.Equal(ARErrors.OK, this.Load(Categories.Food));
-            Assert.Contains(Shown(), p => p.Title == "Café Linden" && p.Address.StartsWith("Unter den Linden") && p.Distance > 0 && p.Rating == 4.0);
+            Assert.Contains(Shown(), p => p.Title == "Café Linden" && p.Address.StartsWith("Unter den Linden") && p.Distance > 0 && p.Star4.EndsWith("dark_theme_full_star.png"));
             Assert.All(Shown(), p => Assert.Equal("/Data/PoiCategoryFoodSmall.png", p.Icon));
             Assert.Equal("Berlin", app.CityName);
         }
