@@ -1,6 +1,3 @@
-// The tests share one phone (application, UI thread, store): one test at a time.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 namespace CityLens.Tests
 {
     using System;
@@ -55,7 +52,6 @@ namespace CityLens.Tests
         }
     }
 
-    [Collection("App")]
     public class AppTests
     {
         [Fact]

@@ -10,7 +10,6 @@ namespace CityLens.Tests
     using Xunit;
 
     /// <summary>Favourites added, listed and removed through Favorites, kept by the sync stand-in.</summary>
-    [Collection("App")]
     public class FavoritesTests
     {
         [Fact]

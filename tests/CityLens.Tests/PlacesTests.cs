@@ -16,7 +16,6 @@ namespace CityLens.Tests
     using AppSettings = CityLensLiveTilesAgent.AppSettings;
 
     /// <summary>Places for a category, a search, the famous places and a shared file, through POIFetcher as MainPage calls it.</summary>
-    [Collection("App")]
     public class PlacesTests
     {
         private static readonly GeoCoordinate Sample = new GeoCoordinate(52.51710, 13.38500);
