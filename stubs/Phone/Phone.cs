@@ -29,7 +29,9 @@ namespace Stubs
     using Microsoft.Phone.Scheduler;
     using Microsoft.Phone.Shell;
     using Microsoft.Phone.Tasks;
+    using Nokia.CityLens;
     using Windows.Phone.Storage.SharedAccess;
+    using AppSettings = CityLensLiveTilesAgent.AppSettings;
 
     /// <summary>The phone: hosts the app and plays the user's part, one command at a time.</summary>
     public class Phone
@@ -56,8 +58,9 @@ namespace Stubs
 
         /// <summary>
         /// Starts the replacement server with the data file (null: its sample) unless it runs,
-        /// empties the phone store, points the app's server settings at the server, creates the app, raises its
-        /// launching event, shows the manifest's start page and runs the UI thread for a second.
+        /// empties the phone store, points the app's server settings at the server, creates the
+        /// app, raises its launching event, shows the manifest's start page and runs the UI thread
+        /// for a second.
         /// </summary>
         public Phone(string dataFile)
         {
@@ -70,12 +73,10 @@ namespace Stubs
             IsolatedStorageSettings.ClearStore();
             foreach (string[] setting in ServerSettings)
             {
-                IsolatedStorageSettings.ApplicationSettings[setting[0]] = this.Server + setting[1];
+                AppSettings.SaveSetting(setting[0], this.Server + setting[1]);
             }
 
-            IsolatedStorageSettings.ApplicationSettings.Save();
-
-            this.App = (Application)Activator.CreateInstance(Type.GetType("Nokia.CityLens.App, CityLens", true));
+            this.App = new App();
             PhoneApplicationService.Current.RaiseLaunching();
             string start = Manifest().Descendants().First(e => e.Name.LocalName == "DefaultTask").Attribute("NavigationPage").Value;
             this.Frame.Navigate(new Uri("/" + start, UriKind.Relative));
@@ -85,7 +86,7 @@ namespace Stubs
         /// <summary>The replacement server's base URL ("http://127.0.0.1:port/").</summary>
         public string Server { get; private set; }
 
-        public Application App { get; private set; }
+        public App App { get; private set; }
 
         public PhoneApplicationFrame Frame
         {
