@@ -36,6 +36,8 @@ namespace Stubs
     /// <summary>The phone: hosts the app and plays the user's part, one command at a time.</summary>
     public class Phone
     {
+        private const string ManifestUri = "/CityLens;component/WMAppManifest.xml";
+
         /// <summary>The settings that name a server, with their path on the replacement server.</summary>
         private static readonly string[][] ServerSettings =
         {
@@ -78,8 +80,12 @@ namespace Stubs
 
             this.App = new App();
             PhoneApplicationService.Current.RaiseLaunching();
-            string start = Manifest().Descendants().First(e => e.Name.LocalName == "DefaultTask").Attribute("NavigationPage").Value;
-            this.Frame.Navigate(new Uri("/" + start, UriKind.Relative));
+            using (Stream manifest = XamlLoader.OpenResource(ManifestUri))
+            {
+                XElement start = XDocument.Load(manifest).Descendants().First(e => e.Name.LocalName == "DefaultTask");
+                this.Frame.Navigate(new Uri("/" + start.Attribute("NavigationPage").Value, UriKind.Relative));
+            }
+
             this.Run(1);
         }
 
@@ -145,7 +151,11 @@ namespace Stubs
                         focused.RaiseKeyUp(key, double.IsNaN(n[0]) ? 0 : (int)n[0]);
                         break;
                     case "back":
-                        this.Closed = !this.Frame.PressBackKey() && this.Quit();
+                        if (!this.Frame.PressBackKey())
+                        {
+                            this.Quit();
+                        }
+
                         break;
                     case "gps":
                         GeoCoordinateWatcher.ReportPosition(n[0], n[1], n.Length > 2 ? n[2] : 10);
@@ -170,7 +180,7 @@ namespace Stubs
                         this.Frame.Navigate(arg.Length > 0 ? new Uri(arg, UriKind.Relative) : ShellTile.ActiveTiles.Last().NavigationUri);
                         break;
                     case "agent":
-                        using (Stream manifest = XamlLoader.OpenResource("/CityLens;component/WMAppManifest.xml"))
+                        using (Stream manifest = XamlLoader.OpenResource(ManifestUri))
                         {
                             said = "agent " + (ScheduledTaskAgent.RunOnce(manifest) ? "completed" : "did not complete") + Environment.NewLine;
                         }
@@ -183,7 +193,7 @@ namespace Stubs
                         said = this.Requests();
                         break;
                     case "quit":
-                        this.Closed = this.Quit();
+                        this.Quit();
                         break;
                     default:
                         said = "unknown command: " + words[0] + Environment.NewLine;
@@ -202,8 +212,9 @@ namespace Stubs
 
         /// <summary>
         /// What the screen shows: the page, then each visible element that shows something (texts
-        /// in quotes, buttons and items in brackets, boxes in braces, named images in angle brackets,
-        /// their x:Name first, a position after @), indented under the element that holds it; the application bar; new message boxes.
+        /// in quotes, buttons and items in brackets, boxes in braces, named images in angle
+        /// brackets, their x:Name first, a position after @), indented under the element that holds
+        /// it; the application bar; the message boxes asked since the last screen.
         /// </summary>
         public string Screen()
         {
@@ -226,7 +237,10 @@ namespace Stubs
             return text.ToString();
         }
 
-        /// <summary>What the app asked of the phone so far: launched URIs, e-mails, messages, vibrations, tiles with their texts, analytics events.</summary>
+        /// <summary>
+        /// What the app asked of the phone so far: launched URIs, e-mails, messages, vibrations,
+        /// pinned tiles with the texts drawn on them, analytics events.
+        /// </summary>
         public string Requests()
         {
             StringBuilder text = new StringBuilder();
@@ -252,14 +266,6 @@ namespace Stubs
             return shown.FirstOrDefault(o => o is FrameworkElement && ((FrameworkElement)o).Name == nameOrText)
                 ?? shown.FirstOrDefault(o => string.Equals(TextOf(o), nameOrText, StringComparison.OrdinalIgnoreCase))
                 ?? throw new ArgumentException("nothing shown is named or reads \"" + nameOrText + "\"");
-        }
-
-        private static XDocument Manifest()
-        {
-            using (Stream manifest = XamlLoader.OpenResource("/CityLens;component/WMAppManifest.xml"))
-            {
-                return XDocument.Load(manifest);
-            }
         }
 
         /// <summary>The text an element or item shows, or null.</summary>
@@ -298,7 +304,7 @@ namespace Stubs
                 case ListPickerItem _: return (TextOf(o) == null ? "[" + e.Name + "]" : name + "[" + TextOf(o) + "]") + (picker != null && picker.SelectedItem == o ? " selected" : string.Empty) + at;
                 case ApplicationBarMenuItem m: return (m is ApplicationBarIconButton ? "app bar [" : "app bar menu [") + m.Text + "]";
                 case ProgressBar _: return name + "(busy)";
-                case Image _: return e.Name == null ? null : "<" + e.Name + ">" + at;
+                case Image _: return string.IsNullOrEmpty(e.Name) ? null : "<" + e.Name + ">" + at;
                 case Map m: return name + "map centre " + m.Center + " zoom " + m.ZoomLevel.ToString("0.#", CultureInfo.InvariantCulture) + " heading " + m.Heading.ToString("0", CultureInfo.InvariantCulture);
                 default: return at.Length == 0 ? null : name + o.GetType().Name + at;
             }
@@ -362,10 +368,10 @@ namespace Stubs
         }
 
         /// <summary>The app ends: its closing event.</summary>
-        private bool Quit()
+        private void Quit()
         {
             PhoneApplicationService.Current.RaiseClosing();
-            return true;
+            this.Closed = true;
         }
     }
 }
