@@ -105,6 +105,7 @@ namespace System.Windows.Media.Animation
     using System.Collections.ObjectModel;
     using System.Linq;
     using System.Windows.Markup;
+    using System.Windows.Xaml;
 
     /// <summary>Where a storyboard is.</summary>
     public enum ClockState
@@ -143,9 +144,6 @@ namespace System.Windows.Media.Animation
         /// <summary>The object set by Storyboard.SetTarget.</summary>
         internal DependencyObject Target { get; set; }
 
-        /// <summary>The element whose XAML declares this timeline: Storyboard.TargetName is looked up from it.</summary>
-        internal FrameworkElement Owner { get; set; }
-
         /// <summary>The value the animated property holds at the end, or null for none.</summary>
         internal virtual double? FinalValue
         {
@@ -171,7 +169,7 @@ namespace System.Windows.Media.Animation
     public class Storyboard : Timeline
     {
         public static readonly DependencyProperty TargetNameProperty = DependencyProperty.RegisterAttached("TargetName", typeof(string), typeof(Storyboard), new PropertyMetadata(null));
-        public static readonly DependencyProperty TargetPropertyProperty = DependencyProperty.RegisterAttached("TargetProperty", typeof(object), typeof(Storyboard), new PropertyMetadata(null));
+        public static readonly DependencyProperty TargetPropertyProperty = DependencyProperty.RegisterAttached("TargetProperty", typeof(PropertyPath), typeof(Storyboard), new PropertyMetadata(null));
 
         private ClockState state = ClockState.Stopped;
         private int run;
@@ -203,11 +201,9 @@ namespace System.Windows.Media.Animation
             element.SetValue(TargetPropertyProperty, path);
         }
 
-        /// <summary>The path set by code, or the one written in XAML.</summary>
         public static PropertyPath GetTargetProperty(Timeline element)
         {
-            object path = element.GetValue(TargetPropertyProperty);
-            return path is string ? new PropertyPath((string)path) : (PropertyPath)path;
+            return (PropertyPath)element.GetValue(TargetPropertyProperty);
         }
 
         /// <summary>Applies the final values, then raises Completed through the dispatcher (never when repeating forever).</summary>
@@ -215,7 +211,7 @@ namespace System.Windows.Media.Animation
         {
             int thisRun = ++this.run;
             this.state = ClockState.Active;
-            Apply(this, null, null, this.Owner);
+            Apply(this, null, null);
             this.Dispatcher.BeginInvoke(() =>
             {
                 if (thisRun == this.run && this.state == ClockState.Active && !this.RepeatBehavior.IsForever)
@@ -249,18 +245,18 @@ namespace System.Windows.Media.Animation
             base.RaiseCompleted();
         }
 
-        private static void Apply(Timeline timeline, DependencyObject target, PropertyPath path, FrameworkElement scope)
+        /// <summary>A TargetName is looked up in the name scope of the XAML that built the timeline.</summary>
+        private static void Apply(Timeline timeline, DependencyObject target, PropertyPath path)
         {
             string name = GetTargetName(timeline);
-            scope = timeline.Owner ?? scope;
-            target = timeline.Target ?? (name != null && scope != null ? scope.FindName(name) as DependencyObject : null) ?? target;
+            target = timeline.Target ?? (name != null ? XamlLoader.NameInScope(timeline, name) as DependencyObject : null) ?? target;
             path = GetTargetProperty(timeline) ?? path;
             Storyboard storyboard = timeline as Storyboard;
             if (storyboard != null)
             {
                 foreach (Timeline child in storyboard.Children)
                 {
-                    Apply(child, target, path, scope);
+                    Apply(child, target, path);
                 }
             }
             else if (timeline.FinalValue.HasValue && target != null && path != null)

@@ -32,8 +32,7 @@ namespace Microsoft.Devices
 
     public enum CameraType
     {
-        Primary,
-        FrontFacing
+        Primary
     }
 
     /// <summary>The camera that feeds the viewfinder.</summary>

@@ -18,7 +18,6 @@ namespace System.Windows.Media
     /// <summary>Moves an element.</summary>
     public class TranslateTransform : Transform
     {
-        public double X { get; set; }
         public double Y { get; set; }
     }
 

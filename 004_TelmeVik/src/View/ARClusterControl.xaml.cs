@@ -5,7 +5,6 @@ namespace TelmeVik.View
     using System.Linq;
     using System.Windows;
     using System.Windows.Controls;
-    using System.Windows.Ink;
     using System.Windows.Media;
     using System.Windows.Media.Animation;
     using System.Windows.Media.Imaging;
@@ -232,6 +231,7 @@ namespace TelmeVik.View
             // Need to remove the slide storyboard from the resources and add them to the parent storyboard to make animation easier
             this.Resources.Remove("Slide");
             Storyboard.SetTarget(Slide, this);
+            this.Slide.Completed += this.SlideCompleted;
         }
 
         /// <summary>
@@ -240,6 +240,7 @@ namespace TelmeVik.View
         private void UpdateIcons()
         {
             int count = this.poiCluster.POIItems.Count;
+            this.icon2.Source = this.icon3.Source = this.icon4.Source = this.icon5.Source = this.icon6.Source = this.icon7.Source = this.icon8.Source = null;
 
             // Throws on an empty cluster; icon1 is filled without changing its visibility.
             if (this.poiCluster.POIItems[0].Icon != null)
@@ -247,8 +248,8 @@ namespace TelmeVik.View
                 this.icon1.Source = new BitmapImage(new Uri(this.poiCluster.POIItems[0].Icon, UriKind.Relative));
             }
 
-            // Stops at the first missing item or missing icon, so later slots keep their previous
-            // image and visibility. Clusters larger than eight show only the first eight.
+            // Stops at the first missing item or missing icon, so later slots stay empty. Clusters
+            // larger than eight show only the first eight.
             if (count > 1 && this.poiCluster.POIItems[1].Icon != null)
             {
                 this.icon2.Source = new BitmapImage(new Uri(this.poiCluster.POIItems[1].Icon, UriKind.Relative));

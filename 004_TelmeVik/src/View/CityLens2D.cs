@@ -5,6 +5,7 @@ namespace TelmeVik.View
     using System.Collections.ObjectModel;
     using System.Device.Location;
     using System.Diagnostics.CodeAnalysis;
+    using System.Linq;
     using System.Threading;
     using System.Windows;
     using System.Windows.Controls;
@@ -670,7 +671,7 @@ namespace TelmeVik.View
                                         controlTransform.TranslateY = poiScreenPoint.Y;
                                         control.RenderTransform = controlTransform;
 
-                                        controlRenderTransform.TranslateX = _x - (controlWidth / 2);
+                                        controlRenderTransform.TranslateX = _x;
                                         controlRenderTransform.TranslateY = control.Item.YBand;
                                         break;
 
@@ -682,7 +683,7 @@ namespace TelmeVik.View
                                         {
                                             controlTransform = new CompositeTransform();
                                         }
-                                        controlTransform.TranslateX = _x - (controlWidth / 2);
+                                        controlTransform.TranslateX = _x;
                                         controlTransform.TranslateY = control.Item.YBand;
                                         controlTransform.ScaleX = controlRenderTransform.ScaleX;
                                         controlTransform.ScaleY = controlRenderTransform.ScaleY;
@@ -699,7 +700,7 @@ namespace TelmeVik.View
                             }
                             else
                             {
-                                controlRenderTransform.TranslateX = _x - (controlWidth / 2);
+                                controlRenderTransform.TranslateX = _x;
                                 controlRenderTransform.TranslateY = control.Item.YBand;
                             }
                             if (currentState == State.inTransition)
@@ -788,7 +789,7 @@ namespace TelmeVik.View
                                 }
                             }
 
-                            controlRenderTransform.TranslateX = _x - (controlWidth / 2);
+                            controlRenderTransform.TranslateX = _x;
                             controlRenderTransform.TranslateY = control.Source.YBand;
 
                             if ((isFirstRenderingOfLayout) && (control.RenderTransform is CompositeTransform))
@@ -1506,6 +1507,7 @@ namespace TelmeVik.View
                 return;
             }
 
+            arItems = arItems ?? new Collection<ARItem>();
             this.mapManager.RemoveOldMarkers(arItems);
             /*
              * When for an POI item it's control in a cluster is not present, that means this is an older item,
@@ -2511,6 +2513,7 @@ namespace TelmeVik.View
 
         protected override void OnARItemsChanged()
         {
+            this.QueryDirectives = AREngine.DefaultInstance.QueryDirectives;
             this.Refresh2D(this.ARItems);
         }
 
@@ -2696,7 +2699,7 @@ namespace TelmeVik.View
         {
             this.Dispatcher.BeginInvoke(() =>
             {
-                ARDisplay arDisplay = this.Parent as ARDisplay;
+                ARDisplay arDisplay = ((Panel)this.Parent).Children.OfType<ARDisplay>().First();
                 arDisplay.RotateViewFinder(angle, viewFinderWidth, viewFinderHeight);
 
             });

@@ -30,7 +30,22 @@ namespace TelmeVik.View
 		/// <summary>
 		/// Host is in AR mode.
 		/// </summary>
-		inAR = 3
+		inAR = 3,
+
+		/// <summary>
+		/// The AR view as the host application names it (inAR).
+		/// </summary>
+		Expanded = inAR,
+
+		/// <summary>
+		/// The map view as the host application names it (inMap).
+		/// </summary>
+		MapView_2D = inMap,
+
+		/// <summary>
+		/// Between map and AR views, as the host application names it (inTransition).
+		/// </summary>
+		Navigate = inTransition
 	}
 
     /// <summary>

@@ -330,16 +330,16 @@ namespace TelmeVik.View
             if (currentTransform != null)
             {
                 Storyboard.SetTarget(this.scaleX, currentTransform);
-                this.scaleX.To = newTransform.ScaleX;
+                this.scaleX.KeyFrames[0].Value = newTransform.ScaleX;
 
                 Storyboard.SetTarget(this.scaleY, currentTransform);
-                this.scaleY.To = newTransform.ScaleY;
+                this.scaleY.KeyFrames[0].Value = newTransform.ScaleY;
 
                 Storyboard.SetTarget(this.translateX, currentTransform);
-                this.translateX.To = newTransform.TranslateX;
+                this.translateX.KeyFrames[0].Value = newTransform.TranslateX;
 
                 Storyboard.SetTarget(this.translateY, currentTransform);
-                this.translateY.To = newTransform.TranslateY;
+                this.translateY.KeyFrames[0].Value = newTransform.TranslateY;
 
                 if (!parentStoryboard.Children.Contains(this.Slide))
                 {
@@ -350,18 +350,17 @@ namespace TelmeVik.View
 
         /// <summary>
         /// Writes the end values into the transform so the new layout persists after the storyboard
-        /// stops holding them. This assumes AnimateToNewLayout has set every To value; otherwise
-        /// the casts fail on null.
+        /// stops holding them. The end values are those AnimateToNewLayout put in the key frames.
         /// </summary>
         internal void SlideCompleted(object source, EventArgs e)
         {
             CompositeTransform currentTransform = this.RenderTransform as CompositeTransform;
             if (currentTransform != null)
             {
-                currentTransform.ScaleX = (double)scaleX.To;
-                currentTransform.ScaleY = (double)scaleY.To;
-                currentTransform.TranslateX = (double)translateX.To;
-                currentTransform.TranslateY = (double)translateY.To;
+                currentTransform.ScaleX = scaleX.KeyFrames[0].Value;
+                currentTransform.ScaleY = scaleY.KeyFrames[0].Value;
+                currentTransform.TranslateX = translateX.KeyFrames[0].Value;
+                currentTransform.TranslateY = translateY.KeyFrames[0].Value;
             }
         }
     }

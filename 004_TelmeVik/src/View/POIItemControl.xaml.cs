@@ -9,7 +9,6 @@ namespace TelmeVik.View
     using System.Windows.Media.Imaging;
 
     using TelmeVik.Model;
-    using Nokia.InfoServices.Directory.Models;
 
     public partial class POIItemControl : UserControl
     {
@@ -50,6 +49,8 @@ namespace TelmeVik.View
             // to a parent storyboard.
             this.Resources.Remove("Transition");
             Storyboard.SetTarget(this.Transition, this);
+            this.Slide.Completed += this.SlideCompleted;
+            this.Transition.Completed += this.TransitionCompleted;
 
             this.star1.Visibility = System.Windows.Visibility.Collapsed;
             this.star2.Visibility = System.Windows.Visibility.Collapsed;
@@ -194,9 +195,11 @@ namespace TelmeVik.View
 
                 if (fromTransition)
                 {
-                    // From is set only on this path and is never cleared, so later calls without
-                    // fromTransition still start TranslateY from the value set here.
                     this.translateY.From = newTransform.TranslateY;
+                }
+                else
+                {
+                    this.translateY.From = null;
                 }
                 // The Contains check keeps Slide from being added twice when several layout
                 // changes reuse the same parent storyboard; a storyboard can only have one parent.
