@@ -61,8 +61,8 @@ namespace Stubs
         /// <summary>
         /// Starts the replacement server with the data file (null: its sample) unless it runs,
         /// empties the phone store, points the app's server settings at the server, creates the
-        /// app, raises its launching event, shows the manifest's start page and runs the UI thread
-        /// for a second.
+        /// app with its root frame filling the screen, raises its launching event, shows the
+        /// manifest's start page and runs the UI thread for a second.
         /// </summary>
         public Phone(string dataFile)
         {
@@ -79,6 +79,8 @@ namespace Stubs
             }
 
             this.App = new App();
+            this.Frame.Width = this.App.Host.Content.ActualWidth;
+            this.Frame.Height = this.App.Host.Content.ActualHeight;
             PhoneApplicationService.Current.RaiseLaunching();
             using (Stream manifest = XamlLoader.OpenResource(ManifestUri))
             {
@@ -213,8 +215,9 @@ namespace Stubs
         /// <summary>
         /// What the screen shows: the page, then each visible element that shows something (texts
         /// in quotes, buttons and items in brackets, boxes in braces, named images in angle
-        /// brackets, their x:Name first, a position after @), indented under the element that holds
-        /// it; the application bar; the message boxes asked since the last screen.
+        /// brackets, list items after a dash, their x:Name first, a position after @), indented
+        /// under the element that holds it; the application bar; the message boxes asked since the
+        /// last screen.
         /// </summary>
         public string Screen()
         {
@@ -302,6 +305,7 @@ namespace Stubs
                 case ButtonBase _:
                 case MenuItem _:
                 case ListPickerItem _: return (TextOf(o) == null ? "[" + e.Name + "]" : name + "[" + TextOf(o) + "]") + (picker != null && picker.SelectedItem == o ? " selected" : string.Empty) + at;
+                case ListBoxItem _: return "-" + (TextOf(o) == null ? string.Empty : " " + TextOf(o));
                 case ApplicationBarMenuItem m: return (m is ApplicationBarIconButton ? "app bar [" : "app bar menu [") + m.Text + "]";
                 case ProgressBar _: return name + "(busy)";
                 case Image _: return string.IsNullOrEmpty(e.Name) ? null : "<" + e.Name + ">" + at;
