@@ -8,7 +8,6 @@ using Microsoft.Phone.Shell;
 using Nokia.CityLens.BL;
 using System.Windows.Navigation;
 using Nokia.CityLens.Configuration;
-using Nokia.CityLens.Utility;
 using CityLens.I18N;
 
 

@@ -1,7 +1,6 @@
 using CityLens.I18N;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using Nokia.CityLens.BL;

@@ -5,7 +5,7 @@ using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Nokia.CityLens.BL;
-using Nokia.CityLens.BL.SavedSearches;
+using static Nokia.CityLens.BL.SavedSearches;
 using System.Windows.Input;
 using Nokia.CityLens.BL.CityDB;
 using System.Windows.Threading;
