@@ -332,7 +332,7 @@ namespace Nokia.CityLens.BL
         private void SynchronizeFromScbe<T>(bool refreshAccessTokenIfNeeded, Action<ScbeSynchronizeResponse<T>> callback) where T : DataModel.ScbeObject, new()
         {
             //Do not attempt to synchronize if we are not authenticated with tunnistus-backend
-            if (!AccountManager.AccountService.IsSignedInWithValidToken) { callback(new ScbeSynchronizeResponse<T> { Status = ScbeResponseStatus.Authentication }); return; }
+            if (!AccountManager.AccountService.IsSignedInWithValidToken) { callback(new ScbeSynchronizeResponse<T>()); return; }
 
             this.client.Synchronize<T>(async response =>
             {
