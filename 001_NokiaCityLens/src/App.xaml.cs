@@ -65,23 +65,41 @@ namespace Nokia.CityLens
         /// </summary>
         public event Action CityLocationObtained;
 
+        /// <summary>The category whose places are shown or asked for.</summary>
         public static Categories SelectedCategory { get; set; }
+        /// <summary>The category whose places were loaded last.</summary>
         public static Categories LastSelectedCategory { get; set; }
+        /// <summary>The text of the search (never null).</summary>
         public static string SearchText { get; set; } = string.Empty;
+        /// <summary>The token of the place file another application handed over.</summary>
         public static string FileToken { get; set; }
+        /// <summary>The places fetcher.</summary>
         public static POIFetcher POIFetcher { get; private set; }
+        /// <summary>The favourites, when enabled.</summary>
         public static Favorites Favorite { get; private set; }
+        /// <summary>The distance (m) after which places are fetched again.</summary>
         public static double POIFetchDistance { get; set; }
+        /// <summary>Whether a failed download is retried once (set on reactivation).</summary>
         public static bool ResumeDownload { get; set; }
+        /// <summary>The category being cached, for the debug label.</summary>
         public static string CachingCategoryDebugMessage { get; set; } = string.Empty;
+        /// <summary>The categories cached, for the debug label.</summary>
         public static string CachedCategoriesDebugMessage { get; set; } = string.Empty;
+        /// <summary>The map component's version, for the debug label.</summary>
         public static string XMapVersion { get; } = "N/A";
+        /// <summary>Whether an account is signed in.</summary>
         public static bool IsSignedIn { get; set; }
+        /// <summary>True until the hub has handled the launch.</summary>
         public static bool AppLaunch { get; set; } = true;
+        /// <summary>The number of launches so far, this one included.</summary>
         public static int CurrentLaunchCount { get; private set; }
+        /// <summary>Whether the feedback item is off for this run.</summary>
         public static bool DisableFeedback { get; set; }
+        /// <summary>The place shown on the place card.</summary>
         public static POIItem SelectedARItem { get; set; }
+        /// <summary>The saved search last held.</summary>
         public static string RecentSavedSearchText { get; set; }
+        /// <summary>Whether the place details were opened.</summary>
         public static bool PDCLaunched { get; set; }
 
         /// <summary>

@@ -1,13 +1,11 @@
 // Stand-in for the phone's page navigation (System.Windows.Navigation; the frame and pages of
 // Microsoft.Phone.Controls): the frame maps a URI with its UriMapper, finds the page class through
 // the x:Class of the XAML packaged under the URI's path, shows a new instance, keeps a back stack
-// and tells the pages (OnNavigatedFrom/OnNavigatedTo) and the frame's Navigated handlers.
+// and tells the pages (OnNavigatedFrom/OnNavigatedTo) and the frame's Navigated handlers, then
+// raises the shown page's Loaded.
 namespace System.Windows.Navigation
 {
     using System.Collections.Generic;
-    using System.IO;
-    using System.Linq;
-    using System.Xml.Linq;
     using Microsoft.Phone.Controls;
 
     /// <summary>How a navigation came about.</summary>
@@ -30,20 +28,6 @@ namespace System.Windows.Navigation
         public object Content { get; private set; }
         public Uri Uri { get; private set; }
         public NavigationMode NavigationMode { get; private set; }
-    }
-
-    /// <summary>A navigation that failed.</summary>
-    public class NavigationFailedEventArgs : EventArgs
-    {
-        public NavigationFailedEventArgs(Uri uri, Exception exception)
-        {
-            this.Uri = uri;
-            this.Exception = exception;
-        }
-
-        public Uri Uri { get; private set; }
-        public Exception Exception { get; private set; }
-        public bool Handled { get; set; }
     }
 
     /// <summary>Maps the URIs the frame is asked for to page URIs.</summary>
@@ -119,47 +103,27 @@ namespace Microsoft.Phone.Controls
 
         public event EventHandler<NavigationEventArgs> Navigated;
 
-        public event EventHandler<NavigationFailedEventArgs> NavigationFailed;
-
         public UriMapperBase UriMapper { get; set; }
 
-        /// <summary>The URI of the page shown.</summary>
-        public Uri CurrentSource { get; private set; }
+        private Uri currentSource;
 
         public bool CanGoBack
         {
             get { return this.backStack.Count > 0; }
         }
 
-        /// <summary>Shows a new instance of the page of the URI; the page shown goes on the back stack.</summary>
+        /// <summary>
+        /// Shows a new instance of the page of the (mapped) URI; the page shown goes on the back
+        /// stack. Throws when there is no such page.
+        /// </summary>
         public bool Navigate(Uri source)
         {
             Uri uri = this.UriMapper == null ? source : this.UriMapper.MapUri(source);
-            PhoneApplicationPage page;
-            try
-            {
-                page = CreatePage(uri);
-            }
-            catch (Exception e)
-            {
-                NavigationFailedEventArgs failed = new NavigationFailedEventArgs(uri, e);
-                if (this.NavigationFailed != null)
-                {
-                    this.NavigationFailed(this, failed);
-                }
-
-                if (!failed.Handled)
-                {
-                    throw;
-                }
-
-                return false;
-            }
-
+            PhoneApplicationPage page = CreatePage(uri);
             PhoneApplicationPage previous = this.Content as PhoneApplicationPage;
             if (previous != null)
             {
-                this.backStack.Push(new KeyValuePair<Uri, PhoneApplicationPage>(this.CurrentSource, previous));
+                this.backStack.Push(new KeyValuePair<Uri, PhoneApplicationPage>(this.currentSource, previous));
             }
 
             this.Show(previous, uri, page, NavigationMode.New);
@@ -186,7 +150,7 @@ namespace Microsoft.Phone.Controls
                 previous.OnNavigatedFrom(e);
             }
 
-            this.CurrentSource = uri;
+            this.currentSource = uri;
             this.Content = page;
             page.NavigationService = new NavigationService(this);
             page.NavigationContext = new NavigationContext(QueryOf(uri));
