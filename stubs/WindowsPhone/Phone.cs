@@ -6,6 +6,12 @@ namespace Microsoft.Phone.Controls
     /// <summary>The root frame that shows one page at a time.</summary>
     public partial class PhoneApplicationFrame : ContentControl
     {
+        /// <summary>The frame fills the phone's screen.</summary>
+        public PhoneApplicationFrame()
+        {
+            this.Width = 480;
+            this.Height = 800;
+        }
     }
 
     /// <summary>A page of the application.</summary>

@@ -74,7 +74,8 @@ namespace System.IO.IsolatedStorage
                     store.Remove();
                 }
 
-                applicationSettings = null;
+                // Emptied in place: callers that keep the settings object see the empty store.
+                ApplicationSettings.values.Clear();
             }
         }
 
