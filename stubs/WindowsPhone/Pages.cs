@@ -1,6 +1,6 @@
 // Stand-in for what the pages call beside navigation: the share launchers (Microsoft.Phone.Tasks),
 // whose text message or social-network status is kept in its Shown list for the phone program to
-// print, and the host's display settings (System.Windows.Interop).
+// print; the host's display settings (System.Windows.Interop); the mouse-leave event.
 namespace Microsoft.Phone.Tasks
 {
     using System.Collections.Generic;
@@ -54,5 +54,21 @@ namespace System.Windows.Interop
     public class Settings
     {
         public bool EnableFrameRateCounter { get; set; }
+    }
+}
+
+namespace System.Windows.Input
+{
+    public delegate void MouseEventHandler(object sender, MouseEventArgs e);
+}
+
+namespace System.Windows
+{
+    using System.Windows.Input;
+
+    public partial class UIElement
+    {
+        /// <summary>The finger slides off the element (not raised: the host only taps).</summary>
+        public event MouseEventHandler MouseLeave;
     }
 }
