@@ -57,12 +57,13 @@ namespace Stubs
 
         private int boxesPrinted;
         private double heading;
+        private Uri pageUri;
 
         /// <summary>
         /// Starts the replacement server with the data file (null: its sample) unless it runs,
         /// empties the phone store, points the app's server settings at the server, creates the
-        /// app with its root frame filling the screen, raises its launching event, shows the
-        /// manifest's start page and runs the UI thread for a second.
+        /// app, raises its launching event, shows the manifest's start page and runs the UI thread
+        /// for a second.
         /// </summary>
         public Phone(string dataFile)
         {
@@ -79,8 +80,7 @@ namespace Stubs
             }
 
             this.App = new App();
-            this.Frame.Width = this.App.Host.Content.ActualWidth;
-            this.Frame.Height = this.App.Host.Content.ActualHeight;
+            this.Frame.Navigated += (sender, e) => this.pageUri = e.Uri;
             PhoneApplicationService.Current.RaiseLaunching();
             using (Stream manifest = XamlLoader.OpenResource(ManifestUri))
             {
@@ -223,7 +223,7 @@ namespace Stubs
         {
             StringBuilder text = new StringBuilder();
             PhoneApplicationPage page = this.Frame.Content as PhoneApplicationPage;
-            text.AppendLine("== " + (page == null ? "no page" : page.GetType().Name + " " + this.Frame.CurrentSource + " " + page.Orientation));
+            text.AppendLine("== " + (page == null ? "no page" : page.GetType().Name + " " + this.pageUri + " " + page.Orientation));
             foreach (Tuple<object, int, string> shown in this.Shown().Where(s => s.Item3 != null))
             {
                 text.AppendLine(new string(' ', 2 * shown.Item2) + shown.Item3);
