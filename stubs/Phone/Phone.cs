@@ -334,10 +334,14 @@ namespace Stubs
             return shown;
         }
 
-        /// <summary>Adds the element and its visible children (with a map's markers and an open context menu).</summary>
+        /// <summary>
+        /// Adds the element and its visible children (with a map's markers and an open context
+        /// menu); an element turned edge-on by its plane projection is not visible.
+        /// </summary>
         private static void Walk(FrameworkElement e, int depth, List<Tuple<object, int, string>> shown)
         {
-            if (e.Visibility != Visibility.Visible || e.Opacity == 0 || (e is Popup && !((Popup)e).IsOpen))
+            PlaneProjection turned = e.Projection as PlaneProjection;
+            if (e.Visibility != Visibility.Visible || e.Opacity == 0 || (e is Popup && !((Popup)e).IsOpen) || (turned != null && Math.Abs(turned.RotationX) >= 90))
             {
                 return;
             }
