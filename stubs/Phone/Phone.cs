@@ -49,9 +49,6 @@ namespace Stubs
             new[] { "Occlusion_jv_base_url_package_new", "buildings/package{0}" }
         };
 
-        /// <summary>The attached properties that hold an element's context menu (owner, name).</summary>
-        private static readonly string[][] Menus = { new[] { "ContextMenuService", "ContextMenu" }, new[] { "CustomContextMenuService", "CustomContextMenu" } };
-
         /// <summary>The replacement servers started, by data file: one each per process.</summary>
         private static readonly Dictionary<string, string> Servers = new Dictionary<string, string>();
 
@@ -364,10 +361,9 @@ namespace Stubs
                 }
             }
 
-            foreach (string[] menu in Menus)
+            foreach (DependencyProperty menu in new[] { ContextMenuService.ContextMenuProperty, CustomContextMenuService.ContextMenuProperty })
             {
-                DependencyProperty property = DependencyProperty.Find(menu[0], menu[1]);
-                ContextMenu open = property == null ? null : e.GetValue(property) as ContextMenu;
+                ContextMenu open = e.GetValue(menu) as ContextMenu;
                 if (open != null && open.IsOpen)
                 {
                     Walk(open, depth, shown);
