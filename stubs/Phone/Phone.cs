@@ -249,10 +249,11 @@ namespace Stubs
             SmsComposeTask.Shown.ForEach(m => text.AppendLine("text message: " + m.Body));
             ShareStatusTask.Shown.ForEach(m => text.AppendLine("status: " + m.Status));
             VibrateController.Default.Vibrations.ForEach(v => text.AppendLine("vibration " + v.TotalMilliseconds + " ms"));
+            Func<Uri, string> drawn = u => u != null && u.OriginalString.StartsWith("isostore:") ? string.Join(" / ", WriteableBitmap.TextsOf(u)) : string.Empty;
             foreach (ShellTile tile in ShellTile.ActiveTiles.Where(t => t.Data.Title != null || t.Data.Count != null))
             {
                 StandardTileData d = tile.Data;
-                text.AppendLine("tile " + tile.NavigationUri + ": " + d.Title + " " + d.Count + " | " + d.BackTitle + " | " + string.Join(" | ", new[] { d.BackgroundImage, d.BackBackgroundImage }.Where(u => u != null && u.OriginalString.StartsWith("isostore:")).Select(u => string.Join(" / ", WriteableBitmap.TextsOf(u)))));
+                text.AppendLine("tile " + tile.NavigationUri + " \"" + d.Title + "\" count " + d.Count + ", front: " + drawn(d.BackgroundImage) + ", back \"" + d.BackTitle + "\": " + drawn(d.BackBackgroundImage));
             }
 
             Client.Events.ForEach(e => text.AppendLine("analytics " + e.Type + " " + e.EventId + " " + e.CurrentScreen + " " + string.Join(", ", (e.Parameters ?? new Dictionary<string, object>()).Select(p => p.Key + "=" + p.Value))));
