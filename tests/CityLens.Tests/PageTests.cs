@@ -49,6 +49,9 @@ namespace CityLens.Tests
         private static void Hub(string uri = "/UI/Category.xaml")
         {
             Phone.Launch();
+            App.LastSelectedCategory = Categories.None;
+            ARSettings.DefaultInstance.JVBaseUrlIndex = Phone.Server + "buildings/index{0}";
+            ARSettings.DefaultInstance.JVBaseUrlPackageNew = Phone.Server + "buildings/package{0}";
             GeoCoordinateWatcher.ReportPosition(52.5171, 13.385, 10);
             Motion.Report(90, 0, 0);
             Compass.Report(0, 5);
@@ -64,6 +67,17 @@ namespace CityLens.Tests
             ListBox list = (ListBox)Named<ListView>("listView").FindName("itemList");
             Phone.Pump(() => list.Items.Count > 0 || MessageBox.Shown.Count > boxes);
             return list.Items.Cast<ARItem>().ToArray();
+        }
+
+        /// <summary>Goes back to the hub and lets the work that the pages started finish.</summary>
+        private static void Leave()
+        {
+            while (!(Frame.Content is Nokia.CityLens.UI.Category))
+            {
+                Back();
+            }
+
+            Deployment.Current.Dispatcher.Run(TimeSpan.FromSeconds(1));
         }
 
         private static void AppBar(string text)
@@ -87,6 +101,8 @@ namespace CityLens.Tests
             Back();
             places = Choose("Food");
             Assert.All(places, p => Assert.True(p.DistanceText.EndsWith(" yd") || p.DistanceText.EndsWith(" mi")));
+            AREngine.DefaultInstance.DistanceUnit = ARDistanceUnit.Metric;
+            Leave();
         }
     }
 }
