@@ -19,6 +19,8 @@ namespace CityLens.Tests
     using TelmeVik.View;
     using Windows.System;
     using Xunit;
+    using System.Windows.Xaml;
+    using CityLens.I18N;
     using AppSettings = CityLensLiveTilesAgent.AppSettings;
 
     /// <summary>The pages as a user drives them: launched at the hub, held upright in landscape at the sample spot.</summary>
@@ -32,6 +34,22 @@ namespace CityLens.Tests
         private static T Named<T>(string name)
         {
             return (T)((FrameworkElement)Frame.Content).FindName(name);
+        }
+
+        /// <summary>The element of the page that shows the text.</summary>
+        private static UIElement Text(string text)
+        {
+            return Find((FrameworkElement)Frame.Content, e => (e is TextBlock && ((TextBlock)e).Text == text) || (e is ContentControl && text.Equals(((ContentControl)e).Content)));
+        }
+
+        private static FrameworkElement Find(FrameworkElement root, Func<FrameworkElement, bool> match)
+        {
+            return match(root) ? root : XamlLoader.ChildrenOf(root).Select(c => Find(c, match)).FirstOrDefault(f => f != null);
+        }
+
+        private static POIItemControl Label(string title)
+        {
+            return Named<CityLens2D>("cityLens2DView").Children.OfType<POIItemControl>().First(c => c.Item.Title == title);
         }
 
         private static void Tap(UIElement element)
@@ -69,7 +87,7 @@ namespace CityLens.Tests
             return list.Items.Cast<ARItem>().ToArray();
         }
 
-        /// <summary>Goes back to the hub and lets the work that the pages started finish.</summary>
+        /// <summary>Goes back to the hub and closes the app once the work that the pages started is done.</summary>
         private static void Leave()
         {
             while (!(Frame.Content is Nokia.CityLens.UI.Category))
@@ -78,6 +96,8 @@ namespace CityLens.Tests
             }
 
             Deployment.Current.Dispatcher.Run(TimeSpan.FromSeconds(1));
+            PhoneApplicationService.Current.RaiseClosing();
+            Deployment.Current.Dispatcher.Run(TimeSpan.Zero);
         }
 
         private static void AppBar(string text)
@@ -102,6 +122,139 @@ namespace CityLens.Tests
             places = Choose("Food");
             Assert.All(places, p => Assert.True(p.DistanceText.EndsWith(" yd") || p.DistanceText.EndsWith(" mi")));
             AREngine.DefaultInstance.DistanceUnit = ARDistanceUnit.Metric;
+            Leave();
+        }
+
+        [Fact]
+        public void ASearchFromTheSearchPageIsSavedAndDeletingItRemovesOnlyItsTile()
+        {
+            Hub();
+            ShellTile.Create(new Uri("/UI/Category.xaml?Search=Hotels", UriKind.Relative), new StandardTileData());
+            AppBar("search");
+            Named<TextBox>("SearchBox").Text = "Hotel";
+            Named<TextBox>("SearchBox").RaiseKeyDown(Key.Enter, 0);
+            ListBox list = (ListBox)Named<ListView>("listView").FindName("itemList");
+            Phone.Pump(() => list.Items.Count > 0 && !App.POIFetcher.isDownloadInProgress);
+            Assert.Contains(list.Items.Cast<ARItem>(), p => p.Title == "Linden Hotel");
+
+            Back();
+            ListBox saved = (ListBox)Named<MySavedControl>("mySavedControl").FindName("MySavedList");
+            Phone.Pump(() => saved.Items.Count > 0);
+            StackPanel row = (StackPanel)((ListBoxItem)XamlLoader.ChildrenOf(saved).Single()).Content;
+            Assert.Equal("Hotel", ((TextBlock)row.Children[1]).Text);
+            ContextMenu menu = (ContextMenu)row.GetValue(ContextMenuService.ContextMenuProperty);
+            row.RaiseHold(new Point());
+            Tap((UIElement)menu.Items[0]);
+            Assert.Contains(ShellTile.ActiveTiles, t => t.NavigationUri.OriginalString == "/UI/Category.xaml?Search=Hotel");
+            row.RaiseHold(new Point());
+            Tap((UIElement)menu.Items[1]);
+            Assert.Empty(saved.Items);
+            Assert.DoesNotContain(ShellTile.ActiveTiles, t => t.NavigationUri.OriginalString.EndsWith("?Search=Hotel"));
+            ShellTile.ActiveTiles.Single(t => t.NavigationUri.OriginalString.EndsWith("?Search=Hotels")).Delete();
+            Leave();
+        }
+
+        [Fact]
+        public void ThePlaceCardAddsAFavouriteGivesDirectionsAndShares()
+        {
+            Hub();
+            Choose("Food");
+            Tap(Label("Café Linden"));
+            QuickPDCView card = Named<QuickPDCView>("quickpdc");
+            Assert.Equal("Café Linden", ((TextBlock)card.FindName("title")).Text);
+            Tap((UIElement)card.FindName("favControl"));
+            Phone.Pump(() => ((TextBlock)card.FindName("favText")).Text == StringResources.wphv_QuickPDCRemove);
+            Assert.True(App.FavPlaceIds.ContainsKey("p01"));
+            Tap(Text("directions"));
+            Assert.Equal("directions://v1.0/?destination.latlon=52.51695,13.3852&mode=smart", Launcher.Launched.Last().OriginalString);
+            Tap(Text("share"));
+            Assert.Equal("Café Linden", Named<TextBlock>("PlaceTitle").Text);
+            Tap(Named<Button>("emailButton"));
+            Assert.Equal(StringResources.wphv_SharePageShareMessage + " Café Linden", EmailComposeTask.Shown.Last().Body);
+            Leave();
+        }
+
+        [Fact]
+        public void AboutLeadsToTermsAndPrivacyThenToPrivacyAndNotices()
+        {
+            Hub();
+            AppBar("about");
+            Tap(Text("Terms and privacy"));
+            Tap(Named<HyperlinkButton>("privacyLink"));
+            Assert.Equal("Nearby Places privacy supplement", Named<HyperlinkButton>("privacyButton").Content);
+            Back();
+            Tap(Named<HyperlinkButton>("noticesLink"));
+            Assert.IsType<Notices>(Frame.Content);
+            Leave();
+        }
+
+        [Fact]
+        public void PinnedCategoryAndPlaceTilesOpenTheirCategoryAndPlace()
+        {
+            Hub();
+            Named<Button>("CategoryFoodButton").RaiseHold(new Point());
+            Tap((UIElement)Nokia.CityLens.UI.Category.ActiveContextMenu.Items[0]);
+            ShellTile tile = ShellTile.ActiveTiles.Last();
+            Assert.Equal("/UI/Category.xaml?pinnedCategoryBtnName=CategoryFoodButton", tile.NavigationUri.OriginalString);
+            Leave();
+
+            Hub(tile.NavigationUri.OriginalString);
+            tile.Delete();
+            Assert.IsType<MainPage>(Frame.Content);
+            Assert.Equal(Categories.Food, App.SelectedCategory);
+            Leave();
+
+            Hub("/UI/Category.xaml?placeId=p01");
+            Assert.Equal("places://v1.0/?placeId=p01", Launcher.Launched.Last().OriginalString);
+            Leave();
+        }
+
+        [Fact]
+        public void BackClosesThePlaceCardThenUnfreezesThenLeavesTheARPage()
+        {
+            Hub();
+            Choose("Food");
+            Tap(Label("Café Linden"));
+            Tap(Named<Grid>("gridForPlayPauseImage"));
+            Back();
+            Assert.Equal(Visibility.Visible, Named<HeadingView>("headingView").Visibility);
+            Assert.True(Named<ARDisplay>("arDisplay").IsFrozen);
+            Back();
+            Assert.False(Named<ARDisplay>("arDisplay").IsFrozen);
+            Back();
+            Assert.IsType<Nokia.CityLens.UI.Category>(Frame.Content);
+            Leave();
+        }
+
+        [Fact]
+        public void AnUprightPhoneShowsTheListAndALandscapeOneTheCamera()
+        {
+            Hub();
+            Choose("Food");
+            Motion.Report(90, 90, 0);
+            Phone.Pump(() => Named<Grid>("listGrid").Visibility == Visibility.Visible);
+            Assert.Equal(Visibility.Visible, Named<Grid>("listGrid").Visibility);
+            Motion.Report(90, 0, 0);
+            Phone.Pump(() => Named<Grid>("listGrid").Visibility == Visibility.Collapsed);
+            Assert.Equal(Visibility.Collapsed, Named<Grid>("listGrid").Visibility);
+            Leave();
+        }
+
+        [Fact]
+        public void ABadReplyOrNoNetworkShowsItsErrorAndGoesBack()
+        {
+            Hub();
+            AppSettings.SaveSetting("XRayVision_enabled", true);
+            int before = MessageBox.Shown.Count;
+            AppSettings.SaveSetting("Places_baseUrlForExplore", Phone.Server + "revgeocode?lat=52.5&long=13.4&");
+            Tap(Named<Button>("CategoryShoppingButton"));
+            Phone.Pump(() => Frame.Content is Nokia.CityLens.UI.Category);
+            Assert.Contains(StringResources.wpcl_ErrorMessageBoxTitle + ": " + StringResources.wpcl_ParseErrorMessage + " [OK]", MessageBox.Shown.Skip(before));
+            DeviceNetworkInformation.IsNetworkAvailable = false;
+            Tap(Named<Button>("CategoryShoppingButton"));
+            DeviceNetworkInformation.IsNetworkAvailable = true;
+            Phone.Pump(() => Frame.Content is Nokia.CityLens.UI.Category);
+            Assert.Contains(StringResources.wpcl_ErrorMessageBoxTitle + ": " + StringResources.wpcl_NetworkError + " [OK]", MessageBox.Shown.Skip(before));
             Leave();
         }
     }
