@@ -6,7 +6,7 @@ namespace CityLens.Tests
     using System.IO;
     using System.IO.IsolatedStorage;
     using System.Linq;
-    using System.Text;
+    using System.Windows;
     using System.Windows.Media.Imaging;
     using CityLensLiveTilesAgent;
     using Microsoft.Phone.Scheduler;
@@ -17,20 +17,21 @@ namespace CityLens.Tests
     /// <summary>The live-tile agent: a pinned search tile refreshed from the places server, and its rules.</summary>
     public class LiveTileTests
     {
-        private const string Manifest = "<Tasks><ExtendedTask Name=\"BackgroundTask\"><BackgroundServiceAgent Specifier=\"ScheduledTaskAgent\" Name=\"CityLensLiveTilesAgent\" Source=\"CityLensLiveTilesAgent\" Type=\"CityLensLiveTilesAgent.ScheduledAgent\" /></ExtendedTask></Tasks>";
-
         public LiveTileTests()
         {
             IsolatedStorageSettings.ClearStore();
         }
 
-        /// <summary>Pins a search tile as MySavedControl's Pin to Start does, then runs the registered agent once.</summary>
+        /// <summary>Pins a search tile as MySavedControl's Pin to Start does, then runs the agent that the app's manifest names once.</summary>
         private static bool PinAndRunAgent(string search)
         {
             ScheduledActionService.Add(new PeriodicTask("CityLensLiveTilesAgent"));
             ShellTile.Create(new Uri("/UI/Category.xaml?Search=" + search, UriKind.Relative), new StandardTileData { Title = search });
             GeoCoordinateWatcher.ReportPosition(52.51710, 13.38500, 10);
-            return ScheduledTaskAgent.RunOnce(new MemoryStream(Encoding.UTF8.GetBytes(Manifest)));
+            using (Stream manifest = Application.GetResourceStream(new Uri("/CityLens;component/WMAppManifest.xml", UriKind.Relative)).Stream)
+            {
+                return ScheduledTaskAgent.RunOnce(manifest);
+            }
         }
 
         [Fact]
@@ -38,7 +39,7 @@ namespace CityLens.Tests
         {
             using (PlacesServer server = new PlacesServer(Path.Combine(AppContext.BaseDirectory, "sample.json")))
             {
-                // the Places_* value as the app's settings seeding writes it
+                // the server's address, as the host sets it (the app's settings seeding keeps a value already set)
                 AppSettings.SaveSetting("Places_baseUrlForSearch", server.Start(0) + "places/v1/discover/search?");
                 Assert.True(PinAndRunAgent("Linden"));
                 StandardTileData tile = ShellTile.ActiveTiles.Single(t => t.NavigationUri.OriginalString.EndsWith("Linden")).Data;
