@@ -4,27 +4,21 @@ namespace CityLens.Tests
     using System.Device.Location;
     using System.Globalization;
     using System.IO;
-    using System.IO.IsolatedStorage;
     using System.Linq;
     using System.Windows;
     using System.Windows.Media.Imaging;
     using CityLensLiveTilesAgent;
     using Microsoft.Phone.Scheduler;
     using Microsoft.Phone.Shell;
-    using Stubs;
     using Xunit;
 
     /// <summary>The live-tile agent: a pinned search tile refreshed from the places server, and its rules.</summary>
     public class LiveTileTests
     {
-        public LiveTileTests()
-        {
-            IsolatedStorageSettings.ClearStore();
-        }
-
         /// <summary>Pins a search tile as MySavedControl's Pin to Start does, then runs the agent that the app's manifest names once.</summary>
         private static bool PinAndRunAgent(string search)
         {
+            // the app's registration of its agent
             ScheduledActionService.Add(new PeriodicTask("CityLensLiveTilesAgent"));
             ShellTile.Create(new Uri("/UI/Category.xaml?Search=" + search, UriKind.Relative), new StandardTileData { Title = search });
             GeoCoordinateWatcher.ReportPosition(52.51710, 13.38500, 10);
@@ -37,21 +31,19 @@ namespace CityLens.Tests
         [Fact]
         public void AgentShowsTheCountAndTheThreeNearestPlacesOnAPinnedSearchTile()
         {
-            using (PlacesServer server = new PlacesServer(Path.Combine(AppContext.BaseDirectory, "sample.json")))
-            {
-                // the server's address, as the host sets it (the app's settings seeding keeps a value already set)
-                AppSettings.SaveSetting("Places_baseUrlForSearch", server.Start(0) + "places/v1/discover/search?");
-                Assert.True(PinAndRunAgent("Linden"));
-                StandardTileData tile = ShellTile.ActiveTiles.Single(t => t.NavigationUri.OriginalString.EndsWith("Linden")).Data;
-                Assert.Equal(new[] { "Nearby Places", "7" }, WriteableBitmap.TextsOf(tile.BackgroundImage));
-                Assert.Equal(new[] { "Nearby", "Linden", "Café Linden", "21 m", "Linden Brauhaus", "92 m", "Modehaus Linden", "95 m" }, WriteableBitmap.TextsOf(tile.BackBackgroundImage));
-            }
+            Phone.Launch();
+
+            Assert.True(PinAndRunAgent("Linden"));
+            StandardTileData tile = ShellTile.ActiveTiles.Single(t => t.NavigationUri.OriginalString.EndsWith("Linden")).Data;
+            Assert.Equal(new[] { "Nearby Places", "7" }, WriteableBitmap.TextsOf(tile.BackgroundImage));
+            Assert.Equal(new[] { "Nearby", "Linden", "Café Linden", "21 m", "Linden Brauhaus", "92 m", "Modehaus Linden", "95 m" }, WriteableBitmap.TextsOf(tile.BackBackgroundImage));
         }
 
         [Fact]
         public void AgentCompletesBeforeItsTimeoutWhenARequestFails()
         {
-            AppSettings.SaveSetting("Places_baseUrlForSearch", "http://127.0.0.1:1/places/v1/discover/search?");
+            Phone.Launch();
+            AppSettings.SaveSetting("Places_baseUrlForSearch", Phone.Server + "nothing?");
             DateTime start = DateTime.UtcNow;
 
             Assert.True(PinAndRunAgent("Zoo"));
