@@ -6,6 +6,8 @@ namespace CityLens.Tests
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
+    using System.Windows.Xaml;
+    using CityLens.I18N;
     using Microsoft.Devices.Sensors;
     using Microsoft.Phone.Controls;
     using Microsoft.Phone.Net.NetworkInformation;
@@ -19,8 +21,6 @@ namespace CityLens.Tests
     using TelmeVik.View;
     using Windows.System;
     using Xunit;
-    using System.Windows.Xaml;
-    using CityLens.I18N;
     using AppSettings = CityLensLiveTilesAgent.AppSettings;
 
     /// <summary>The pages as a user drives them: launched at the hub, held upright in landscape at the sample spot.</summary>
@@ -64,6 +64,7 @@ namespace CityLens.Tests
             Phone.Pump(() => true);
         }
 
+        /// <summary>Launches the app at the page of the URI (the hub: the start page, or a tile's).</summary>
         private static void Hub(string uri = "/UI/Category.xaml")
         {
             Phone.Launch();
