@@ -119,6 +119,9 @@ namespace CityLens.Tests
             Back();
             AppBar("settings");
             Tap(Named<ListPicker>("DistancePicker").Items.Cast<ListPickerItem>().Last());
+            Tap(Named<Button>("DebugSettingsButton"));
+            Assert.IsType<DebugSettingsPage>(Frame.Content);
+            Back();
             Back();
             places = Choose("Food");
             Assert.All(places, p => Assert.True(p.DistanceText.EndsWith(" yd") || p.DistanceText.EndsWith(" mi")));

@@ -23,6 +23,7 @@ namespace Nokia.CityLens.UI
         public SettingsPage()
         {
             InitializeComponent();
+            this.EnableDebugSettings();
             this.Loaded += new RoutedEventHandler(settingsPage_Loaded);
         }
 
