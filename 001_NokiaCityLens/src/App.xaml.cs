@@ -4,6 +4,7 @@ namespace Nokia.CityLens
 {
     using System;
     using System.Collections.Generic;
+    using global::CityLens.I18N;
     using System.Globalization;
     using System.Linq;
     using System.Windows;
@@ -11,6 +12,7 @@ namespace Nokia.CityLens
     using System.Xml.Linq;
     using HERE.Analytics;
     using Microsoft.Phone.Controls;
+    using Microsoft.Phone.Scheduler;
     using Microsoft.Phone.Shell;
     using Nokia.CityLens.BL;
     using TelmeVik.Engine;
@@ -58,6 +60,7 @@ namespace Nokia.CityLens
             PhoneApplicationFrame frame = new PhoneApplicationFrame { UriMapper = new AssociationUriMapper() };
             frame.Navigated += (sender, e) => this.currentScreen = e.Content.GetType().Name;
             this.RootVisual = frame;
+            this.UnhandledException += (sender, e) => HacLogger.DefaultInstance.LogException(e.ExceptionObject);
         }
 
         /// <summary>
@@ -234,6 +237,28 @@ namespace Nokia.CityLens
             CurrentLaunchCount = AppSettings.GetSetting<int>("LaunchCount") + 1;
             AppSettings.SaveSetting("LaunchCount", CurrentLaunchCount);
             this.Start();
+            StartPeriodicAgent();
+        }
+
+        /// <summary>
+        /// Registers the live-tile agent (the manifest's BackgroundServiceAgent) as the
+        /// application's periodic task; tells the user when the phone refuses it.
+        /// </summary>
+        private static void StartPeriodicAgent()
+        {
+            if (ScheduledActionService.Find("CityLensLiveTilesAgent") != null)
+            {
+                ScheduledActionService.Remove("CityLensLiveTilesAgent");
+            }
+
+            try
+            {
+                ScheduledActionService.Add(new PeriodicTask("CityLensLiveTilesAgent") { Description = StringResources.wpcl_BackgroundAgentDescription });
+            }
+            catch (InvalidOperationException)
+            {
+                MessageBox.Show(StringResources.wpcl_BackgroundAgentDisabledWarning);
+            }
         }
 
         private void Application_Activated(object sender, ActivatedEventArgs e)

@@ -227,13 +227,20 @@ namespace System.Windows.Threading
                     }
                 }
 
-                if (next != null)
+                try
                 {
-                    next();
+                    if (next != null)
+                    {
+                        next();
+                    }
+                    else
+                    {
+                        due.Fire();
+                    }
                 }
-                else
+                catch (Exception ex) when (System.Windows.Application.Current != null && System.Windows.Application.Current.RaiseUnhandledException(ex))
                 {
-                    due.Fire();
+                    // The application handled it; an exception it leaves unhandled ends the run.
                 }
             }
         }

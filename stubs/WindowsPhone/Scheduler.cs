@@ -154,11 +154,31 @@ namespace System.Windows
     /// <summary>An exception that no code caught.</summary>
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
     {
+        public ApplicationUnhandledExceptionEventArgs(Exception ex, bool handled)
+        {
+            this.ExceptionObject = ex;
+            this.Handled = handled;
+        }
+
+        public Exception ExceptionObject { get; set; }
+        public bool Handled { get; set; }
     }
 
     /// <summary>The application's unhandled-exception event.</summary>
     public partial class Application
     {
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
+
+        /// <summary>Tells the application of an exception no code caught; true when it handled it.</summary>
+        internal bool RaiseUnhandledException(Exception ex)
+        {
+            ApplicationUnhandledExceptionEventArgs args = new ApplicationUnhandledExceptionEventArgs(ex, false);
+            if (this.UnhandledException != null)
+            {
+                this.UnhandledException(this, args);
+            }
+
+            return args.Handled;
+        }
     }
 }

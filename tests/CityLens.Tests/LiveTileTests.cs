@@ -18,8 +18,6 @@ namespace CityLens.Tests
         /// <summary>Pins a search tile as MySavedControl's Pin to Start does, then runs the agent that the app's manifest names once.</summary>
         private static bool PinAndRunAgent(string search)
         {
-            // the app's registration of its agent
-            ScheduledActionService.Add(new PeriodicTask("CityLensLiveTilesAgent"));
             ShellTile.Create(new Uri("/UI/Category.xaml?Search=" + search, UriKind.Relative), new StandardTileData { Title = search });
             GeoCoordinateWatcher.ReportPosition(52.51710, 13.38500, 10);
             using (Stream manifest = Application.GetResourceStream(new Uri("/CityLens;component/WMAppManifest.xml", UriKind.Relative)).Stream)
