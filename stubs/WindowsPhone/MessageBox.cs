@@ -13,7 +13,6 @@ namespace System.Windows
 
     public enum MessageBoxResult
     {
-        None,
         OK,
         Cancel
     }
@@ -58,9 +57,6 @@ namespace Microsoft.Xna.Framework.GamerServices
 
     public enum MessageBoxIcon
     {
-        None,
-        Error,
-        Warning,
         Alert
     }
 

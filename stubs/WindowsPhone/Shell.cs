@@ -115,7 +115,6 @@ namespace Microsoft.Phone.Shell
 
     public enum ApplicationBarMode
     {
-        Default,
         Minimized
     }
 
