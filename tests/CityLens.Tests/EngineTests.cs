@@ -78,7 +78,7 @@ namespace CityLens.Tests
             List<GeoCoordinate> every = new List<GeoCoordinate>(), far = new List<GeoCoordinate>();
             NewLocation onEvery = l => every.Add(l);
             engine.NotifyLocationChange(onEvery, 0, true);
-            engine.NotifyLocationChange(l => far.Add(l), 100, ARDistanceUnit.Kilometers, false);
+            engine.NotifyLocationChange(l => far.Add(l), 100, ARDistanceUnit.Metric, false);
             Assert.Single(every);
 
             Fix(52.51750, 13.38500);

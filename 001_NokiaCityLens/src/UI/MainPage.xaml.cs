@@ -55,7 +55,7 @@ namespace Nokia.CityLens.UI
 
         private GeoCoordinate lastLocation = GeoCoordinate.Unknown;
 
-        private ARDistanceUnit distanceUnit = ARDistanceUnit.Miles;
+        private ARDistanceUnit distanceUnit = ARDistanceUnit.Imperial;
 
         private TextBlock debugLabel;
 
@@ -571,11 +571,11 @@ namespace Nokia.CityLens.UI
             string settingsDistanceUnit = AppSettings.GetSetting("Distance_units");
             if (string.IsNullOrEmpty(settingsDistanceUnit) || settingsDistanceUnit.Equals("metric"))
             {
-                distanceUnit = ARDistanceUnit.Kilometers;
+                distanceUnit = ARDistanceUnit.Metric;
             }
             else
             {
-                distanceUnit = ARDistanceUnit.Miles;
+                distanceUnit = ARDistanceUnit.Imperial;
             }
 
             arEngine.DistanceUnit = distanceUnit;
@@ -657,7 +657,7 @@ namespace Nokia.CityLens.UI
                     App.LastSelectedCategory = App.SelectedCategory;
                     arEngine.ClearItemList();
                     poiFetcher.CheckNetworkAvailability();
-                    arEngine.NotifyLocationChange(BigMove, poiFetchDistance, ARDistanceUnit.Kilometers, true);
+                    arEngine.NotifyLocationChange(BigMove, poiFetchDistance, ARDistanceUnit.Metric, true);
                 }
                 else
                 {
@@ -1227,7 +1227,7 @@ namespace Nokia.CityLens.UI
             App.POIFetchDistance = poiFetchDistance;
             // Re-arm the BigMove callback with the recomputed distance. The next download is then
             // triggered only after the device has moved that far.
-            arEngine.NotifyLocationChange(BigMove, poiFetchDistance, ARDistanceUnit.Kilometers, false);
+            arEngine.NotifyLocationChange(BigMove, poiFetchDistance, ARDistanceUnit.Metric, false);
             if (queryDirectives != null)
             {
                 if (queryDirectives.ContainsKey("Title"))

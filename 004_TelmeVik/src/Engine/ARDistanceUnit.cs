@@ -11,8 +11,6 @@ namespace TelmeVik.Engine
         Meters,
         Feet,
         Metric = Meters,
-        Imperial = Feet,
-        Kilometers = Meters,
-        Miles = Feet
+        Imperial = Feet
     }
 }
