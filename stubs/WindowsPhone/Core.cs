@@ -281,6 +281,8 @@ namespace System.Windows
         {
             this.Width = double.NaN;
             this.Height = double.NaN;
+            this.HorizontalAlignment = HorizontalAlignment.Stretch;
+            this.VerticalAlignment = VerticalAlignment.Stretch;
             this.Resources = new ResourceDictionary();
         }
 
@@ -299,14 +301,22 @@ namespace System.Windows
         /// <summary>The element that holds this one in the tree.</summary>
         public DependencyObject Parent { get; internal set; }
 
+        /// <summary>The set width; else a stretched element's parent's width (not in a Canvas); else 0.</summary>
         public double ActualWidth
         {
-            get { return double.IsNaN(this.Width) ? 0 : this.Width; }
+            get { return !double.IsNaN(this.Width) ? this.Width : this.HorizontalAlignment == HorizontalAlignment.Stretch ? this.StretchedTo(p => p.ActualWidth) : 0; }
         }
 
+        /// <summary>The set height; else a stretched element's parent's height (not in a Canvas); else 0.</summary>
         public double ActualHeight
         {
-            get { return double.IsNaN(this.Height) ? 0 : this.Height; }
+            get { return !double.IsNaN(this.Height) ? this.Height : this.VerticalAlignment == VerticalAlignment.Stretch ? this.StretchedTo(p => p.ActualHeight) : 0; }
+        }
+
+        private double StretchedTo(Func<FrameworkElement, double> size)
+        {
+            FrameworkElement parent = this.Parent as FrameworkElement;
+            return parent == null || parent is System.Windows.Controls.Canvas ? 0 : size(parent);
         }
 
         /// <summary>The element's own data context, else the one of its parent.</summary>
