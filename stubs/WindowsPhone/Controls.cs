@@ -23,8 +23,25 @@ namespace System.Windows.Controls
 
         protected override void SetItem(int index, UIElement item)
         {
+            this.owner.Release(this[index]);
             base.SetItem(index, item);
             this.owner.Adopt(item);
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            this.owner.Release(this[index]);
+            base.RemoveItem(index);
+        }
+
+        protected override void ClearItems()
+        {
+            foreach (UIElement item in this)
+            {
+                this.owner.Release(item);
+            }
+
+            base.ClearItems();
         }
     }
 
@@ -104,6 +121,7 @@ namespace System.Windows.Controls
 
             set
             {
+                this.Release(this.content);
                 this.content = value;
                 this.Adopt(value);
             }
@@ -126,6 +144,7 @@ namespace System.Windows.Controls
 
             set
             {
+                this.Release(this.content);
                 this.content = value;
                 this.Adopt(value);
             }

@@ -371,6 +371,16 @@ namespace System.Windows
                 Xaml.XamlLoader.RefreshBindings(fe);
             }
         }
+
+        /// <summary>Clears the parent of a child taken out of this element: it leaves the tree.</summary>
+        protected internal void Release(object child)
+        {
+            FrameworkElement fe = child as FrameworkElement;
+            if (fe != null && fe.Parent == this)
+            {
+                fe.Parent = null;
+            }
+        }
     }
 
     /// <summary>A style: kept by name only, setters are not applied.</summary>
