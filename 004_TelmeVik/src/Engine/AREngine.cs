@@ -207,6 +207,12 @@ namespace TelmeVik.Engine
         /// </summary>
         public void Start()
         {
+            // Started once: a second Start would add a second location source and sensors.
+            if (compass != null)
+            {
+                return;
+            }
+
             IARSettings settings = ARSettings.DefaultInstance;
             if (settings.FakeGPSEnable && settings.FixedGPSEnable)
             {
@@ -238,6 +244,11 @@ namespace TelmeVik.Engine
         /// </summary>
         public void Stop()
         {
+            if (compass == null)
+            {
+                return;
+            }
+
             if (watcher != null)
             {
                 watcher.Stop();
@@ -245,6 +256,9 @@ namespace TelmeVik.Engine
 
             motion.Stop();
             compass.Stop();
+            watcher = null;
+            motion = null;
+            compass = null;
         }
 
         public void ClearItemList()
