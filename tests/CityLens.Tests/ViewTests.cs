@@ -31,14 +31,6 @@ namespace CityLens.Tests
                 new Application();
             }
 
-            // The phone's screen, which the root frame fills (the stand-in computes no layout).
-            FrameworkElement root = Application.Current.RootVisual as FrameworkElement;
-            if (root != null)
-            {
-                root.Width = 480;
-                root.Height = 800;
-            }
-
             Display = new ARDisplay();
             View = new CityLens2D();
             Grid cameraGrid = new Grid();
