@@ -134,7 +134,6 @@ namespace System.Windows.Controls
     {
         private UIElement content;
 
-
         public UIElement Content
         {
             get
