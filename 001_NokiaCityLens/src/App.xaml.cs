@@ -172,10 +172,16 @@ namespace Nokia.CityLens
         }
 
         /// <summary>
-        /// Finds the city of the user's position once it is known, and again after each kilometre.
+        /// Finds the city of the user's position once it is known, and again after each kilometre;
+        /// starts the engine's location source once the user has allowed location.
         /// </summary>
         public void DelayLoad()
         {
+            if (AppSettings.GetSetting<bool>("TOS_location_enabled"))
+            {
+                AREngine.DefaultInstance.Start();
+            }
+
             ReverseGeoCoder.DefaultInstance.ReverseGeoEvent += (sender, e) => this.CityName = e.ReverseGeoAddress.City;
             AREngine.DefaultInstance.NotifyLocationChange(location => ReverseGeoCoder.DefaultInstance.ReverseGeoCode(location), 1000, true);
         }

@@ -45,13 +45,18 @@ namespace Microsoft.Phone.Shell
         /// <summary>Host: what the tile shows.</summary>
         public StandardTileData Data { get; private set; }
 
-        /// <summary>Pins a tile that opens the application at the URI.</summary>
+        /// <summary>Pins a tile that opens the application at the URI; refused when a tile of that URI is pinned.</summary>
         public static void Create(Uri navigationUri, StandardTileData initialData)
         {
             ShellTile tile = new ShellTile(navigationUri);
             tile.Merge(initialData);
             lock (tiles)
             {
+                if (tiles.Exists(t => t.NavigationUri == navigationUri))
+                {
+                    throw new InvalidOperationException("A tile with this navigation URI is already pinned.");
+                }
+
                 tiles.Add(tile);
             }
         }

@@ -146,6 +146,33 @@ namespace CityLens.Tests
         }
 
         [Fact]
+        public void DebugSettingsTurnTheOcclusionPassOffAndDropPlacesBeyondTheDiscardLimit()
+        {
+            IAREngine engine = AREngine.DefaultInstance;
+            IARSettings settings = ARSettings.DefaultInstance;
+            Fix(52.51710, 13.38500);
+            POIItem cathedral = new POIItem("St.-Hedwigs-Kathedrale", "p23", new GeoCoordinate(52.5157, 13.3942));
+            POIItem far = new POIItem("Lübben", "far", new GeoCoordinate(51.94, 13.89));
+            engine.SetItemList(new Collection<ARItem> { cathedral });
+            Pump(() => { engine.Refresh(); return cathedral.IsOccluded; });
+            Assert.True(cathedral.IsOccluded);
+            try
+            {
+                settings.OcclusionExecuteOcclusionFunctionality = false;
+                settings.DeleteFurthestPOIs = true;
+                engine.SetItemList(new Collection<ARItem> { cathedral, far });
+
+                Assert.False(cathedral.IsOccluded);
+                Assert.Equal(new ARItem[] { cathedral }, engine.ARItems);
+            }
+            finally
+            {
+                settings.OcclusionExecuteOcclusionFunctionality = true;
+                settings.DeleteFurthestPOIs = false;
+            }
+        }
+
+        [Fact]
         public void PlacesParserAppliesTheIconAndGroupingDirectives()
         {
             string json = "{\"results\":{\"items\":[{\"position\":[52.5,13.4],\"distance\":7,\"title\":\"A\",\"id\":\"a\",\"category\":{\"id\":\"hotel\"}}]}}";

@@ -548,8 +548,8 @@ namespace Nokia.CityLens.UI
         }
 
         /// <summary>
-        /// Pins the category of the menu's button to Start: the tile opens this page with the
-        /// button's name as pinnedCategoryBtnName.
+        /// Pins the category of the menu's button to Start, unless a tile of it is pinned: the
+        /// tile opens this page with the button's name as pinnedCategoryBtnName.
         /// </summary>
         /// <param name="sender">the menu item</param>
         /// <param name="e">e</param>
@@ -557,8 +557,14 @@ namespace Nokia.CityLens.UI
         {
             string btnName = (string)((CustomMenuItem)sender).Tag;
             Categories category = categoryForCategoryBtnName(btnName);
+            Uri uri = new Uri("/UI/Category.xaml?pinnedCategoryBtnName=" + btnName, UriKind.Relative);
+            if (ShellTile.ActiveTiles.Any(tile => tile.NavigationUri == uri))
+            {
+                return;
+            }
+
             ShellTile.Create(
-                new Uri("/UI/Category.xaml?pinnedCategoryBtnName=" + btnName, UriKind.Relative),
+                uri,
                 new StandardTileData { Title = labelForCategory(category), BackgroundImage = new Uri(Utility.categoryIconPath(category, Utility.CategoryIconSize.Large), UriKind.Relative) });
             HacLogger.DefaultInstance.LogEvent(HacLogger.NACLogEvent.PinnedCategoryToStart, "Tile", btnName);
         }

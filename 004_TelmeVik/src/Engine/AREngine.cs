@@ -274,16 +274,26 @@ namespace TelmeVik.Engine
             }
         }
 
+        /// <summary>
+        /// Takes the items; with DeleteFurthestPOIs, those farther than POIDiscardDistanceLimit
+        /// from the known location are dropped first.
+        /// </summary>
         public void SetItemList(Collection<ARItem> itemList, Dictionary<string, object> queryDirectives = null)
         {
+            IARSettings settings = ARSettings.DefaultInstance;
+            if (itemList != null && settings.DeleteFurthestPOIs && !Location.IsUnknown)
+            {
+                itemList = new Collection<ARItem>(itemList.Where(i => Location.GetDistanceTo(i.GeoLocation) <= settings.POIDiscardDistanceLimit).ToList());
+            }
+
             ARItems = itemList ?? new Collection<ARItem>();
             QueryDirectives = queryDirectives;
             Refresh();
         }
 
         /// <summary>
-        /// Computes the items' distances and bearings, runs the occlusion pass and the item
-        /// filters, then raises ARItemsUpdated on the UI thread.
+        /// Computes the items' distances and bearings, runs the occlusion pass (unless the
+        /// settings turn it off) and the item filters, then raises ARItemsUpdated on the UI thread.
         /// </summary>
         public void Refresh()
         {
@@ -296,7 +306,7 @@ namespace TelmeVik.Engine
             }
 
             bool avoidOcclusion = directives != null && directives.ContainsKey("AvoidOcclusion") && (bool)directives["AvoidOcclusion"];
-            if (BuildingDataAvailable && CenterTileAvailable && !avoidOcclusion)
+            if (BuildingDataAvailable && CenterTileAvailable && !avoidOcclusion && ARSettings.DefaultInstance.OcclusionExecuteOcclusionFunctionality)
             {
                 occlusionFilter.ApplyFilter(items);
             }

@@ -918,7 +918,7 @@ namespace TelmeVik.View
 
             // With isolation on, one row is held back so that, after the final +rowHeight, the
             // farthest places sit one row lower than the rest.
-            if (ARSettings.DefaultInstanceInternal.IsolateFurthestPOIs && AvoidIsolatingFurthestPOIs == false)
+            if (ARSettings.DefaultInstanceInternal.SeperateFurthestPOIs && AvoidIsolatingFurthestPOIs == false)
                 viewHeight = (this.gridRows - 1) * this.rowHeight;
             else
                 viewHeight = this.viewFinderHeight;
@@ -942,7 +942,7 @@ namespace TelmeVik.View
                 distanceFromNearestPOI = distanceFromNearestPOI - rowHeight;
             }
 
-            if (ARSettings.DefaultInstanceInternal.IsolateFurthestPOIs == true && AvoidIsolatingFurthestPOIs == false)
+            if (ARSettings.DefaultInstanceInternal.SeperateFurthestPOIs == true && AvoidIsolatingFurthestPOIs == false)
                 return yCoordinate + rowHeight;
 
             return yCoordinate;

@@ -21,7 +21,9 @@ namespace TelmeVik.View
         public HeadingView()
         {
             this.Children.Add(this.heading);
-            AREngine.DefaultInstance.HeadingChanged += angle => this.heading.Text = ((int)angle).ToString(CultureInfo.InvariantCulture) + "°";
+            HeadingChangedHandler show = angle => this.heading.Text = ((int)angle).ToString(CultureInfo.InvariantCulture) + "°";
+            AREngine.DefaultInstance.HeadingChanged += show;
+            show(AREngine.DefaultInstance.CurrentHeading);
         }
 
         /// <summary>
