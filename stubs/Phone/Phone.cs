@@ -1,8 +1,9 @@
 // Stands in for the phone and its OS: starts the replacement server (stubs/PlacesServer) and the
-// app as the OS does (App from App.xaml on an empty phone store, its launching event, the start
-// page of WMAppManifest.xml), runs the UI thread, delivers what the user does (taps, typing, keys,
-// the back key, GPS fixes, compass and tilt readings, a shared place file, a pinned tile, a run of
-// the background agent) and prints the screen and what the app asked of the phone.
+// app as the OS does (App from App.xaml on the phone store kept from earlier runs under
+// $XDG_DATA_HOME, its launching event, the start page of WMAppManifest.xml), runs the UI thread,
+// delivers what the user does (taps, typing, keys, the back key, GPS fixes, compass and tilt
+// readings, the network and location switches, a shared place file, a pinned tile, a run of the
+// background agent) and prints the screen and what the app asked of the phone.
 namespace Stubs
 {
     using System;
@@ -10,7 +11,6 @@ namespace Stubs
     using System.Device.Location;
     using System.Globalization;
     using System.IO;
-    using System.IO.IsolatedStorage;
     using System.Linq;
     using System.Text;
     using System.Windows;
@@ -26,6 +26,7 @@ namespace Stubs
     using Microsoft.Devices.Sensors;
     using Microsoft.Phone.Controls;
     using Microsoft.Phone.Maps.Controls;
+    using Microsoft.Phone.Net.NetworkInformation;
     using Microsoft.Phone.Scheduler;
     using Microsoft.Phone.Shell;
     using Microsoft.Phone.Tasks;
@@ -58,9 +59,8 @@ namespace Stubs
 
         /// <summary>
         /// Starts the replacement server with the data file (null: its sample) unless it runs,
-        /// empties the phone store, points the app's server settings at the server, creates the
-        /// app, raises its launching event, shows the manifest's start page and runs the UI thread
-        /// for a second.
+        /// points the app's server settings at the server, creates the app, raises its launching
+        /// event, shows the manifest's start page and runs the UI thread for a second.
         /// </summary>
         public Phone(string dataFile)
         {
@@ -70,7 +70,6 @@ namespace Stubs
                 this.Server = Servers.TryGetValue(dataFile, out string url) ? url : Servers[dataFile] = new PlacesServer(dataFile).Start(0);
             }
 
-            IsolatedStorageSettings.ClearStore();
             foreach (string[] setting in ServerSettings)
             {
                 AppSettings.SaveSetting(setting[0], this.Server + setting[1]);
@@ -108,9 +107,9 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Carries out one command (tap, hold, type, key, back, gps, compass, tilt, orientation,
-        /// answer, open, tile, agent, wait, requests, quit), runs the UI thread briefly and
-        /// answers what the command printed followed by the screen.
+        /// Carries out one command (tap, hold, type, key, back, gps, compass, tilt, network,
+        /// location, orientation, answer, open, tile, agent, wait, requests, quit), runs the UI
+        /// thread briefly and answers what the command printed followed by the screen.
         /// </summary>
         public string Do(string command)
         {
@@ -165,6 +164,12 @@ namespace Stubs
                         break;
                     case "tilt":
                         Motion.Report((float)n[0], (float)n[1], (float)this.heading);
+                        break;
+                    case "network":
+                        DeviceNetworkInformation.Switch(arg == "on");
+                        break;
+                    case "location":
+                        GeoCoordinateWatcher.SwitchService(arg == "on");
                         break;
                     case "orientation":
                         this.Frame.ChangeOrientation((PageOrientation)Enum.Parse(typeof(PageOrientation), arg));
@@ -239,7 +244,7 @@ namespace Stubs
 
         /// <summary>
         /// What the app asked of the phone so far: launched URIs, e-mails, messages, vibrations,
-        /// pinned tiles with the texts drawn on them, analytics events.
+        /// pinned tiles with the texts drawn on them, analytics events, feedback pages.
         /// </summary>
         public string Requests()
         {
@@ -257,6 +262,7 @@ namespace Stubs
             }
 
             Client.Events.ForEach(e => text.AppendLine("analytics " + e.Type + " " + e.EventId + " " + e.CurrentScreen + " " + string.Join(", ", (e.Parameters ?? new Dictionary<string, object>()).Select(p => p.Key + "=" + p.Value))));
+            Client.Feedbacks.ForEach(f => text.AppendLine("feedback page " + string.Join(", ", f.GetType().GetProperties().Select(p => p.Name + "=" + p.GetValue(f)))));
             return text.ToString();
         }
 

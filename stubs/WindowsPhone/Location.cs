@@ -1,6 +1,7 @@
 // Stand-in for the phone's location API (System.Device.Location): coordinates with a real
 // great-circle distance, and a watcher that reports the fixes the host (the phone program or a
-// test) gives through GeoCoordinateWatcher.ReportPosition to every started watcher.
+// test) gives through GeoCoordinateWatcher.ReportPosition to every started watcher; the location
+// service is on unless the host switches it off (GeoCoordinateWatcher.SwitchService).
 namespace System.Device.Location
 {
     using System.Collections.Generic;
@@ -124,6 +125,7 @@ namespace System.Device.Location
     {
         private static readonly List<GeoCoordinateWatcher> started = new List<GeoCoordinateWatcher>();
         private static GeoPosition<GeoCoordinate> lastFix = new GeoPosition<GeoCoordinate>(DateTimeOffset.MinValue, GeoCoordinate.Unknown);
+        private static bool serviceOff;
 
         public GeoCoordinateWatcher() : this(GeoPositionAccuracy.Default) { }
         public GeoCoordinateWatcher(GeoPositionAccuracy desiredAccuracy)
@@ -133,10 +135,10 @@ namespace System.Device.Location
 
         public event EventHandler<GeoPositionChangedEventArgs<GeoCoordinate>> PositionChanged;
 
-        /// <summary>Location is always allowed on the stand-in phone.</summary>
+        /// <summary>Location is allowed on the stand-in phone unless its location service is off.</summary>
         public GeoPositionPermission Permission
         {
-            get { return GeoPositionPermission.Granted; }
+            get { return serviceOff ? GeoPositionPermission.Denied : GeoPositionPermission.Granted; }
         }
 
         public GeoPosition<GeoCoordinate> Position { get; private set; }
@@ -157,6 +159,12 @@ namespace System.Device.Location
             {
                 started.Remove(this);
             }
+        }
+
+        /// <summary>Host entry point: the phone's location service switched on or off.</summary>
+        public static void SwitchService(bool on)
+        {
+            serviceOff = !on;
         }
 
         /// <summary>Host entry point: a GPS fix, given to every started watcher.</summary>

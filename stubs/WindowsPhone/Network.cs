@@ -13,5 +13,11 @@ namespace Microsoft.Phone.Net.NetworkInformation
         public static bool IsWiFiEnabled { get; set; }
         public static bool IsCellularDataEnabled { get; set; }
         public static bool IsNetworkAvailable { get; set; }
+
+        /// <summary>Host entry point: the phone's data connections switched on or off, all at once.</summary>
+        public static void Switch(bool on)
+        {
+            IsWiFiEnabled = IsCellularDataEnabled = IsNetworkAvailable = on;
+        }
     }
 }

@@ -1,9 +1,11 @@
 // Stands in for the HERE account sign-in library (HERE.Account, HERE.Account.Phone,
 // HERE.Account.Exceptions). Plain: asking for the sign-in page signs a local account in at once
-// and raises the account events; signing out clears it. Nothing leaves the phone.
+// and raises the account events; signing out clears it. The sign-in is kept in the phone store
+// between launches, as the library keeps it. Nothing leaves the phone.
 namespace HERE.Account
 {
     using System;
+    using System.IO.IsolatedStorage;
     using System.Threading;
     using System.Threading.Tasks;
     using HERE.Account.Exceptions;
@@ -42,6 +44,11 @@ namespace HERE.Account
     public class AccountService
     {
         /// <summary>
+        /// The phone-store setting that keeps whether the local account is signed in.
+        /// </summary>
+        private const string SignedInKey = "HERE.Account.SignedIn";
+
+        /// <summary>
         /// Raised with the new account (null after signing out).
         /// </summary>
         public event EventHandler<IAccount> AccountChanged;
@@ -52,9 +59,16 @@ namespace HERE.Account
         public event EventHandler<SignInType> SignedIn;
 
         /// <summary>
-        /// Gets the signed-in account, or null.
+        /// Gets the signed-in account, or null: read from the phone store, so an emptied store has none.
         /// </summary>
-        public IAccount SignedInAccount { get; private set; }
+        public IAccount SignedInAccount
+        {
+            get
+            {
+                IsolatedStorageSettings settings = IsolatedStorageSettings.ApplicationSettings;
+                return settings.Contains(SignedInKey) && (bool)settings[SignedInKey] ? new LocalAccount() : null;
+            }
+        }
 
         /// <summary>
         /// Gets whether an account is signed in (its token never expires here).
@@ -82,7 +96,7 @@ namespace HERE.Account
         /// </summary>
         public Task SignOutAsync(CancellationToken cancellationToken)
         {
-            this.SignedInAccount = null;
+            this.Keep(false);
             if (this.AccountChanged != null)
             {
                 this.AccountChanged(this, null);
@@ -93,7 +107,7 @@ namespace HERE.Account
 
         internal void SignInLocally()
         {
-            this.SignedInAccount = new LocalAccount();
+            this.Keep(true);
             if (this.SignedIn != null)
             {
                 this.SignedIn(this, SignInType.Interactive);
@@ -103,6 +117,15 @@ namespace HERE.Account
             {
                 this.AccountChanged(this, this.SignedInAccount);
             }
+        }
+
+        /// <summary>
+        /// Keeps the sign-in in the phone store.
+        /// </summary>
+        private void Keep(bool signedIn)
+        {
+            IsolatedStorageSettings.ApplicationSettings[SignedInKey] = signedIn;
+            IsolatedStorageSettings.ApplicationSettings.Save();
         }
     }
 }

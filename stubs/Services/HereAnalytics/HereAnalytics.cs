@@ -1,10 +1,12 @@
 // Stands in for the HERE analytics library (HERE.Analytics, HERE.Analytics.Phone,
 // HERE.Analytics.Model, HERE.Common). Plain: the client keeps the events it is sent in
-// Client.Events, for the phone program to print; nothing is sent anywhere.
+// Client.Events, for the phone program to print; nothing is sent anywhere. The user's opt-out is
+// kept in the phone store between launches, as the library keeps it.
 namespace HERE.Analytics
 {
     using System;
     using System.Collections.Generic;
+    using System.IO.IsolatedStorage;
     using System.Threading;
     using System.Threading.Tasks;
     using HERE.Analytics.Phone;
@@ -14,7 +16,10 @@ namespace HERE.Analytics
     /// </summary>
     public class Client : IDisposable
     {
-        private static bool optOut;
+        /// <summary>
+        /// The phone-store setting that keeps the user's opt-out.
+        /// </summary>
+        private const string OptOutKey = "HERE.Analytics.OptOut";
 
         private bool disposed;
 
@@ -36,11 +41,11 @@ namespace HERE.Analytics
         }
 
         /// <summary>
-        /// Gets whether the user opted out of analytics.
+        /// Gets whether the user opted out of analytics: read from the phone store, so an emptied store has not.
         /// </summary>
         public bool OptOut
         {
-            get { return optOut; }
+            get { return IsolatedStorageSettings.ApplicationSettings.Contains(OptOutKey) && (bool)IsolatedStorageSettings.ApplicationSettings[OptOutKey]; }
         }
 
         /// <summary>
@@ -51,11 +56,12 @@ namespace HERE.Analytics
         }
 
         /// <summary>
-        /// Records the user's choice.
+        /// Records the user's choice in the phone store.
         /// </summary>
         public void SetOptOut(bool value, string currentScreen)
         {
-            optOut = value;
+            IsolatedStorageSettings.ApplicationSettings[OptOutKey] = value;
+            IsolatedStorageSettings.ApplicationSettings.Save();
         }
 
         /// <summary>
@@ -98,7 +104,7 @@ namespace HERE.Analytics
         {
             lock (Events)
             {
-                if (!this.disposed && !optOut)
+                if (!this.disposed && !this.OptOut)
                 {
                     Events.Add(ev);
                 }
