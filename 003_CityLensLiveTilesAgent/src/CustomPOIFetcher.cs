@@ -113,9 +113,12 @@ namespace CityLensLiveTilesAgent
 
                 stream = webRes.GetResponseStream();
 
-                StreamReader streamReader = new StreamReader(stream);
-                String xmlString = streamReader.ReadToEnd();
-                streamReader.Close();
+                String xmlString;
+                using (webRes)
+                using (StreamReader streamReader = new StreamReader(stream))
+                {
+                    xmlString = streamReader.ReadToEnd();
+                }
 
                 ItemListParserJSON parser = new ItemListParserJSON();
                 parser.DistanceUnit = this.DistanceUnit;
@@ -174,8 +177,7 @@ namespace CityLensLiveTilesAgent
                 sb.Append("&app_id=").Append(AppSettings.GetSetting("Places_prod_app_id"));
                 sb.Append("&app_code=").Append(AppSettings.GetSetting("Places_prod_app_code"));
             }
-            // The search text is appended without escaping.
-            sb.Append("&q=").Append(searchString);
+            sb.Append("&q=").Append(Uri.EscapeDataString(searchString));
             sb.Append("&at=").Append(location.Latitude.ToString(System.Globalization.NumberFormatInfo.InvariantInfo));
             sb.Append(",").Append(location.Longitude.ToString(System.Globalization.NumberFormatInfo.InvariantInfo));
             // Tells the service whether the coordinates were shifted (sgps) or are raw GPS (gps).

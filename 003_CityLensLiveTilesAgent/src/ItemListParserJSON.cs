@@ -93,9 +93,8 @@ namespace CityLensLiveTilesAgent
 
             //Create user's geolocation object
             GeoCoordinateWatcher watcher = new GeoCoordinateWatcher(GeoPositionAccuracy.High);
-            // If permission is denied or no fix is available yet, the user stays Unknown.
-            // GetDistanceTo with an unknown coordinate then gives NaN, and the (int) cast turns
-            // that into an unspecified value.
+            // If permission is denied or no fix is available yet, the user stays Unknown and
+            // each item keeps the server's distance from the searched position.
             GeoCoordinate userCoordinate = GeoCoordinate.Unknown;
             watcher.Start();
             // The position is read straight after Start without waiting for a fix, so on a cold
@@ -104,6 +103,7 @@ namespace CityLensLiveTilesAgent
             {
                 userCoordinate = watcher.Position.Location;
             }
+            watcher.Stop();
 
             Collection<POIItem> newCtrls = new Collection<POIItem>();
             foreach (Item item in items)
@@ -117,7 +117,7 @@ namespace CityLensLiveTilesAgent
                         double rating = item.averageRating;
                         var newPoi = new POIItem(item.title, item.id, coord, rating);
                         //Set other properties
-                        newPoi.Distance = (int)userCoordinate.GetDistanceTo(coord);
+                        newPoi.Distance = userCoordinate.IsUnknown ? item.distance : (int)userCoordinate.GetDistanceTo(coord);
                         newPoi.AvoidGrouping = AvoidGrouping;
                         newPoi.DistanceUnit = DistanceUnit;
 

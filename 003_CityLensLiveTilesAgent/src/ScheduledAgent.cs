@@ -21,6 +21,7 @@ namespace CityLensLiveTilesAgent
 
         private int TilesYetToUpdate = 0;
         private Timer tmr;
+        private bool completed;
 
         private static object TileCounterLock = null;
 
@@ -61,6 +62,7 @@ namespace CityLensLiveTilesAgent
             int secondaryTileCount = ShellTile.ActiveTiles.Count();
             TilesYetToUpdate = 0;
             tmr = null;
+            completed = false;
 
             // ActiveTiles[0] is the primary tile, so search tiles exist only when the count is
             // above 1.
@@ -116,9 +118,16 @@ namespace CityLensLiveTilesAgent
 
         private void CleanUp()
         {
+            // This can be reached both from the timer and from the last callback; only the first
+            // completes the agent.
+            lock (TileCounterLock)
+            {
+                if (completed)
+                    return;
+                completed = true;
+            }
             if(tmr!=null)
                 tmr.Dispose();
-            // This can be reached both from the timer and from the last callback.
             Deployment.Current.Dispatcher.BeginInvoke(() => NotifyComplete());
         }
 

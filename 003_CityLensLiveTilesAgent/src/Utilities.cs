@@ -25,19 +25,21 @@ namespace CityLensLiveTilesAgent
                 bitmap.Render(element, null);
                 bitmap.Invalidate();
 
-                IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication();
-                // The file name is keyed by id and face, so each refresh overwrites the previous
-                // image for the same tile.
-                string filename = string.Format("/Shared/ShellContent/tile{0}_{1}.jpg", id, type.ToString());
-                if (!isoFile.DirectoryExists("/Shared/ShellContent"))
+                using (IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    isoFile.CreateDirectory("/Shared/ShellContent");
+                    // The file name is keyed by id and face, so each refresh overwrites the previous
+                    // image for the same tile.
+                    string filename = string.Format("/Shared/ShellContent/tile{0}_{1}.jpg", id, type.ToString());
+                    if (!isoFile.DirectoryExists("/Shared/ShellContent"))
+                    {
+                        isoFile.CreateDirectory("/Shared/ShellContent");
+                    }
+                    using (var imageFile = isoFile.OpenFile(filename, FileMode.Create))
+                    {
+                        bitmap.SaveJpeg(imageFile, 336, 336, 0, 100);
+                    }
+                    return new Uri("isostore:" + filename, UriKind.Absolute);
                 }
-                using (var imageFile = isoFile.OpenFile(filename, FileMode.Create))
-                {
-                    bitmap.SaveJpeg(imageFile, 336, 336, 0, 100);
-                }
-                return new Uri("isostore:" + filename, UriKind.Absolute);
             }
             catch (Exception)
             {

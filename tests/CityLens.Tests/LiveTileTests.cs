@@ -68,6 +68,12 @@ namespace CityLens.Tests
                 string.Format(item, "d", "Far", "53.0", 50001)) + "]}}";
 
             Assert.Equal(new[] { "a", "c" }, new ItemListParserJSON().ParseText(json).Select(p => p.Id));
+
+            // with location off, each place keeps the server's distance
+            GeoCoordinateWatcher.SwitchService(false);
+            int[] distances = new ItemListParserJSON().ParseText(json).Select(p => p.Distance).ToArray();
+            GeoCoordinateWatcher.SwitchService(true);
+            Assert.Equal(new[] { 100, 1200 }, distances);
         }
 
         [Fact]
