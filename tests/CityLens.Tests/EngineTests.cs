@@ -197,6 +197,8 @@ namespace CityLens.Tests
             Assert.Equal("3", BingMapsTileSystem.LatLongToQuadKey(0, 0, 1));
             Assert.Throws<ArgumentOutOfRangeException>(() => BingMapsTileSystem.QuadKeyToTileXY("4", out x, out y, out level));
             Assert.Equal(34, BingMapsBuildingResourceLocator.getSquareDistByCellId(new TileId("000"), new TileId("213")));
+            TileId none = null;
+            Assert.True(none == null);
             Assert.Equal(Server + "buildings/index/1/2/0", BingMapsTileSystem.getBuildingIndexURL("120"));
         }
 

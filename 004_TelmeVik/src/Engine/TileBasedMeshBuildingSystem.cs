@@ -221,15 +221,18 @@ namespace TelmeVik.Engine
         public int getTotalBuildingCount()
         {
             int total = 0;
-            // Runs without TileLock, so it can race with loader threads writing to tileSet.
-            foreach (KeyValuePair<string, TileCollectionOfBuildings> t in this.tileSet)
+            // Loader threads add and clear tiles under TileLock, so the count takes it as well.
+            lock (TileLock)
             {
-                TileCollectionOfBuildings tile = (TileCollectionOfBuildings)t.Value;
-                if (tile != null)
+                foreach (KeyValuePair<string, TileCollectionOfBuildings> t in this.tileSet)
                 {
-                    total += tile.Count;
+                    TileCollectionOfBuildings tile = (TileCollectionOfBuildings)t.Value;
+                    if (tile != null)
+                    {
+                        total += tile.Count;
+                    }
                 }
-            }
+            } // end of lock
             return total;
         } // end of getTotalBuildingCount
 

@@ -13,10 +13,10 @@ namespace TelmeVik.Engine
 
         public static bool operator ==(TileId x, TileId y)
         {
-            // Either side null gives false, so null == null is false and != is true.
+            // Two nulls are equal; one null side is not.
             if (ReferenceEquals(x, null) || ReferenceEquals(y, null))
             {
-                return false;
+                return ReferenceEquals(x, y);
             }
             else
             {

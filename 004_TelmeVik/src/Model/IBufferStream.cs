@@ -49,11 +49,11 @@ namespace TelmeVik.Model
         }
 
         /// <summary>
-        /// Returns true while bytes remain, which is the opposite of the usual eof meaning.
+        /// Returns true once every byte has been read.
         /// </summary>
         public bool eof()
         {
-            if (this.ix < this.data.Length)
+            if (this.ix >= this.data.Length)
             {
                 return true;
             }
