@@ -887,29 +887,33 @@ namespace TelmeVik.Engine
             {
                 // An XmlException stops the scan, but keys stored before the bad node are kept.
                 // The rest of that file is ignored without notice.
-                XmlReader xmlReader = XmlReader.Create(Application.GetResourceStream(fileUri).Stream);
-                StringBuilder key = new StringBuilder();
-                string nodeName = string.Empty;
-                while (xmlReader.Read())
+                // The reader and the file stream are closed on success and on error alike.
+                using (System.IO.Stream stream = Application.GetResourceStream(fileUri).Stream)
+                using (XmlReader xmlReader = XmlReader.Create(stream))
                 {
-                    if (xmlReader.NodeType == XmlNodeType.Element)
+                    StringBuilder key = new StringBuilder();
+                    string nodeName = string.Empty;
+                    while (xmlReader.Read())
                     {
-                        // Only the element's own name forms the key, never its parents. Two
-                        // elements with the same name under different parents therefore share
-                        // keys, and the one read last wins.
-                        nodeName = xmlReader.Name;
-                        while (xmlReader.MoveToNextAttribute())
+                        if (xmlReader.NodeType == XmlNodeType.Element)
                         {
-                            // For example, <FakeGPS enable="true"/> produces the key
-                            // "FakeGPS_enable" with the value "true".
-                            key.Append(nodeName).Append("_").Append(xmlReader.Name);//create key in the format nodename_attribkey
-                            // The indexer assignment overwrites earlier values, which is what lets
-                            // the custom file override the defaults.
-                            settingsMap[key.ToString()] = xmlReader.Value;
-                            key.Clear();
+                            // Only the element's own name forms the key, never its parents. Two
+                            // elements with the same name under different parents therefore share
+                            // keys, and the one read last wins.
+                            nodeName = xmlReader.Name;
+                            while (xmlReader.MoveToNextAttribute())
+                            {
+                                // For example, <FakeGPS enable="true"/> produces the key
+                                // "FakeGPS_enable" with the value "true".
+                                key.Append(nodeName).Append("_").Append(xmlReader.Name);//create key in the format nodename_attribkey
+                                // The indexer assignment overwrites earlier values, which is what lets
+                                // the custom file override the defaults.
+                                settingsMap[key.ToString()] = xmlReader.Value;
+                                key.Clear();
+                            }
                         }
-                    }
 
+                    }
                 }
             }
             catch (System.Xml.XmlException)

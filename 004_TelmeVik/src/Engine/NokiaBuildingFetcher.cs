@@ -61,6 +61,9 @@ namespace TelmeVik.Engine
 		// timer to kill download if it's taking too long
 		private System.Threading.Timer tmr;
 
+		// guards the check and set of timedOut between the timer and the response thread
+		private readonly object timeoutLock = new object();
+
 		/// <summary>
 		/// unzip and submit 3D mesh tile completes
 		/// </summary>
@@ -101,6 +104,9 @@ namespace TelmeVik.Engine
 
 			// start timer that will kill this request asynchronously if it goes beyond X seconds
 			// This seems to help when the timeout from http request itself doesn't get hit
+			// The previous request's timer is disarmed first, so it cannot abort this request.
+			if (tmr != null)
+				tmr.Dispose();
 			tmr = new System.Threading.Timer(tmr_Tick);
 			// timer has not yet timed out
 			timedOut = false;
@@ -119,16 +125,19 @@ namespace TelmeVik.Engine
 
 		private void tmr_Tick(object status)
 		{
-			if (!timedOut)
+			lock (timeoutLock)
 			{
-				// timedOut serves as a one-shot claim shared with ReadTileBldDataResponse.
-				// Whichever runs first reports completion, so dataRequestCompleted is not called
-				// twice for one request.
-				timedOut = true;
-				tmr.Dispose();
-				currentBldDataRequest.Abort();
-				
-				BuildingDataManager.DefaultInstance.dataRequestCompleted(currentTileId, false, CLIENT_TIMED_OUT);
+				if (!timedOut)
+				{
+					// timedOut serves as a one-shot claim shared with ReadTileBldDataResponse.
+					// Whichever runs first reports completion, so dataRequestCompleted is not called
+					// twice for one request.
+					timedOut = true;
+					tmr.Dispose();
+					currentBldDataRequest.Abort();
+					
+					BuildingDataManager.DefaultInstance.dataRequestCompleted(currentTileId, false, CLIENT_TIMED_OUT);
+				}
 			}
 		}
 
@@ -143,13 +152,16 @@ namespace TelmeVik.Engine
 			HttpWebResponse response = null;
 			Stream receiveStream = null;			// zip file from HTTP mesh download
 
-			// Drops responses that arrive after the timeout or that belong to a request already
-			// replaced by a newer one.
-			if (timedOut || !currentBldDataRequest.Equals(request))
-				return;
+			lock (timeoutLock)
+			{
+				// Drops responses that arrive after the timeout or that belong to a request already
+				// replaced by a newer one.
+				if (timedOut || !currentBldDataRequest.Equals(request))
+					return;
 
-			// Claims the completion before disarming the timer, so tmr_Tick becomes a no-op.
-			timedOut = true;
+				// Claims the completion before disarming the timer, so tmr_Tick becomes a no-op.
+				timedOut = true;
+			}
 			tmr.Dispose();
 
 			try
@@ -178,6 +190,12 @@ namespace TelmeVik.Engine
 			catch (Exception) 
 			{
 				BuildingDataManager.DefaultInstance.dataRequestCompleted(state.tileId, false, CATCH_ALL_EXCEPTION);
+			}
+			finally
+			{
+				// Closing the response closes its stream and frees the connection.
+				if (response != null)
+					response.Close();
 			}
 		}		
 		
@@ -301,7 +319,7 @@ namespace TelmeVik.Engine
 			try
 			{
 				// we don't really need the response, just the exception if any for unavaialbility checks
-				request.EndGetResponse(res);
+				request.EndGetResponse(res).Close();
 
 				if (BuildingDataAvailable != null)
 					BuildingDataAvailable(true);

@@ -310,6 +310,14 @@ namespace TelmeVik.Engine
             {
                 AREngine.DefaultInstanceInternal.ErrorHandler(ARErrors.HttpError);
             }
+            finally
+            {
+                // Closing the response frees its connection for the next request.
+                if (stream != null)
+                    stream.Close();
+                if (httpResponse != null)
+                    httpResponse.Close();
+            }
         }
 
         // Stores the constructed Url format containing the expected query string patterns for requesting the latest POI's

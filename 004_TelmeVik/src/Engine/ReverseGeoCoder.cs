@@ -183,12 +183,17 @@ namespace TelmeVik.Engine
             }
             catch (System.Exception)
             {
+                AREngine.DefaultInstance.ErrorHandler(ARErrors.ParsingError);
             }
             finally
             {
                 try
                 {
                     req = null;
+                    if (response != null)
+                    {
+                        response.Close();
+                    }
                 }
                 catch (System.Exception)
                 { }
