@@ -97,6 +97,15 @@ namespace CityLens.Tests
             Assert.Equal(new[] { "far", "middle", "near" }, map.Layers[1].Select(o => ((MapMarker)o.Content).MarkerId).OrderBy(id => id));
             Assert.All(map.Layers[1], o => Assert.Equal(1, ((MapMarker)o.Content).Opacity));
             Assert.All(labels.Values, l => Assert.Equal(Visibility.Collapsed, l.Visibility));
+            Map other = new Map();
+            MapManager markers = new MapManager(other);
+            POIItem kept = Place("kept", 100, 0);
+            markers.AddMarker(kept);
+            markers.HidePoiMarkers();
+            markers.RemoveOldMarkers(new Collection<ARItem> { kept });
+            markers.AddMarker(kept);
+            markers.ShowPoiMarkers();
+            Assert.Equal(1, ((MapMarker)other.Layers[1].Single().Content).Opacity);
 
             Motion.Report(90, 0, 0);
             Pump();
@@ -132,6 +141,11 @@ namespace CityLens.Tests
             Assert.False(view.IsClusterExpanded);
             Assert.Null(taps.Last());
             Assert.Equal(new[] { "b", "near" }, Labels(view).Keys.OrderBy(id => id));
+            Assert.Equal(Visibility.Collapsed, cluster.icon4.Visibility);
+
+            Show(Place("near", 100, 0), Place("a", 590, 1), Place("c", 594, 0), Place("d", 596, 359));
+            Assert.Equal(new[] { "c", "d" }, cluster.Source.POIItems.Select(p => p.Id).OrderBy(id => id));
+            Assert.Equal(Visibility.Collapsed, cluster.icon3.Visibility);
             Display.Stop();
         }
 
@@ -150,6 +164,11 @@ namespace CityLens.Tests
             view.OcclusionFlagChanged();
             Pump();
             Assert.Equal(Visibility.Visible, Labels(view)["behind"].Visibility);
+            POIItemControl label = Labels(view)["front"];
+            label.ChangeVisibility(Visibility.Collapsed, true);
+            label.ChangeVisibility(Visibility.Visible, false);
+            Pump();
+            Assert.Equal(Visibility.Visible, label.Visibility);
             AREngine.DefaultInstance.ARItemFilters.Remove(hide);
             ARSettings.DefaultInstance.OcclusionFeatureEnabled = occlusion;
             Display.Stop();

@@ -110,14 +110,20 @@ namespace TelmeVik.Engine
             {
                 if (value != null)
                 {
+                    if (map != null)
+                    {
+                        map.Tap -= map_Tap;
+                        map.Layers.Remove(centerLayer);
+                        map.Layers.Remove(poiLayer);
+                    }
                     map = value;
-                    // Each assignment adds a fresh pair of layers and another Tap handler to the
-                    // given map.
-                    centerLayer = new MapLayer();
+                    // The layers, with the markers already placed, move from the previous map;
+                    // only the first assignment makes them.
+                    centerLayer = centerLayer ?? new MapLayer();
                     map.Layers.Add(centerLayer);
-                    poiLayer = new MapLayer();
+                    poiLayer = poiLayer ?? new MapLayer();
                     map.Layers.Add(poiLayer);
-                    isPoiLayerVisible = true;
+                    isPoiLayerVisible = isPoiLayerVisible || poiOverlays.Count == 0;
                     map.Tap += map_Tap;
                 }
             }
@@ -190,9 +196,9 @@ namespace TelmeVik.Engine
 
             poiOverlays = newOverlays;
             // The layer is emptied even for kept overlays. Each one must be re-added through
-            // AddMarker(POIItem) to appear again.
+            // AddMarker(POIItem) to appear again. Kept markers keep their opacity, so the
+            // visibility flag stays as it is.
             poiLayer.Clear();
-            isPoiLayerVisible = true;
         }
 
         /// <summary>
@@ -215,6 +221,8 @@ namespace TelmeVik.Engine
             BitmapImage poiLayerImg = new BitmapImage(new Uri(itemData.MapIcon, UriKind.Relative));
             MapMarker mapMarker = new MapMarker(itemData);
             mapMarker.IconSource = poiLayerImg;
+            // A marker added while the markers are hidden stays hidden until ShowPoiMarkers.
+            mapMarker.Opacity = isPoiLayerVisible ? 1 : 0;
 
             overlay.Content = mapMarker;
             poiOverlays.Add(itemData.Id, overlay);

@@ -64,15 +64,14 @@ namespace TelmeVik.View
                     this.txtPlus.Visibility = Visibility.Visible;
                     this.txtMinus.Visibility = Visibility.Collapsed;
                     this.icon1.Visibility = Visibility.Visible;
-                    this.icon2.Visibility = Visibility.Visible;
-                    this.icon3.Visibility = Visibility.Visible;
-                    this.icon4.Visibility = Visibility.Visible;
-                    this.icon5.Visibility = Visibility.Visible;
-                    this.icon6.Visibility = Visibility.Visible;
-                    this.icon7.Visibility = Visibility.Visible;
-                    // Every icon is made visible here, including slots that UpdateIcons left
-                    // without an image.
-                    this.icon8.Visibility = Visibility.Visible;
+                    // Only the slots that UpdateIcons gave an image are shown.
+                    this.icon2.Visibility = this.icon2.Source != null ? Visibility.Visible : Visibility.Collapsed;
+                    this.icon3.Visibility = this.icon3.Source != null ? Visibility.Visible : Visibility.Collapsed;
+                    this.icon4.Visibility = this.icon4.Source != null ? Visibility.Visible : Visibility.Collapsed;
+                    this.icon5.Visibility = this.icon5.Source != null ? Visibility.Visible : Visibility.Collapsed;
+                    this.icon6.Visibility = this.icon6.Source != null ? Visibility.Visible : Visibility.Collapsed;
+                    this.icon7.Visibility = this.icon7.Source != null ? Visibility.Visible : Visibility.Collapsed;
+                    this.icon8.Visibility = this.icon8.Source != null ? Visibility.Visible : Visibility.Collapsed;
                 }
             }
         }
@@ -84,6 +83,13 @@ namespace TelmeVik.View
         /// <param name="smoothTransition">Whether or not to use the animation</param>
         public void ChangeVisibility(Visibility newVisibility, bool smoothTransition)
         {
+            // A show while a pop-down still runs stops it, so PopDownCompleted does not collapse
+            // the control afterwards.
+            if (newVisibility == Visibility.Visible && this.popdownAnimation.GetCurrentState() != ClockState.Stopped)
+            {
+                this.popdownAnimation.Stop();
+            }
+
             // Does nothing if the visibility is already the requested value.
             if (newVisibility != this.Visibility)
             {
@@ -240,9 +246,11 @@ namespace TelmeVik.View
         private void UpdateIcons()
         {
             int count = this.poiCluster.POIItems.Count;
-            this.icon2.Source = this.icon3.Source = this.icon4.Source = this.icon5.Source = this.icon6.Source = this.icon7.Source = this.icon8.Source = null;
+            this.icon1.Source = this.icon2.Source = this.icon3.Source = this.icon4.Source = this.icon5.Source = this.icon6.Source = this.icon7.Source = this.icon8.Source = null;
+            this.icon2.Visibility = this.icon3.Visibility = this.icon4.Visibility = this.icon5.Visibility = this.icon6.Visibility = this.icon7.Visibility = this.icon8.Visibility = Visibility.Collapsed;
 
-            // Throws on an empty cluster; icon1 is filled without changing its visibility.
+            // Throws on an empty cluster; icon1 is filled without changing its visibility, and
+            // stays empty when the first item has no icon.
             if (this.poiCluster.POIItems[0].Icon != null)
             {
                 this.icon1.Source = new BitmapImage(new Uri(this.poiCluster.POIItems[0].Icon, UriKind.Relative));

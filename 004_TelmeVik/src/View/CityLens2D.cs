@@ -2503,7 +2503,7 @@ namespace TelmeVik.View
         /// </summary>
         private void OnEmptyAreaTap(object sender, GestureEventArgs e)
         {
-            if (this.clusterViewEnabled)
+            if (this.clusterViewEnabled && !this.clusterAnimInProgress)
             {
                 this.HideClusterPOIs();
             }

@@ -135,6 +135,12 @@ namespace TelmeVik.View
 
         public void ChangeVisibility(Visibility newVisibility, bool smoothTransition)
         {
+            // A show while a pop-down still runs stops it, so PopDownCompleted does not collapse
+            // the control afterwards.
+            if (newVisibility == System.Windows.Visibility.Visible && popdownAnimation.GetCurrentState() != ClockState.Stopped)
+            {
+                this.popdownAnimation.Stop();
+            }
             if (newVisibility != this.Visibility)
             {
                 if (newVisibility == System.Windows.Visibility.Visible)
