@@ -16,6 +16,10 @@ namespace CityLens.Tests
         public void AddListAndRemoveAFavourite()
         {
             Phone.Launch();
+            // the sync started at launch, while no one is signed in, completes
+            System.Threading.Tasks.Task sync = App.Favorite.WaitOngoingSynchronizationCompletedAsync(default);
+            Phone.Pump(() => sync.IsCompleted);
+            Assert.True(sync.IsCompleted);
             AREngine.DefaultInstance.Location = new GeoCoordinate(52.51710, 13.38500);
             App.SelectedCategory = Categories.Favorites;
             Favorites favorites = App.Favorite;
@@ -34,6 +38,7 @@ namespace CityLens.Tests
 
             favorites.RemoveFavourite(place);
             Assert.Contains(FavoriteStatus.FavRemoved, told);
+            favorites.RemoveFavourite(place);
             listed = false;
             favorites.GetFavorites(() => listed = true);
             Phone.Pump(() => listed);

@@ -352,6 +352,10 @@ namespace Nokia.CityLens.BL
                     {
                         SynchronizeFromScbe<T>(false, callback);
                     }
+                    else
+                    {
+                        callback(response);
+                    }
                 }
                 else
                 {
@@ -569,7 +573,7 @@ namespace Nokia.CityLens.BL
                     }
                 }
                 HacLogger.DefaultInstance.LogEvent(HacLogger.NACLogEvent.QuickPDCAddFavorite);
-                if (StatusChanged != null)
+                if (response.Status == ScbeResponseStatus.Success && StatusChanged != null)
                 {
                     StatusChanged(FavoriteStatus.FavAdded);
                 }
@@ -596,7 +600,7 @@ namespace Nokia.CityLens.BL
                 return;
             }
 
-            if (App.FavPlaceIds[poiItem.Id] == 0)
+            if (!App.FavPlaceIds.ContainsKey(poiItem.Id) || App.FavPlaceIds[poiItem.Id] == 0)
             {
                 return;
             }
