@@ -76,14 +76,27 @@ namespace CityLens.Tests
             AppState.Instance.Location = new System.Device.Location.GeoCoordinate(52.5171, 13.385);
             AppState.Instance.SetSelectionCount(Categories.Sights, 3);
             PhoneApplicationService.Current.RaiseClosing();
+            // as if a later run ended without closing: its trace log and the one before it are left
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (StreamWriter older = new StreamWriter(store.CreateFile("cltlprev.txt")), last = new StreamWriter(store.CreateFile("cltl.txt")))
+            {
+                older.Write("older run");
+                last.Write("last run");
+            }
 
             // a new process: no AppState yet
             typeof(AppState).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(TraceLogger).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Phone.Launch(emptyStore: false);
 
             Assert.Equal(launches + 1, App.CurrentLaunchCount);
             Assert.Equal(52.5171, AppState.Instance.Location.Latitude);
             Assert.Equal(Categories.Sights, AppState.Instance.CategoryHistory.Keys.First());
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (StreamReader previous = new StreamReader(store.OpenFile("cltlprev.txt", FileMode.Open)))
+            {
+                Assert.Equal("last run", previous.ReadToEnd());
+            }
         }
     }
 }

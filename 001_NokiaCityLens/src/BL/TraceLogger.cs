@@ -158,6 +158,8 @@ namespace Nokia.CityLens.BL
 				{
 					if (store.FileExists(fileName))
 					{
+						// A previous log left by a run that ended without Shutdown would block the move.
+						deleteFile(store, previousFileName);
 						store.MoveFile(fileName, previousFileName);
 					}
 				}
@@ -202,8 +204,8 @@ namespace Nokia.CityLens.BL
 							using (TextReader tr = new StreamReader(stream))
 							{
 								char[] buf = new char[length];
-								tr.ReadBlock(buf, 0, buf.Length);
-								instance.previousLog = new string(buf);
+								int read = tr.ReadBlock(buf, 0, buf.Length);
+								instance.previousLog = new string(buf, 0, read);
 								tr.Close();
 							}
 						}
