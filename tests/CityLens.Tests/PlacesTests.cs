@@ -75,6 +75,8 @@ namespace CityLens.Tests
             Assert.Contains(Shown(), p => p.Title == "Brandenburger Tor");
 
             string file = Path.GetTempFileName();
+            App.FileToken = SharedStorageAccessManager.AddFile(file + ".gone");
+            Assert.Equal(ARErrors.Parse, this.Load(Categories.SharedFile));
             File.WriteAllText(file, "{\"results\":{\"items\":[{\"id\":\"s1\",\"title\":\"Shared place\",\"position\":[52.5,13.4],\"category\":{\"id\":\"hotel\",\"title\":\"Hotel\"},\"distance\":10}]}}");
             App.FileToken = SharedStorageAccessManager.AddFile(file);
             Assert.Equal(ARErrors.OK, this.Load(Categories.SharedFile));

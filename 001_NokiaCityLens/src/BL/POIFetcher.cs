@@ -123,7 +123,20 @@ namespace Nokia.CityLens.BL
             //use the shared file if someone else has shared a data with me.
             if (App.SelectedCategory == Categories.SharedFile)
             {
-                data = await this.getSharedFileAsync();
+                try
+                {
+                    data = await this.getSharedFileAsync();
+                }
+                catch (Exception)
+                {
+                    this.RecentErrMsg = "Shared file reading";
+                    if (this.FetchCompleted != null)
+                    {
+                        this.FetchCompleted(ARErrors.Parse, null);
+                    }
+                    this.isDownloadInProgress = false;
+                    return true;
+                }
             }
             else if (App.SelectedCategory == Categories.Famous)
             {
@@ -280,6 +293,7 @@ namespace Nokia.CityLens.BL
         {
             if (!this.timedOut)
             {
+                this.timedOut = true;
                 this.tmr.Dispose();
                 this.webRequest.Abort();
                 this.RecentErrMsg = "Network time out";
@@ -375,6 +389,8 @@ namespace Nokia.CityLens.BL
                         stremResponse = webResponse.GetResponseStream();
 
                         string decodedString = _contentProvider.Stream2String(stremResponse,webResponse.Headers);
+                        webResponse.Close();
+                        waitHandle.Close();
                         AppSettings.SaveSetting(fetchCategory.ToString(), decodedString);
                         App.CachingCategoryDebugMessage = "Done";
                         App.CachedCategoriesDebugMessage += fetchCategory.ToString().Substring(0,2) + " ";
@@ -437,6 +453,8 @@ namespace Nokia.CityLens.BL
         {
             DateTime httpEnd = DateTime.Now, connEnd = DateTime.Now;
             HttpWebRequest request = (HttpWebRequest)this.webRequest;
+            // True when the timer aborted the request; the tick sets the time-out message itself.
+            bool abortedByTimer = this.timedOut;
             // Set before the timer is disposed so that a tick already in flight sees the response
             // as handled and does not abort the request or overwrite RecentErrMsg.
             this.timedOut = true;
@@ -526,7 +544,7 @@ namespace Nokia.CityLens.BL
                     HttpWebResponse tmpResp = (HttpWebResponse)webEx.Response;
                     this.RecentErrMsg = tmpResp.StatusCode + " : " + tmpResp.StatusDescription;
                 }
-                else
+                else if (!abortedByTimer)
                 {
                     this.RecentErrMsg = webEx.Status.ToString();
                 }
@@ -534,10 +552,11 @@ namespace Nokia.CityLens.BL
 
                 // The retry is allowed once per App.ResumeDownload flag; clearing it first means a
                 // second failure of the retried request reports NetworkFailure instead of looping.
-                if (App.ResumeDownload)
+                if (App.ResumeDownload && !abortedByTimer)
                 {
                     App.ResumeDownload = false;
                     resumeDownload = true;
+                    this.timedOut = false;
                     // The retry builds a plain request for the same URI with only the encoding and
                     // language headers, and starts no timeout timer, so it can wait indefinitely.
                     this.webRequest = WebRequest.Create(request.RequestUri);
@@ -573,6 +592,10 @@ namespace Nokia.CityLens.BL
                 if (downloadEnd == DateTime.MinValue)
                 {
                     downloadEnd = DateTime.Now;
+                }
+                if (response != null)
+                {
+                    response.Close();
                 }
             }
             // Stays true only when a retry request was just issued, so GetPOIList keeps refusing
