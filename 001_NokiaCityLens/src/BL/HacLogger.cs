@@ -543,12 +543,13 @@ HereKind: {3}
 
                 Action action = () =>
                                 {
+                                    geoCoder.ReverseGeoEvent -= handler;
                                     if (!locationTcs.Task.IsCompleted)
                                     {
-                                        // SetCanceled makes the awaiting caller throw
-                                        // TaskCanceledException; the handler stays subscribed in
-                                        // that case.
-                                        locationTcs.SetCanceled();
+                                        // TrySetCanceled makes the awaiting caller throw
+                                        // TaskCanceledException, and does nothing when a reply
+                                        // completed the task meanwhile.
+                                        locationTcs.TrySetCanceled();
                                     }
                                 };
 
