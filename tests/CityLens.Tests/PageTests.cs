@@ -135,13 +135,25 @@ namespace CityLens.Tests
             Hub();
             ShellTile.Create(new Uri("/UI/Category.xaml?Search=Hotels", UriKind.Relative), new StandardTileData());
             AppBar("search");
+            Back();
+            AppBar("search");
             Named<TextBox>("SearchBox").Text = "Hotel";
             Named<TextBox>("SearchBox").RaiseKeyDown(Key.Enter, 0);
             ListBox list = (ListBox)Named<ListView>("listView").FindName("itemList");
             Phone.Pump(() => list.Items.Count > 0 && !App.POIFetcher.isDownloadInProgress);
             Assert.Contains(list.Items.Cast<ARItem>(), p => p.Title == "Linden Hotel");
 
-            Back();
+            // the place's details open in another app: the search text is not kept for the return
+            Tap(Label("Linden Hotel"));
+            Tap(Text("more"));
+            PhoneApplicationService.Current.RaiseDeactivated();
+            PhoneApplicationService.Current.RaiseActivated(true);
+            while (Frame.Content is MainPage)
+            {
+                Back();
+            }
+
+            Assert.Equal(string.Empty, Named<TextBox>("SearchBox").Text);
             ListBox saved = (ListBox)Named<MySavedControl>("mySavedControl").FindName("MySavedList");
             Phone.Pump(() => saved.Items.Count > 0);
             StackPanel row = (StackPanel)((ListBoxItem)XamlLoader.ChildrenOf(saved).Single()).Content;

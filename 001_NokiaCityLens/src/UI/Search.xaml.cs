@@ -24,8 +24,9 @@ namespace Nokia.CityLens.UI
             InitializeComponent();
 
             Loaded += new RoutedEventHandler(Search_Loaded);
-            // Subscribes to an app-wide event per page instance, so each constructed page keeps
-            // handling deactivation.
+            // Subscribes to an app-wide event per page instance, so the page keeps handling
+            // deactivation while it is in the back stack; OnNavigatedFrom unsubscribes it when the
+            // page is left by going back, as it is then gone.
             PhoneApplicationService.Current.Deactivated += new EventHandler<DeactivatedEventArgs>(Current_Deactivated);
         }
 
@@ -55,6 +56,10 @@ namespace Nokia.CityLens.UI
             if (this.textBoxFocus) // This if statement allows for switching back to landscape.
             {
                 showVKB = true;
+            }
+            if (e.NavigationMode == NavigationMode.Back)
+            {
+                PhoneApplicationService.Current.Deactivated -= new EventHandler<DeactivatedEventArgs>(Current_Deactivated);
             }
             base.OnNavigatedFrom(e);
         }
