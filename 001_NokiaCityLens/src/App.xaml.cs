@@ -42,6 +42,8 @@ namespace Nokia.CityLens
             { "FakeGPS_FixedLatitude", (s, v) => s.FakeGPSFixedLatitude = double.Parse(v, CultureInfo.InvariantCulture) },
             { "FakeGPS_FixedLongitude", (s, v) => s.FakeGPSFixedLongitude = double.Parse(v, CultureInfo.InvariantCulture) },
             { "FakeGPS_RouteFile", (s, v) => s.FakeGPSRouteFile = v },
+            { "seperatefurthestpois_enabled", (s, v) => s.SeperateFurthestPOIs = bool.Parse(v) },
+            { "deletefurthestpois_enabled", (s, v) => s.DeleteFurthestPOIs = bool.Parse(v) },
             { "ReverseGeo_ServiceUrl", (s, v) => s.ReverseGeoServiceUrl = v }
         };
 

@@ -89,9 +89,9 @@ namespace CityLensLiveTilesAgent
                         string tileNavUri = sTile.NavigationUri.ToString();
                         if (tileNavUri.Contains("Search="))
                         {
-                            // The text after the first '=' up to the next '=' is used. A search
-                            // containing '=' is cut off there.
-                            string searchStr = tileNavUri.Split('=')[1];
+                            // The text after the first '=' up to the next '=' is used, unescaped as
+                            // the app escaped it. A search containing '=' is cut off there.
+                            string searchStr = Uri.UnescapeDataString(tileNavUri.Split('=')[1]);
                             if (customPOIFetcher.GetPOIsFromServer(sTile, searchStr))
                                 TilesYetToUpdate++;
                         }

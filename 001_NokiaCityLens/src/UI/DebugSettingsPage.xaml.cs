@@ -95,15 +95,18 @@ namespace Nokia.CityLens.UI
             }
             
             // The route is kept only if it names a resource packaged with the app, which
-            // GetResourceStream reports as null otherwise.
-            if (Application.GetResourceStream(new Uri(FakeGpsRoute.Text, UriKind.Relative)) != null)
+            // GetResourceStream reports as null otherwise; text that is no relative URI is dropped.
+            Uri routeUri;
+            if (Uri.TryCreate(FakeGpsRoute.Text, UriKind.Relative, out routeUri) && Application.GetResourceStream(routeUri) != null)
             {
                 settings.FakeGPSRouteFile = FakeGpsRoute.Text;
                 AppSettings.SaveSetting("FakeGPS_RouteFile", settings.FakeGPSRouteFile);
             }
 
             settings.SeperateFurthestPOIs = SeperateFurthestPOIs.IsChecked == true;
+            AppSettings.SaveSetting("seperatefurthestpois_enabled", settings.SeperateFurthestPOIs.ToString());
             settings.DeleteFurthestPOIs = DeleteFurthestPOIs.IsChecked == true;
+            AppSettings.SaveSetting("deletefurthestpois_enabled", settings.DeleteFurthestPOIs.ToString());
             base.OnNavigatedFrom(e);
         }
 

@@ -1547,9 +1547,9 @@ namespace Nokia.CityLens.UI
 
         private void ShowOcclusionMessagebox(string msgText)
         {
-            // The flag blocks a second occlusion prompt while one is pending. It is set before the
-            // Guide check, so a prompt skipped because another box was visible also sets it, and
-            // nothing here clears it except GetOMBResult.
+            // The flag blocks a second occlusion prompt while one is pending. It is set only when
+            // the prompt is shown, as only GetOMBResult clears it; a prompt skipped because another
+            // box was visible leaves it clear.
             if (NoPOIsMsgBoxIsDisplayed)
             {
                 return;
@@ -1561,7 +1561,7 @@ namespace Nokia.CityLens.UI
             var buttons = new List<string> { StringResources.wpcl_LocationWarningControlYesButton,
                                              StringResources.wpcl_LocationWarningControlNoButton };
 
-            NoPOIsMsgBoxIsDisplayed = true;
+            NoPOIsMsgBoxIsDisplayed = !Guide.IsVisible;
             if (!Guide.IsVisible)
             {
                 this.gridForPlayPauseImage.Visibility = System.Windows.Visibility.Collapsed;

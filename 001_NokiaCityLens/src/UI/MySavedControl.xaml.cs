@@ -55,7 +55,7 @@ namespace Nokia.CityLens.UI
             MySavedSearchItem selectedItem = GetMySavedSearchItem(selectedItemLabel);
             SavedSearches.DeleteSearch(selectedItemLabel);
             MySavedSearchItemList.Remove(selectedItem);
-            string partOfUri = "Search=" + selectedItemLabel;
+            string partOfUri = "Search=" + selectedItemLabel.Replace("%", "%25").Replace("&", "%26").Replace("#", "%23");
             ShellTile tile = FindTile(partOfUri);
             if (tile != null)
             {
@@ -96,7 +96,7 @@ namespace Nokia.CityLens.UI
         private void MenuItem_PinToStart(object sender, RoutedEventArgs e)
         {
             String selectedItemLabel = App.RecentSavedSearchText;
-            string partOfUri = "Search=" + selectedItemLabel;
+            string partOfUri = "Search=" + selectedItemLabel.Replace("%", "%25").Replace("&", "%26").Replace("#", "%23");
             ShellTile tile = FindTile(partOfUri);
             // Any existing tile for this search is removed first, so pinning again replaces it.
             if (tile != null)
@@ -104,7 +104,8 @@ namespace Nokia.CityLens.UI
                 tile.Delete();
             }
             CityLensLiveTilesAgent.FrontTileTemplate front = new CityLensLiveTilesAgent.FrontTileTemplate();
-            // The tile reopens Category.xaml with the label as the Search query value, unescaped.
+            // The tile reopens Category.xaml with the label as the Search query value, its '%', '&'
+            // and '#' escaped so that the query string keeps the whole label.
             String uri = "/UI/Category.xaml?" + partOfUri;
             Uri navigator = new Uri(uri, UriKind.Relative);
             StandardTileData tileData = new StandardTileData
