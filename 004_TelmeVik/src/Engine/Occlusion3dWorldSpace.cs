@@ -62,11 +62,10 @@ namespace TelmeVik.Engine
             double lon = (int)loc.Longitude;
             if ((lon != this.origin.Longitude) || (lat != this.origin.Latitude))
             {
+                // The shift from the old origin to the new one; the method body is empty.
+                translateObjects(this.origin.Longitude - lon, this.origin.Latitude - lat);
                 this.origin.Longitude = lon;
                 this.origin.Latitude = lat;
-                // Its arguments are computed after origin is reassigned, so both are always 0, and
-                // the method body is empty.
-                translateObjects(this.origin.Longitude - lon, this.origin.Latitude - lat);
             }
             this.viewer = this.GetWorldPosition(loc, this.origin);
         }
