@@ -31,16 +31,3 @@ namespace Nokia.CityLens.BL
         public const string Time2 = "";
     }
 }
-
-// Namespaces the pages import; nothing is used from them.
-namespace Nokia.CityLens.BL.CityDB
-{
-}
-
-namespace Nokia.CityLens.BL.Logging
-{
-}
-
-namespace Nokia.CityLens.Configuration
-{
-}

@@ -17,7 +17,6 @@ using HERE.Account.Phone;
 using Microsoft.Phone.Controls;
 using TelmeVik.Engine;
 using TelmeVik.Model;
-using Nokia.CityLens.BL.Logging;
 
 namespace Nokia.CityLens.BL
 {

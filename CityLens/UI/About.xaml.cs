@@ -7,7 +7,6 @@ using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Nokia.CityLens.BL;
 using System.Windows.Navigation;
-using Nokia.CityLens.Configuration;
 using CityLens.I18N;
 
 

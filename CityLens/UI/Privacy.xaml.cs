@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using Nokia.CityLens.BL;
-using Nokia.CityLens.BL.CityDB;
 
 namespace Nokia.CityLens.UI
 {

@@ -1,7 +1,6 @@
 using CityLens.I18N;
 using TelmeVik.Engine;
 using Nokia.CityLens.BL;
-using Nokia.CityLens.BL.CityDB;
 using TelmeVik.Model;
 using NokiaRegistryUtils;
 using System;

@@ -4,7 +4,6 @@ using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Nokia.CityLens.BL;
-using Nokia.CityLens.BL.CityDB;
 using System.Windows.Threading;
 using System.Device.Location;
 

@@ -7,7 +7,6 @@ using Microsoft.Phone.Shell;
 using Nokia.CityLens.BL;
 using static Nokia.CityLens.BL.SavedSearches;
 using System.Windows.Input;
-using Nokia.CityLens.BL.CityDB;
 using System.Windows.Threading;
 using System.Device.Location;
 
