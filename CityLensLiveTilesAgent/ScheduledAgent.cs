@@ -59,14 +59,14 @@ namespace CityLensLiveTilesAgent
 
         protected override void OnInvoke(ScheduledTask task)
         {
-            int secondaryTileCount = ShellTile.ActiveTiles.Count();
+            int activeTileCount = ShellTile.ActiveTiles.Count();
             TilesYetToUpdate = 0;
             tmr = null;
             completed = false;
 
             // ActiveTiles[0] is the primary tile, so search tiles exist only when the count is
             // above 1.
-            if (secondaryTileCount > 1)
+            if (activeTileCount > 1)
             {
                 tmr = new Timer(tmr_Tick);
                 // The timer fires once as a timeout (the period is 0). Without it, a lost response
@@ -85,7 +85,7 @@ namespace CityLensLiveTilesAgent
                 // the counter to zero before all requests are counted.
                 lock (TileCounterLock)
                 {
-                    for (int k = 1; k < secondaryTileCount; k++)
+                    for (int k = 1; k < activeTileCount; k++)
                     {
                         ShellTile sTile = ShellTile.ActiveTiles.ElementAt(k);
                         string tileNavUri = sTile.NavigationUri.ToString();
