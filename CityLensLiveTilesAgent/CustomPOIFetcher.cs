@@ -113,17 +113,17 @@ namespace CityLensLiveTilesAgent
 
                 stream = webRes.GetResponseStream();
 
-                String xmlString;
+                String jsonString;
                 using (webRes)
                 using (StreamReader streamReader = new StreamReader(stream))
                 {
-                    xmlString = streamReader.ReadToEnd();
+                    jsonString = streamReader.ReadToEnd();
                 }
 
                 ItemListParserJSON parser = new ItemListParserJSON();
                 parser.DistanceUnit = this.DistanceUnit;
 
-                Collection<POIItem> list = parser.ParseText(xmlString, queryDirectives);
+                Collection<POIItem> list = parser.ParseText(jsonString, queryDirectives);
 
                 UpdateTile(localAsyncState.shellTile, list, localAsyncState.searchStr);
 
