@@ -57,17 +57,14 @@ namespace CityLensLiveTilesAgent
 
         public Collection<POIItem> ParseText(string poiListText, Dictionary<string, object> queryDirectives = null)
         {
-            Collection<POIItem> poiList = null;
             // Directives can replace the icon holder, the icon path and AvoidGrouping, which
             // buildPOICollection copies into every item, so they must be applied before parsing.
             CheckQueryDirectives(queryDirectives); //This has to come before parseResponse
-            poiList = parseResponse(poiListText);
-            return poiList;
+            return parseResponse(poiListText);
         }
 
         public Collection<POIItem> ParseText(Stream jsonStream, Dictionary<string, object> queryDirectives = null)
         {
-            Collection<POIItem> poiList = null;
             //Parse JSON
             var serializer = new DataContractJsonSerializer(typeof(ServerPOIJsonData));
             // Unlike the string overload, a SerializationException is not caught here and goes to
@@ -78,8 +75,7 @@ namespace CityLensLiveTilesAgent
             jsonStream.Close();
             //Check for custom search settings
             CheckQueryDirectives(queryDirectives);
-            poiList = buildPOICollection(items);
-            return poiList;
+            return buildPOICollection(items);
         }
 
         /// <summary>
@@ -114,8 +110,7 @@ namespace CityLensLiveTilesAgent
                     if (filterDistance == 0 || item.distance <= filterDistance)
                     {
                         GeoCoordinate coord = getGeoCoordinate(item.position);
-                        double rating = item.averageRating;
-                        var newPoi = new POIItem(item.title, item.id, coord, rating);
+                        var newPoi = new POIItem(item.title, item.id, coord, item.averageRating);
                         //Set other properties
                         newPoi.Distance = userCoordinate.IsUnknown ? item.distance : (int)userCoordinate.GetDistanceTo(coord);
                         newPoi.AvoidGrouping = AvoidGrouping;
@@ -128,8 +123,7 @@ namespace CityLensLiveTilesAgent
                         }
                         else
                         {
-                            string id = item.category.id;
-                            newPoi.Icon = CategoyIconHolder.GetIcon(id);
+                            newPoi.Icon = CategoyIconHolder.GetIcon(item.category.id);
                         }
                         // Duplicates are checked against items already kept, so the first
                         // occurrence in the response wins.
@@ -172,8 +166,7 @@ namespace CityLensLiveTilesAgent
             if (sPOIJsonData == null)
                 return null;
             List<Item> items = sPOIJsonData.results.items;
-            Collection<POIItem> newCtrls = buildPOICollection(items, filterDistance);
-            return newCtrls;
+            return buildPOICollection(items, filterDistance);
         }
         /// <summary>
         /// Checks whether p is already in newCtrls.

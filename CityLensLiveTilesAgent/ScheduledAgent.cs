@@ -135,8 +135,7 @@ namespace CityLensLiveTilesAgent
         {
             if (list != null)
             {
-                int count = list.Count;
-                if (count > 0)
+                if (list.Count > 0)
                 {
                     //Order the list by distance so that the most closest POIs appear first
                     Collection<POIItem> listSortedByDistance = new Collection<POIItem>();
