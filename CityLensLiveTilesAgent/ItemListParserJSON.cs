@@ -101,7 +101,7 @@ namespace CityLensLiveTilesAgent
             }
             watcher.Stop();
 
-            Collection<POIItem> newCtrls = new Collection<POIItem>();
+            Collection<POIItem> poiList = new Collection<POIItem>();
             foreach (Item item in items)
             {
                 //discard items too far off
@@ -127,12 +127,12 @@ namespace CityLensLiveTilesAgent
                         }
                         // Duplicates are checked against items already kept, so the first
                         // occurrence in the response wins.
-                        if (!poiMatchInList(newPoi, newCtrls))
-                            newCtrls.Add(newPoi);
+                        if (!poiMatchInList(newPoi, poiList))
+                            poiList.Add(newPoi);
                     }
                 }
             }
-            return newCtrls;
+            return poiList;
         }
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace CityLensLiveTilesAgent
             return buildPOICollection(items, filterDistance);
         }
         /// <summary>
-        /// Checks whether p is already in newCtrls.
+        /// Checks whether p is already in poiList.
         /// </summary>
         /// <param name="p">POIItem.</param>
         /// <param name="c">A collection of POIItem.</param>
