@@ -424,12 +424,12 @@ namespace TelmeVik.Engine
         /// <param name="z">z coordinate of the point to include</param>
         public void Expand(float x, float y, float z)
         {
-            lower.X = (float)Math.Min(lower.X, x);
-            lower.Y = (float)Math.Min(lower.Y, y);
-            lower.Z = (float)Math.Min(lower.Z, z);
-            higher.X = (float)Math.Max(higher.X, x);
-            higher.Y = (float)Math.Max(higher.Y, y);
-            higher.Z = (float)Math.Max(higher.Z, z);
+            lower.X = Math.Min(lower.X, x);
+            lower.Y = Math.Min(lower.Y, y);
+            lower.Z = Math.Min(lower.Z, z);
+            higher.X = Math.Max(higher.X, x);
+            higher.Y = Math.Max(higher.Y, y);
+            higher.Z = Math.Max(higher.Z, z);
         }
 
         /// <summary>

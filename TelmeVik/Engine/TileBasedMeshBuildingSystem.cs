@@ -226,7 +226,7 @@ namespace TelmeVik.Engine
             {
                 foreach (KeyValuePair<string, TileCollectionOfBuildings> t in this.tileSet)
                 {
-                    TileCollectionOfBuildings tile = (TileCollectionOfBuildings)t.Value;
+                    TileCollectionOfBuildings tile = t.Value;
                     if (tile != null)
                     {
                         total += tile.Count;
