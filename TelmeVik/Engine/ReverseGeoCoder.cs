@@ -37,26 +37,26 @@ namespace TelmeVik.Engine
             // rge between the read and the write.
             add
             {
-                ReverseGeoAvailableHandler location, prev;
+                ReverseGeoAvailableHandler current, prev;
                 do
                 {
-                    location = rge;
-                    ReverseGeoAvailableHandler newev = (ReverseGeoAvailableHandler)Delegate.Combine(location, value);
-                    prev = System.Threading.Interlocked.CompareExchange<ReverseGeoAvailableHandler>(ref rge, newev, location);
+                    current = rge;
+                    ReverseGeoAvailableHandler newev = (ReverseGeoAvailableHandler)Delegate.Combine(current, value);
+                    prev = System.Threading.Interlocked.CompareExchange<ReverseGeoAvailableHandler>(ref rge, newev, current);
                 }
-                while (prev != location);
+                while (prev != current);
             }
 
             remove
             {
-                ReverseGeoAvailableHandler location, prev;
+                ReverseGeoAvailableHandler current, prev;
                 do
                 {
-                    location = rge;
-                    ReverseGeoAvailableHandler newev = (ReverseGeoAvailableHandler)Delegate.Remove(location, value);
-                    prev = System.Threading.Interlocked.CompareExchange<ReverseGeoAvailableHandler>(ref rge, newev, location);
+                    current = rge;
+                    ReverseGeoAvailableHandler newev = (ReverseGeoAvailableHandler)Delegate.Remove(current, value);
+                    prev = System.Threading.Interlocked.CompareExchange<ReverseGeoAvailableHandler>(ref rge, newev, current);
                 }
-                while (prev != location);
+                while (prev != current);
             }
         }
 
