@@ -110,10 +110,10 @@ namespace TelmeVik.Engine
         public static double GroundResolution(double latitude, int levelOfDetail)
         {
             latitude = Clip(latitude, MinLatitude, MaxLatitude);
-            // Dividing by MaxLongitude (180) converts degrees to radians. At the equator and level
+            // Dividing by 180 converts degrees to radians. At the equator and level
             // 17 the result is about 40,075,017 / 33,554,432, roughly 1.19 m per pixel, and it
             // shrinks with the cosine of latitude.
-            return Math.Cos(latitude * Math.PI / MaxLongitude) * 2 * Math.PI * EarthRadius / BingMapsTileSystem.MapSize(levelOfDetail);
+            return Math.Cos(latitude * Math.PI / 180) * 2 * Math.PI * EarthRadius / BingMapsTileSystem.MapSize(levelOfDetail);
         }
 
         /// <summary>
