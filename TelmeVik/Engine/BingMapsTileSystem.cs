@@ -343,9 +343,9 @@ namespace TelmeVik.Engine
         /// </summary>
         public static int getSquareDistByCellId(TileId id1, TileId id2)
         {
-            int tileX1, tileY1, tileX2, tileY2, o1, o2;
-            BingMapsTileSystem.QuadKeyToTileXY(id1.Id, out tileX1, out tileY1, out o1);
-            BingMapsTileSystem.QuadKeyToTileXY(id2.Id, out tileX2, out tileY2, out o2);
+            int tileX1, tileY1, tileX2, tileY2, level1, level2;
+            BingMapsTileSystem.QuadKeyToTileXY(id1.Id, out tileX1, out tileY1, out level1);
+            BingMapsTileSystem.QuadKeyToTileXY(id2.Id, out tileX2, out tileY2, out level2);
             int dx = tileX1 - tileX2;
             int dy = tileY1 - tileY2;
             return dx*dx+dy*dy;
@@ -819,9 +819,9 @@ namespace TelmeVik.Engine
             // build the bounding box
             if (vertexCount > 0)
             {
-                int num = vertexCount * attributeSize;
+                int valueCount = vertexCount * attributeSize;
                 boundingBox = new AABoundingBox(coord[0], coord[1], coord[2]);
-                for (int i = attributeSize; i < num; i += attributeSize)
+                for (int i = attributeSize; i < valueCount; i += attributeSize)
                 {
                     boundingBox.Expand(coord[i], coord[i + 1], coord[i + 2]);
                 }
