@@ -314,8 +314,7 @@ namespace TelmeVik.Engine
                 if (!IsBuildingFacadeTriangleVisibleFromViewer(cameraPosition, v0, v1, v2))
                 {
                     // If the poi can see the triangle, then use it in the line-facet occlusion test.
-                    bool ret = CheckPoi3dPlaneOcclusion(cameraPosition, targetPos, v0, v1, v2);
-                    if (ret == true)
+                    if (CheckPoi3dPlaneOcclusion(cameraPosition, targetPos, v0, v1, v2))
                     {
                         c++;
                     }
@@ -366,8 +365,7 @@ namespace TelmeVik.Engine
                     continue;
                 }
 
-                TileCollectionOfBuildings buildingList = tcb;
-                foreach (Building bld in buildingList)
+                foreach (Building bld in tcb)
                 {
                     // Measures a building's distance from its first vertex only, not from its
                     // center.
