@@ -369,8 +369,8 @@ namespace TelmeVik.Engine
                 {
                     // Measures a building's distance from its first vertex only, not from its
                     // center.
-                    Vector3 vector3D = bld.V(0) - cameraPosition;
-                    if (vector3D.Length() > occlusionFilterBuildingsDistance)
+                    Vector3 cameraToBuilding = bld.V(0) - cameraPosition;
+                    if (cameraToBuilding.Length() > occlusionFilterBuildingsDistance)
                     {
                         continue;
                     }
