@@ -10,13 +10,13 @@ namespace TelmeVik.Util
         /// Runs the function on the dispatcher thread and returns its result, rethrowing any
         /// exception it raised.
         /// </summary>
-        public static T Invoke<T>(this Dispatcher dispatcher, Func<T> a)
+        public static T Invoke<T>(this Dispatcher dispatcher, Func<T> func)
         {
             if (dispatcher.CheckAccess())
             {
                 // Already on the dispatcher thread: runs directly, since queueing the call and
                 // then waiting would deadlock.
-                return (a());
+                return func();
             }
             else
             {
@@ -25,7 +25,7 @@ namespace TelmeVik.Util
                 {
                     try
                     {
-                        var result = a();
+                        var result = func();
                         threadCallTcs.SetResult(result);
                     }
                     catch (Exception ex)
