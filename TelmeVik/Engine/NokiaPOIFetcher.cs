@@ -221,7 +221,7 @@ namespace TelmeVik.Engine
         private void PerformGet(GeoCoordinate location)
         {
             // Check whether the URL Format is already set, if not set, using the default format.
-            string _URLFormat = this.URLFormat ?? this.defaultUrlFormat;
+            string urlFormat = this.URLFormat ?? this.defaultUrlFormat;
 
             // Convert querys for appId and appCode to url parameters
             StringBuilder queryBuilder = new StringBuilder();
@@ -242,7 +242,7 @@ namespace TelmeVik.Engine
             }
 
             // Build the url from the location and the query fields
-            string url = string.Format(CultureInfo.InvariantCulture, _URLFormat,
+            string url = string.Format(CultureInfo.InvariantCulture, urlFormat,
                 location.Latitude.ToString(CultureInfo.InvariantCulture.NumberFormat),
                 location.Longitude.ToString(CultureInfo.InvariantCulture.NumberFormat),
                 queryBuilder.ToString());
