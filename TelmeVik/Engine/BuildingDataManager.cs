@@ -145,7 +145,7 @@ namespace TelmeVik.Engine
 		/// <summary>
 		/// Hook for tile request logging
 		/// </summary>
-		private static void debugTile(TileId requestTileId, GeoCoordinate loc2)
+		private static void debugTile(TileId requestTileId, GeoCoordinate loc)
 		{
 		}
 
