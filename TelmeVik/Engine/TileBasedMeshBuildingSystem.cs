@@ -205,7 +205,7 @@ namespace TelmeVik.Engine
         /// Ascending order by distance to the device; equal distances give no stable order, since
         /// List.Sort is unstable.
         /// </summary>
-        private static int CompareByMesh(Building x, Building y)
+        private static int CompareByDistanceToDevice(Building x, Building y)
         {
             if (x.DistanceToDevice == y.DistanceToDevice)
             {
@@ -265,7 +265,7 @@ namespace TelmeVik.Engine
                                     bld.DistanceToDevice = devLoc.GetDistanceTo(bld.GeoRef);
                                 } // end of foreach(building in tile)
                                 // and sort them by distance
-                                tile.Value.Sort(CompareByMesh);
+                                tile.Value.Sort(CompareByDistanceToDevice);
                             }
                             ans.Add(tile.Value);
                         } // end if tile is within range
