@@ -787,12 +787,12 @@ namespace TelmeVik.Engine
             get
             {
                 bool ret = false;
-                string isOcclusionSearchCachingEnabled;
-                settingsMap.TryGetValue("Occlusion_enable_status_caching", out isOcclusionSearchCachingEnabled);
-                if (isOcclusionSearchCachingEnabled != null)
+                string isOcclusionStatusCachingEnabled;
+                settingsMap.TryGetValue("Occlusion_enable_status_caching", out isOcclusionStatusCachingEnabled);
+                if (isOcclusionStatusCachingEnabled != null)
                 {
                     // A present but non-boolean value throws here. Only a missing key gives false.
-                    ret = Convert.ToBoolean(isOcclusionSearchCachingEnabled);
+                    ret = Convert.ToBoolean(isOcclusionStatusCachingEnabled);
                 }
 
                 return ret;
