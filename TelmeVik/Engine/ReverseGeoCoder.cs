@@ -233,24 +233,24 @@ namespace TelmeVik.Engine
             // handler in ReadResponse catches it.
             ReverseGeoPlace place = rgeo.places[0];
 
-            Address loc = place.address;
-            if (loc == null)
+            Address placeAddress = place.address;
+            if (placeAddress == null)
             {
                 return null;
             }
 
             CanonicalGeoAddress address = new CanonicalGeoAddress();
 
-            if (loc.thoroughfare != null)
+            if (placeAddress.thoroughfare != null)
             {
                 // Street number and name are copied only when a thoroughfare is present; otherwise
                 // they stay null.
-                address.StreeNumber = loc.thoroughfare.number;
-                address.StreetName = loc.thoroughfare.name;
+                address.StreeNumber = placeAddress.thoroughfare.number;
+                address.StreetName = placeAddress.thoroughfare.name;
             }
 
-            address.City = loc.city;
-            address.CountryCode = loc.countryCode;
+            address.City = placeAddress.city;
+            address.CountryCode = placeAddress.countryCode;
 
             return address;
         }
