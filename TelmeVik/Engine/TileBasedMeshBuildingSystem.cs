@@ -163,13 +163,13 @@ namespace TelmeVik.Engine
             return BingMapsBuildingResourceLocator.getSquareDistByCellId(id1, id2);
         }
 
-        public static TileId makeTileIdFromLocOffset(GeoCoordinate aloc, int dirOffX, int dirOffY)
+        public static TileId makeTileIdFromLocOffset(GeoCoordinate loc, int dirOffX, int dirOffY)
         {
-            Int32 acellX, acellY;
-            BingMapsBuildingResourceLocator.getCellCoordiate(aloc.Latitude, aloc.Longitude, out acellX, out acellY);
+            Int32 cellX, cellY;
+            BingMapsBuildingResourceLocator.getCellCoordiate(loc.Latitude, loc.Longitude, out cellX, out cellY);
             // The Y offset is subtracted because tile Y grows southward, so a positive dirOffY
             // means north.
-            return BingMapsBuildingResourceLocator.getCellId(acellX + dirOffX, acellY - dirOffY);
+            return BingMapsBuildingResourceLocator.getCellId(cellX + dirOffX, cellY - dirOffY);
         }
 
         /// <summary>
