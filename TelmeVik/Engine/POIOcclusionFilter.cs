@@ -47,13 +47,13 @@ namespace TelmeVik.Engine
             // Every world position is measured from this one shared origin, so the camera and the
             // POIs share one frame only while the origin stays unchanged between their
             // conversions.
-            GeoCoordinate gc0 = BuildingDataManager.DefaultInstance.getOrigin();
+            GeoCoordinate worldOrigin = BuildingDataManager.DefaultInstance.getOrigin();
 
             // y-axis is pointing *opposite* to z-axis
-            double d_lon = gc0.Longitude - geoCoordPivot.Longitude;
+            double d_lon = worldOrigin.Longitude - geoCoordPivot.Longitude;
             // The differences are taken origin minus point, so a point east or north of the origin
             // gives a negative difference and a positive sign after the flip below.
-            double d_lat = gc0.Latitude - geoCoordPivot.Latitude;
+            double d_lat = worldOrigin.Latitude - geoCoordPivot.Latitude;
             int sign_d_lon = Math.Sign(d_lon);
             int sign_d_lat = Math.Sign(d_lat);
 
@@ -71,8 +71,8 @@ namespace TelmeVik.Engine
             GeoCoordinate c0 = new GeoCoordinate(lat, lon);
             // Holding the longitude at the origin's value leaves only the latitude offset, so the
             // distance is the north-south span in meters.
-            c0.Longitude = gc0.Longitude;
-            v.Z = (float)gc0.GetDistanceTo(c0) * zsign;
+            c0.Longitude = worldOrigin.Longitude;
+            v.Z = (float)worldOrigin.GetDistanceTo(c0) * zsign;
             /////////////////////////////////////////////////////////
 
             // calculate the coordinates of geoCoordinatePivot relative to the world origin
@@ -81,8 +81,8 @@ namespace TelmeVik.Engine
             GeoCoordinate c1 = new GeoCoordinate(lat, lon);
             // Holding the latitude at the origin's value leaves only the longitude offset, so the
             // distance is the east-west span along the origin's parallel.
-            c1.Latitude = gc0.Latitude;
-            v.X = (float)gc0.GetDistanceTo(c1) * xsign;
+            c1.Latitude = worldOrigin.Latitude;
+            v.X = (float)worldOrigin.GetDistanceTo(c1) * xsign;
             /////////////////////////////////////////////////////////
 
             // there is no difference in altitude, so forget about y for now
