@@ -110,10 +110,10 @@ namespace TelmeVik.Engine
         public static double GroundResolution(double latitude, int levelOfDetail)
         {
             latitude = Clip(latitude, MinLatitude, MaxLatitude);
-            // Dividing by MaxLongitude (180) converts degrees to radians. At the equator and level
+            // Dividing by 180 converts degrees to radians. At the equator and level
             // 17 the result is about 40,075,017 / 33,554,432, roughly 1.19 m per pixel, and it
             // shrinks with the cosine of latitude.
-            return Math.Cos(latitude * Math.PI / MaxLongitude) * 2 * Math.PI * EarthRadius / BingMapsTileSystem.MapSize(levelOfDetail);
+            return Math.Cos(latitude * Math.PI / 180) * 2 * Math.PI * EarthRadius / BingMapsTileSystem.MapSize(levelOfDetail);
         }
 
         /// <summary>
@@ -343,9 +343,9 @@ namespace TelmeVik.Engine
         /// </summary>
         public static int getSquareDistByCellId(TileId id1, TileId id2)
         {
-            int tileX1, tileY1, tileX2, tileY2, o1, o2;
-            BingMapsTileSystem.QuadKeyToTileXY(id1.Id, out tileX1, out tileY1, out o1);
-            BingMapsTileSystem.QuadKeyToTileXY(id2.Id, out tileX2, out tileY2, out o2);
+            int tileX1, tileY1, tileX2, tileY2, level1, level2;
+            BingMapsTileSystem.QuadKeyToTileXY(id1.Id, out tileX1, out tileY1, out level1);
+            BingMapsTileSystem.QuadKeyToTileXY(id2.Id, out tileX2, out tileY2, out level2);
             int dx = tileX1 - tileX2;
             int dy = tileY1 - tileY2;
             return dx*dx+dy*dy;
@@ -424,12 +424,12 @@ namespace TelmeVik.Engine
         /// <param name="z">z coordinate of the point to include</param>
         public void Expand(float x, float y, float z)
         {
-            lower.X = (float)Math.Min(lower.X, x);
-            lower.Y = (float)Math.Min(lower.Y, y);
-            lower.Z = (float)Math.Min(lower.Z, z);
-            higher.X = (float)Math.Max(higher.X, x);
-            higher.Y = (float)Math.Max(higher.Y, y);
-            higher.Z = (float)Math.Max(higher.Z, z);
+            lower.X = Math.Min(lower.X, x);
+            lower.Y = Math.Min(lower.Y, y);
+            lower.Z = Math.Min(lower.Z, z);
+            higher.X = Math.Max(higher.X, x);
+            higher.Y = Math.Max(higher.Y, y);
+            higher.Z = Math.Max(higher.Z, z);
         }
 
         /// <summary>
@@ -819,9 +819,9 @@ namespace TelmeVik.Engine
             // build the bounding box
             if (vertexCount > 0)
             {
-                int num = vertexCount * attributeSize;
+                int valueCount = vertexCount * attributeSize;
                 boundingBox = new AABoundingBox(coord[0], coord[1], coord[2]);
-                for (int i = attributeSize; i < num; i += attributeSize)
+                for (int i = attributeSize; i < valueCount; i += attributeSize)
                 {
                     boundingBox.Expand(coord[i], coord[i + 1], coord[i + 2]);
                 }

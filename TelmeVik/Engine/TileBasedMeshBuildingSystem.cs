@@ -163,13 +163,13 @@ namespace TelmeVik.Engine
             return BingMapsBuildingResourceLocator.getSquareDistByCellId(id1, id2);
         }
 
-        public static TileId makeTileIdFromLocOffset(GeoCoordinate aloc, int dirOffX, int dirOffY)
+        public static TileId makeTileIdFromLocOffset(GeoCoordinate loc, int dirOffX, int dirOffY)
         {
-            Int32 acellX, acellY;
-            BingMapsBuildingResourceLocator.getCellCoordiate(aloc.Latitude, aloc.Longitude, out acellX, out acellY);
+            Int32 cellX, cellY;
+            BingMapsBuildingResourceLocator.getCellCoordiate(loc.Latitude, loc.Longitude, out cellX, out cellY);
             // The Y offset is subtracted because tile Y grows southward, so a positive dirOffY
             // means north.
-            return BingMapsBuildingResourceLocator.getCellId(acellX + dirOffX, acellY - dirOffY);
+            return BingMapsBuildingResourceLocator.getCellId(cellX + dirOffX, cellY - dirOffY);
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace TelmeVik.Engine
         /// Ascending order by distance to the device; equal distances give no stable order, since
         /// List.Sort is unstable.
         /// </summary>
-        private static int CompareByMesh(Building x, Building y)
+        private static int CompareByDistanceToDevice(Building x, Building y)
         {
             if (x.DistanceToDevice == y.DistanceToDevice)
             {
@@ -226,7 +226,7 @@ namespace TelmeVik.Engine
             {
                 foreach (KeyValuePair<string, TileCollectionOfBuildings> t in this.tileSet)
                 {
-                    TileCollectionOfBuildings tile = (TileCollectionOfBuildings)t.Value;
+                    TileCollectionOfBuildings tile = t.Value;
                     if (tile != null)
                     {
                         total += tile.Count;
@@ -265,7 +265,7 @@ namespace TelmeVik.Engine
                                     bld.DistanceToDevice = devLoc.GetDistanceTo(bld.GeoRef);
                                 } // end of foreach(building in tile)
                                 // and sort them by distance
-                                tile.Value.Sort(CompareByMesh);
+                                tile.Value.Sort(CompareByDistanceToDevice);
                             }
                             ans.Add(tile.Value);
                         } // end if tile is within range
