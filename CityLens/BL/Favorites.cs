@@ -335,7 +335,7 @@ namespace Nokia.CityLens.BL
 
             this.client.Synchronize<T>(async response =>
             {
-                if (response.Status == ScbeResponseStatus.Authentication && response.HttpStatusCode == (System.Net.HttpStatusCode)System.Net.HttpStatusCode.Unauthorized && refreshAccessTokenIfNeeded)
+                if (response.Status == ScbeResponseStatus.Authentication && response.HttpStatusCode == System.Net.HttpStatusCode.Unauthorized && refreshAccessTokenIfNeeded)
                 {
                     bool bNewToken = false;
                     try

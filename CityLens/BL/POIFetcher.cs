@@ -240,8 +240,7 @@ namespace Nokia.CityLens.BL
 
             var file = await sharedFolder.GetFileAsync(filePath);
             
-            IStorageFile storageFile = file as IStorageFile;
-            using (Stream stream = await storageFile.OpenStreamForReadAsync())
+            using (Stream stream = await file.OpenStreamForReadAsync())
             {
                 // The whole file is read into one buffer and decoded as UTF-8; the cast limits it
                 // to files under 2 GB.
