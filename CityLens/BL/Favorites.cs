@@ -556,8 +556,7 @@ namespace Nokia.CityLens.BL
                 return;
             }
 
-            DataModel.FavoritePlace favDescription = new DataModel.FavoritePlace();
-            favDescription = CreateFullFavoritePlace(poiItem);
+            DataModel.FavoritePlace favDescription = CreateFullFavoritePlace(poiItem);
             this.client.Register<DataModel.FavoritePlace>(favDescription, response =>
             {
                 if (response.Status == ScbeResponseStatus.Success)

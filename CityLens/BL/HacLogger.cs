@@ -562,9 +562,7 @@ HereKind: {3}
                     
                     geoCoder.ReverseGeoCode(coordinate);
 
-                    var result = await locationTcs.Task;
-
-                    return result;
+                    return await locationTcs.Task;
                 }
 
 #pragma warning restore 219

@@ -99,8 +99,7 @@ namespace Nokia.CityLens.BL
 		public static void LogMsg(string format, params object[] args)
 		{
 			// Formatting happens on the caller's thread, so a format error surfaces there.
-			string m = string.Format(format, args);
-			LogMsg(m);
+			LogMsg(string.Format(format, args));
 		}
 
 		[Conditional("DEBUG")]
@@ -248,7 +247,7 @@ namespace Nokia.CityLens.BL
 				while (m != null)
 				{
 
-					string ts = TimeStamp ? ts = m.TimeStamp.ToString() : string.Empty;
+					string ts = TimeStamp ? m.TimeStamp.ToString() : string.Empty;
 					var msg = ts + m.Msg;
 
 					if (connected)
