@@ -170,11 +170,9 @@ namespace Nokia.CityLens.BL
                 IsChinaVariant = App.IsChinaVariant()
             };
 
-            var reverseGeocodingService = new UserLocationService();
-            var here3RevGeocoder = new ReverseGeocodingService();
-            // Despite their names, reverseGeocodingService supplies the position and
-            // here3RevGeocoder the address.
-            var userLocationResolver = new UserLocationResolver<GeoCoordinate>(reverseGeocodingService, here3RevGeocoder);
+            var userLocationService = new UserLocationService();
+            var reverseGeocodingService = new ReverseGeocodingService();
+            var userLocationResolver = new UserLocationResolver<GeoCoordinate>(userLocationService, reverseGeocodingService);
 
             this.client = new Client(WriteKey, configuration, userLocationResolver);
 
@@ -526,7 +524,7 @@ HereKind: {3}
                     AR.Engine.CanonicalGeoAddress address = args.ReverseGeoAddress;
 
                     // Region is left empty; only country code and city come from the AR address.
-                    var him = new HERE.Analytics.Model.Location
+                    var location = new HERE.Analytics.Model.Location
                     {
                         ThreeLetterCountryCode = address.CountryCode,
                         Region = "",
@@ -537,7 +535,7 @@ HereKind: {3}
                     // the task.
                     if (!locationTcs.Task.IsCompleted)
                     {
-                        locationTcs.TrySetResult(him);
+                        locationTcs.TrySetResult(location);
                     }
                 };
 
