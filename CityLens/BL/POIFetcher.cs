@@ -143,8 +143,8 @@ namespace Nokia.CityLens.BL
                 try
                 {
                     Uri uri = new System.Uri("/CityLens;component/Data/famous_places2.json", UriKind.Relative);
-                    var s = Application.GetResourceStream(uri);
-                    StreamReader reader = new StreamReader(s.Stream);
+                    var resource = Application.GetResourceStream(uri);
+                    StreamReader reader = new StreamReader(resource.Stream);
                     data = reader.ReadToEnd();
                     reader.Close();
                 }
@@ -244,9 +244,9 @@ namespace Nokia.CityLens.BL
             {
                 // The whole file is read into one buffer and decoded as UTF-8; the cast limits it
                 // to files under 2 GB.
-                var data2 = new byte[stream.Length];
-                await stream.ReadAsync(data2, 0, (int)stream.Length);
-                return Encoding.UTF8.GetString(data2, 0, data2.Length);
+                var buffer = new byte[stream.Length];
+                await stream.ReadAsync(buffer, 0, (int)stream.Length);
+                return Encoding.UTF8.GetString(buffer, 0, buffer.Length);
             }
         }
         /// <summary>
@@ -348,7 +348,7 @@ namespace Nokia.CityLens.BL
                 = this.GetList<Categories>(typeof(Categories));
             WebRequest webRequest;
             HttpWebResponse webResponse = null;
-            Stream stremResponse = null;
+            Stream responseStream = null;
             NokiaPlacesContentProvider _contentProvider
                         = new NokiaPlacesContentProvider();
             try
@@ -385,9 +385,9 @@ namespace Nokia.CityLens.BL
                         // wait.
                         waitHandle.WaitOne();
                         webResponse = (HttpWebResponse)webRequest.EndGetResponse(result);
-                        stremResponse = webResponse.GetResponseStream();
+                        responseStream = webResponse.GetResponseStream();
 
-                        string decodedString = _contentProvider.Stream2String(stremResponse,webResponse.Headers);
+                        string decodedString = _contentProvider.Stream2String(responseStream,webResponse.Headers);
                         webResponse.Close();
                         waitHandle.Close();
                         AppSettings.SaveSetting(fetchCategory.ToString(), decodedString);
@@ -471,8 +471,8 @@ namespace Nokia.CityLens.BL
 
                 this.poiProvider.SetQueryDirectives(this.queryDirectives);
 
-                var parsedData = this.poiProvider.Stream2String(readStream,response.Headers);
-                Collection<ARItem> serverSide = this.poiProvider.Parse(parsedData);
+                var responseText = this.poiProvider.Stream2String(readStream,response.Headers);
+                Collection<ARItem> serverSide = this.poiProvider.Parse(responseText);
                 TotalBandwidthUtilization += this.poiProvider.ResponseString.Length;
 
                 var app = Application.Current as App;
