@@ -445,11 +445,11 @@ namespace Nokia.CityLens.BL
             {
                 if ((fav.placesId == null || !App.FavPlaceIds.ContainsKey(fav.placesId)))
                 {
-                    POIItem POIItem = CreatePOIItemFromFavorite(fav);
+                    POIItem poiItem = CreatePOIItemFromFavorite(fav);
 
-                    if (POIItem != null)
+                    if (poiItem != null)
                     {
-                        markers.Add(POIItem);
+                        markers.Add(poiItem);
                     }
                 }
             }
@@ -504,7 +504,7 @@ namespace Nokia.CityLens.BL
         private POIItem CreatePOIItemFromFavorite(DataModel.FavoritePlace fav)
         {
             string id = string.Empty;
-            POIItem POIItem = null;
+            POIItem poiItem = null;
             GeoCoordinate geoLocation = new GeoCoordinate();
             try
             {
@@ -524,22 +524,22 @@ namespace Nokia.CityLens.BL
                     App.FavPlaceIds.Add(id, fav.localId);
                 }
 
-                POIItem = new POIItem(fav.name, id, geoLocation);
-                POIItem.Distance = (int)arEngine.Location.GetDistanceTo(geoLocation);
-                POIItem.Address = (fav.location.address != null) ? fav.location.address.text : "";
-                POIItem.CategoryId = string.Empty;
+                poiItem = new POIItem(fav.name, id, geoLocation);
+                poiItem.Distance = (int)arEngine.Location.GetDistanceTo(geoLocation);
+                poiItem.Address = (fav.location.address != null) ? fav.location.address.text : "";
+                poiItem.CategoryId = string.Empty;
 
                 if ((fav.categories != null) && (fav.categories[0].categoryId != null))
-                    POIItem.CategoryId = fav.categories[0].categoryId;
+                    poiItem.CategoryId = fav.categories[0].categoryId;
 
-                POIItem.Icon = this.categoryIconHolder.GetIcon(POIItem.CategoryId);
+                poiItem.Icon = this.categoryIconHolder.GetIcon(poiItem.CategoryId);
             }
             catch
             {
                 //Something is wrong with the favorite place.
             }
 
-            return POIItem;
+            return poiItem;
         }
 
         /// <summary>
