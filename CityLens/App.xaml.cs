@@ -198,10 +198,10 @@ namespace Nokia.CityLens
             foreach (XAttribute attribute in XDocument.Load(GetResourceStream(file).Stream).Root.Elements().Attributes())
             {
                 string key = attribute.Parent.Name.LocalName + "_" + attribute.Name.LocalName;
-                bool flag;
+                bool boolValue;
                 if (AppSettings.GetSetting<object>(key) == null)
                 {
-                    AppSettings.SaveSetting<object>(key, bool.TryParse(attribute.Value, out flag) ? (object)flag : attribute.Value);
+                    AppSettings.SaveSetting<object>(key, bool.TryParse(attribute.Value, out boolValue) ? (object)boolValue : attribute.Value);
                 }
             }
 
@@ -303,9 +303,9 @@ namespace Nokia.CityLens
             public override Uri MapUri(Uri uri)
             {
                 string text = uri.OriginalString;
-                int token = text.IndexOf("fileToken=", StringComparison.Ordinal);
-                return text.StartsWith("/FileTypeAssociation", StringComparison.Ordinal) && token > 0
-                    ? new Uri("/UI/Category.xaml?FileToken=" + text.Substring(token + "fileToken=".Length), UriKind.Relative)
+                int tokenIndex = text.IndexOf("fileToken=", StringComparison.Ordinal);
+                return text.StartsWith("/FileTypeAssociation", StringComparison.Ordinal) && tokenIndex > 0
+                    ? new Uri("/UI/Category.xaml?FileToken=" + text.Substring(tokenIndex + "fileToken=".Length), UriKind.Relative)
                     : uri;
             }
         }
