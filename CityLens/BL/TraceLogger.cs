@@ -46,7 +46,7 @@ namespace Nokia.CityLens.BL
 		static AutoResetEvent clientDone = new AutoResetEvent(false);
 		static AutoResetEvent dataPending = new AutoResetEvent(false);
 		static List<TraceLoggerMessage> MsgList = new List<TraceLoggerMessage>();
-		bool TimeStamp;
+		bool showTimeStamp;
 
 		bool connected;
 		Socket socket;
@@ -146,7 +146,7 @@ namespace Nokia.CityLens.BL
 		internal static void ShowTimeStamp(bool addTimeStamp)
 		{
 			if (instance != null)
-				instance.TimeStamp = addTimeStamp;
+				instance.showTimeStamp = addTimeStamp;
 		}
 
 		private void backupPreviousLog()
@@ -247,7 +247,7 @@ namespace Nokia.CityLens.BL
 				while (m != null)
 				{
 
-					string ts = TimeStamp ? m.TimeStamp.ToString() : string.Empty;
+					string ts = showTimeStamp ? m.TimeStamp.ToString() : string.Empty;
 					var msg = ts + m.Msg;
 
 					if (connected)
