@@ -305,21 +305,21 @@ namespace Nokia.CityLens.BL
         /// changes between fetches.
         /// </summary>
         private static bool bearerLoggedFirstTime = false;
-        private static bool bearer;
+        private static bool isWiFiBearer;
         private void logBearer()
         {
             if (bearerLoggedFirstTime == false)
             {
-                bearer = DeviceNetworkInformation.IsWiFiEnabled;
-                HacLogger.DefaultInstance.LogEvent(HacLogger.NACLogEvent.Bearer, "IsCellular", (!bearer).ToString());
+                isWiFiBearer = DeviceNetworkInformation.IsWiFiEnabled;
+                HacLogger.DefaultInstance.LogEvent(HacLogger.NACLogEvent.Bearer, "IsCellular", (!isWiFiBearer).ToString());
                 bearerLoggedFirstTime = true;
             }
             else
             {
-                if (bearer != DeviceNetworkInformation.IsWiFiEnabled)
+                if (isWiFiBearer != DeviceNetworkInformation.IsWiFiEnabled)
                 {
-                    bearer = DeviceNetworkInformation.IsWiFiEnabled;
-                    HacLogger.DefaultInstance.LogEvent(HacLogger.NACLogEvent.Bearer, "IsCellular", (!bearer).ToString());
+                    isWiFiBearer = DeviceNetworkInformation.IsWiFiEnabled;
+                    HacLogger.DefaultInstance.LogEvent(HacLogger.NACLogEvent.Bearer, "IsCellular", (!isWiFiBearer).ToString());
                 }
             }
         }
