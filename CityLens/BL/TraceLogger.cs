@@ -46,7 +46,7 @@ namespace Nokia.CityLens.BL
 		static AutoResetEvent clientDone = new AutoResetEvent(false);
 		static AutoResetEvent dataPending = new AutoResetEvent(false);
 		static List<TraceLoggerMessage> MsgList = new List<TraceLoggerMessage>();
-		bool TimeStamp;
+		bool showTimeStamp;
 
 		bool connected;
 		Socket socket;
@@ -99,8 +99,7 @@ namespace Nokia.CityLens.BL
 		public static void LogMsg(string format, params object[] args)
 		{
 			// Formatting happens on the caller's thread, so a format error surfaces there.
-			string m = string.Format(format, args);
-			LogMsg(m);
+			LogMsg(string.Format(format, args));
 		}
 
 		[Conditional("DEBUG")]
@@ -147,7 +146,7 @@ namespace Nokia.CityLens.BL
 		internal static void ShowTimeStamp(bool addTimeStamp)
 		{
 			if (instance != null)
-				instance.TimeStamp = addTimeStamp;
+				instance.showTimeStamp = addTimeStamp;
 		}
 
 		private void backupPreviousLog()
@@ -248,7 +247,7 @@ namespace Nokia.CityLens.BL
 				while (m != null)
 				{
 
-					string ts = TimeStamp ? ts = m.TimeStamp.ToString() : string.Empty;
+					string ts = showTimeStamp ? m.TimeStamp.ToString() : string.Empty;
 					var msg = ts + m.Msg;
 
 					if (connected)
