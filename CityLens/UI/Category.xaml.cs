@@ -416,7 +416,7 @@ namespace Nokia.CityLens.UI
             var currentCol = 0;
             foreach (var cat in Utility.DefaultCategories.Keys)
             {
-                var selectedCategory = (Categories)cat;
+                var selectedCategory = cat;
                 var b = new Button();
                 // The name is built as "Category" + enum + "Button". categoryForCategoryBtnName
                 // and getCategoryButton both rely on this exact form. Renaming an enum value or

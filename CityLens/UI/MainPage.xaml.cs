@@ -291,7 +291,7 @@ namespace Nokia.CityLens.UI
             if (e != null)
             {
                 // Highlighting the new marker assumes the event's control is a POIItemControl.
-                lastTappedControl = e.control as POIItemControl;
+                lastTappedControl = e.control;
                 lastTappedControl.HighLightMe(true);
             }
             else
@@ -323,8 +323,8 @@ namespace Nokia.CityLens.UI
             {
                 lastTappedControl.HighLightMe(false);
             }
-            ((POIItemControl)e.control).HighLightMe(true);
-            lastTappedControl = (POIItemControl)e.control;
+            e.control.HighLightMe(true);
+            lastTappedControl = e.control;
 
             if (!(IsQPDCOpen))
             {
@@ -1351,7 +1351,7 @@ namespace Nokia.CityLens.UI
         private void MainPage_KeyUp(object sender, KeyEventArgs e)
         {
             // Platform key code 27 opens the category page.
-            if (((int)e.PlatformKeyCode) == 27)
+            if (e.PlatformKeyCode == 27)
             {
                 this.NavigationService.Navigate(new Uri("/UI/Category.xaml", UriKind.Relative));
             }
