@@ -417,92 +417,92 @@ namespace Nokia.CityLens.UI
             foreach (var cat in Utility.DefaultCategories.Keys)
             {
                 var selectedCategory = cat;
-                var b = new Button();
+                var button = new Button();
                 // The name is built as "Category" + enum + "Button". categoryForCategoryBtnName
                 // and getCategoryButton both rely on this exact form. Renaming an enum value or
                 // this pattern breaks click routing and pinned tiles.
-                b.Name = "Category" + selectedCategory + "Button";
-                b.BorderThickness = new Thickness(0.0);
+                button.Name = "Category" + selectedCategory + "Button";
+                button.BorderThickness = new Thickness(0.0);
 
                 // Setting default padding of some surrounding region around the icon
-                b.Padding = new Thickness(0.0);
+                button.Padding = new Thickness(0.0);
 
-                b.Width = b.Height = 172;
-                b.Margin = new Thickness(-7.0, -7, -5, -5);
-                b.Click += this.categoryButton_Click;
-                b.Hold += this.b_Hold;
-                this.addContextMenuWithMenuItems(b);
+                button.Width = button.Height = 172;
+                button.Margin = new Thickness(-7.0, -7, -5, -5);
+                button.Click += this.categoryButton_Click;
+                button.Hold += this.b_Hold;
+                this.addContextMenuWithMenuItems(button);
 
-                b.Projection = new PlaneProjection();
-                b.Projection.SetValue(PlaneProjection.CenterOfRotationYProperty, 1.0);
+                button.Projection = new PlaneProjection();
+                button.Projection.SetValue(PlaneProjection.CenterOfRotationYProperty, 1.0);
                 // Each tile gets its own PlaneProjection and TranslateTransform.
                 // AnimateButtonsOnClick animates their RotationX and Y, which would fail without
                 // these objects.
-                b.RenderTransform = new TranslateTransform();
+                button.RenderTransform = new TranslateTransform();
 
-                var g = new Grid();
-                g.Margin = new Thickness(0);
+                var grid = new Grid();
+                grid.Margin = new Thickness(0);
 
-                var i1 = new Image();
-                i1.Width = i1.Height = 148;
-                i1.Margin = new Thickness(0);
-                i1.Source = new BitmapImage(new Uri(Utility.categoryIconPath(selectedCategory, Utility.CategoryIconSize.Large), UriKind.Relative));
-                i1.HorizontalAlignment = HorizontalAlignment.Center;
-                i1.VerticalAlignment = VerticalAlignment.Center;
-                i1.Stretch = Stretch.Uniform;
+                var icon = new Image();
+                icon.Width = icon.Height = 148;
+                icon.Margin = new Thickness(0);
+                icon.Source = new BitmapImage(new Uri(Utility.categoryIconPath(selectedCategory, Utility.CategoryIconSize.Large), UriKind.Relative));
+                icon.HorizontalAlignment = HorizontalAlignment.Center;
+                icon.VerticalAlignment = VerticalAlignment.Center;
+                icon.Stretch = Stretch.Uniform;
 
-                var i2 = new Image();
+                var pin = new Image();
                 // The pin image must stay Children[1] of the grid. b_Hold and cm_Closed find it by
                 // that index.
-                i2.Name = selectedCategory + "Pin";
-                i2.Width = i2.Height = 43;
-                i2.Margin = new Thickness(0);
-                i2.Opacity = 0;
+                pin.Name = selectedCategory + "Pin";
+                pin.Width = pin.Height = 43;
+                pin.Margin = new Thickness(0);
+                pin.Opacity = 0;
                 if (Utility.IsDarkTheme(this.Resources))
                 {
-                    i2.Source = new BitmapImage(new Uri("/Data/dark_theme/Pin_DarkThemeWXGA.png", UriKind.Relative));
+                    pin.Source = new BitmapImage(new Uri("/Data/dark_theme/Pin_DarkThemeWXGA.png", UriKind.Relative));
                 }
                 else
                 {
-                    i2.Source = new BitmapImage(new Uri("/Data/light_theme/Pin_LightThemeWXGA.png", UriKind.Relative));
+                    pin.Source = new BitmapImage(new Uri("/Data/light_theme/Pin_LightThemeWXGA.png", UriKind.Relative));
                 }
 
                 // Tiles in the first column use a slightly smaller right offset for the pin, -8
                 // instead of -10.
                 if (currentCol == 0)
                 {
-                    i2.Margin = new Thickness(0, -11, -8, 0);
+                    pin.Margin = new Thickness(0, -11, -8, 0);
                 }
                 else
                 {
-                    i2.Margin = new Thickness(0, -11, -10, 0);
+                    pin.Margin = new Thickness(0, -11, -10, 0);
                 }
 
-                i2.HorizontalAlignment = HorizontalAlignment.Right;
-                i2.VerticalAlignment = VerticalAlignment.Top;
+                pin.HorizontalAlignment = HorizontalAlignment.Right;
+                pin.VerticalAlignment = VerticalAlignment.Top;
 
-                var l = new TextBlock();
-                l.HorizontalAlignment = HorizontalAlignment.Left;
-                l.VerticalAlignment = VerticalAlignment.Bottom;
-                l.Margin = new Thickness(10, 0, 1, 6);
+                var label = new TextBlock();
+                label.HorizontalAlignment = HorizontalAlignment.Left;
+                label.VerticalAlignment = VerticalAlignment.Bottom;
+                label.Margin = new Thickness(10, 0, 1, 6);
 
-                l.Foreground = new SolidColorBrush(Colors.White);
+                label.Foreground = new SolidColorBrush(Colors.White);
 
-                l.Style = (Style)Application.Current.Resources["PhoneTextNormalStyle"];
-                l.FontFamily = new FontFamily("Segoe WP Semibold");
-                l.FontSize = (double)Application.Current.Resources["PhoneFontSizeNormal"];
-                l.Text = labelForCategory(selectedCategory);
+                label.Style = (Style)Application.Current.Resources["PhoneTextNormalStyle"];
+                label.FontFamily = new FontFamily("Segoe WP Semibold");
+                label.FontSize = (double)Application.Current.Resources["PhoneFontSizeNormal"];
+                label.Text = labelForCategory(selectedCategory);
 
-                g.Children.Add(i1);
-                g.Children.Add(i2);
-                g.Children.Add(l);
+                grid.Children.Add(icon);
+                grid.Children.Add(pin);
+                grid.Children.Add(label);
 
-                b.Content = g;
+                button.Content = grid;
 
-                b.SetValue(Grid.ColumnProperty, currentCol);
-                b.SetValue(Grid.RowProperty, currentRow);
+                button.SetValue(Grid.ColumnProperty, currentCol);
+                button.SetValue(Grid.RowProperty, currentRow);
 
-                this.CategoryGrid.Children.Add(b);
+                this.CategoryGrid.Children.Add(button);
 
                 // Tiles fill row by row across the 4 columns. For example, the 5th category goes
                 // to row 1, column 0. The grid defines only 3 rows, so a 13th category would fall
@@ -523,8 +523,8 @@ namespace Nokia.CityLens.UI
         private void b_Hold(object sender, System.Windows.Input.GestureEventArgs e)
         {
             // Index 1 is the pin image added second in buildCategoryGrid.
-            var canvas = ((sender as Button).Content as Grid).Children[1] as Image;
-            canvas.Opacity = 1;
+            var pin = ((sender as Button).Content as Grid).Children[1] as Image;
+            pin.Opacity = 1;
         }
 
         /// <summary>
