@@ -430,7 +430,7 @@ namespace Nokia.CityLens.UI
                 button.Width = button.Height = 172;
                 button.Margin = new Thickness(-7.0, -7, -5, -5);
                 button.Click += this.categoryButton_Click;
-                button.Hold += this.b_Hold;
+                button.Hold += this.categoryButton_Hold;
                 this.addContextMenuWithMenuItems(button);
 
                 button.Projection = new PlaneProjection();
@@ -452,7 +452,7 @@ namespace Nokia.CityLens.UI
                 icon.Stretch = Stretch.Uniform;
 
                 var pin = new Image();
-                // The pin image must stay Children[1] of the grid. b_Hold and cm_Closed find it by
+                // The pin image must stay Children[1] of the grid. categoryButton_Hold and cm_Closed find it by
                 // that index.
                 pin.Name = selectedCategory + "Pin";
                 pin.Width = pin.Height = 43;
@@ -520,7 +520,7 @@ namespace Nokia.CityLens.UI
         /// </summary>
         /// <param name="sender">sender</param>
         /// <param name="e">e</param>
-        private void b_Hold(object sender, System.Windows.Input.GestureEventArgs e)
+        private void categoryButton_Hold(object sender, System.Windows.Input.GestureEventArgs e)
         {
             // Index 1 is the pin image added second in buildCategoryGrid.
             var pin = ((sender as Button).Content as Grid).Children[1] as Image;
