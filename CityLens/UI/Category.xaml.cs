@@ -208,7 +208,6 @@ namespace Nokia.CityLens.UI
                 if (this.secondaryTileSearch)
                 {
                     // handle secondary tile navigations
-                    var category = App.SelectedCategory;
                     PhoneApplicationFrame phoneApplicationFrame = Application.Current.RootVisual as PhoneApplicationFrame;
                     if (phoneApplicationFrame != null)
                     {

@@ -68,7 +68,7 @@ namespace Nokia.CityLens.UI
         private async void LaunchMaps()
         {
             var uri = new Uri("explore-maps://v2.2/explore/places/?mode=ar");
-            var success = await Launcher.LaunchUriAsync(uri);
+            await Launcher.LaunchUriAsync(uri);
         }
     }
 }

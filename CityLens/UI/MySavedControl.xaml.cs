@@ -121,9 +121,8 @@ namespace Nokia.CityLens.UI
         }
         private ShellTile FindTile(String partOfUri)
         {
-            ShellTile t1 = ShellTile.ActiveTiles
+            return ShellTile.ActiveTiles
                 .FirstOrDefault(tile => tile.NavigationUri.ToString().EndsWith("?" + partOfUri));
-            return t1;
         }
     }
     public class MySavedSearchItem
