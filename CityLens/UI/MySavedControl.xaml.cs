@@ -80,8 +80,8 @@ namespace Nokia.CityLens.UI
         {
             // The handler is attached to this control itself, so the sender is always a
             // MySavedControl.
-            MySavedControl myListBox = (MySavedControl)sender;
-            MySavedSearchItem selectedItem = (MySavedSearchItem)myListBox.MySavedList.SelectedItem;
+            MySavedControl savedControl = (MySavedControl)sender;
+            MySavedSearchItem selectedItem = (MySavedSearchItem)savedControl.MySavedList.SelectedItem;
             // Tapping outside any item leaves no selection; nothing happens then.
             if (selectedItem == null)
             {

@@ -102,15 +102,15 @@ namespace Nokia.CityLens.UI
         /// </summary>
         private string Star(double rating, int position)
         {
-            string path = "/CityLens;component/Data/light_theme/light_theme_full_star.png";
-            string path2 = "/CityLens;component/Data/dark_theme/dark_theme_full_star.png";
+            string lightThemeStarPath = "/CityLens;component/Data/light_theme/light_theme_full_star.png";
+            string darkThemeStarPath = "/CityLens;component/Data/dark_theme/dark_theme_full_star.png";
             if (rating >= position)
             {
-                return path;
+                return lightThemeStarPath;
             }
             else
             {
-                return path2;
+                return darkThemeStarPath;
             }
         }
 
