@@ -589,11 +589,11 @@ namespace Nokia.CityLens.UI
         {
             CustomContextMenu menu = (CustomContextMenu)sender;
             CustomMenuItem item1 = (CustomMenuItem)menu.Items[0];
-            string tileName = (string)item1.Tag;
+            string btnName = (string)item1.Tag;
 
             // The result can be null if the grid was rebuilt while the menu was open. In that case
             // nothing is hidden.
-            Button categoryBtn = this.getCategoryButton(tileName);
+            Button categoryBtn = this.getCategoryButton(btnName);
 
             if (categoryBtn != null)
             {
@@ -605,15 +605,15 @@ namespace Nokia.CityLens.UI
         /// <summary>
         /// Obtain button object with the given button name from grid
         /// </summary>
-        /// <param name="categoryName">given category name button</param>
+        /// <param name="btnName">given category name button</param>
         /// <returns>button for matching category name</returns>
-        private Button getCategoryButton(string categoryName)
+        private Button getCategoryButton(string btnName)
         {
-            foreach (Button c in this.CategoryGrid.Children)
+            foreach (Button button in this.CategoryGrid.Children)
             {
-                if (c.Name == categoryName)
+                if (button.Name == btnName)
                 {
-                    return c;
+                    return button;
                 }
             }
 
