@@ -1114,7 +1114,7 @@ namespace Nokia.CityLens.UI
             if (arEngine.DeviceOrientation == PageOrientation.PortraitUp || arEngine.DeviceOrientation == PageOrientation.PortraitDown)
             {
                 // Portrait is allowed only while the message box is requested, so the system box
-                // follows how the device is held. Line 1130 restores landscape right after.
+                // follows how the device is held. The last line restores landscape right after.
                 SupportedOrientations = SupportedPageOrientation.Portrait;
             }
             // An empty title means the caller used the default, which is replaced with the generic
