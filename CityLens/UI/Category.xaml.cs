@@ -534,10 +534,10 @@ namespace Nokia.CityLens.UI
         {
             var menu = new CustomContextMenu();
             // The Tag holds the button name, so cm_Closed can find the button again.
-            var item1 = new CustomMenuItem() { Header = "Pin To Start", Tag = categoryBtn.Name };
-            item1.Click += this.pinToStart_Click;
+            var pinToStartItem = new CustomMenuItem() { Header = "Pin To Start", Tag = categoryBtn.Name };
+            pinToStartItem.Click += this.pinToStart_Click;
 
-            menu.Items.Add(item1);
+            menu.Items.Add(pinToStartItem);
 
             CustomContextMenuService.SetContextMenu(categoryBtn, menu);
             menu.Closed += this.cm_Closed;
@@ -588,8 +588,8 @@ namespace Nokia.CityLens.UI
         private void cm_Closed(object sender, RoutedEventArgs e)
         {
             CustomContextMenu menu = (CustomContextMenu)sender;
-            CustomMenuItem item1 = (CustomMenuItem)menu.Items[0];
-            string btnName = (string)item1.Tag;
+            CustomMenuItem pinToStartItem = (CustomMenuItem)menu.Items[0];
+            string btnName = (string)pinToStartItem.Tag;
 
             // The result can be null if the grid was rebuilt while the menu was open. In that case
             // nothing is hidden.
