@@ -80,8 +80,8 @@ namespace Nokia.CityLens.UI
         {
             // The handler is attached to this control itself, so the sender is always a
             // MySavedControl.
-            MySavedControl myListBox = (MySavedControl)sender;
-            MySavedSearchItem selectedItem = (MySavedSearchItem)myListBox.MySavedList.SelectedItem;
+            MySavedControl savedControl = (MySavedControl)sender;
+            MySavedSearchItem selectedItem = (MySavedSearchItem)savedControl.MySavedList.SelectedItem;
             // Tapping outside any item leaves no selection; nothing happens then.
             if (selectedItem == null)
             {
@@ -121,9 +121,8 @@ namespace Nokia.CityLens.UI
         }
         private ShellTile FindTile(String partOfUri)
         {
-            ShellTile t1 = ShellTile.ActiveTiles
+            return ShellTile.ActiveTiles
                 .FirstOrDefault(tile => tile.NavigationUri.ToString().EndsWith("?" + partOfUri));
-            return t1;
         }
     }
     public class MySavedSearchItem
