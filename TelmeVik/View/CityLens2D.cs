@@ -57,24 +57,24 @@ namespace TelmeVik.View
         /// Backing delegate for ClusterTap. It is raised with the nearest member's control when a
         /// cluster fans out, and with null when it folds back.
         /// </summary>
-        private event ClusterTouchEventHandler bv;
+        private event ClusterTouchEventHandler clusterTap;
         /// <summary>
         /// Occurs when the user taps on a cluster.
         /// </summary>
         public event ClusterTouchEventHandler ClusterTap
         {
-            add { this.bv = (ClusterTouchEventHandler)System.Delegate.Combine(this.bv, value); }
+            add { this.clusterTap = (ClusterTouchEventHandler)System.Delegate.Combine(this.clusterTap, value); }
             // Lock-free removal: retry until no other thread has swapped the delegate between the
             // read and the exchange, so a concurrent add or remove is not lost.
             remove
             {
-                ClusterTouchEventHandler a = this.bv;
+                ClusterTouchEventHandler a = this.clusterTap;
                 ClusterTouchEventHandler b;
                 do
                 {
                     b = a;
                     ClusterTouchEventHandler c = (ClusterTouchEventHandler)System.Delegate.Remove(b, value);
-                    a = System.Threading.Interlocked.CompareExchange<ClusterTouchEventHandler>(ref this.bv, c, b);
+                    a = System.Threading.Interlocked.CompareExchange<ClusterTouchEventHandler>(ref this.clusterTap, c, b);
                 }
                 while ((object)a != (object)b);
             }
@@ -84,25 +84,25 @@ namespace TelmeVik.View
         /// Backing delegate for ViewChanged. It is raised with the new State after every switch
         /// between inAR, inTransition and inMap.
         /// </summary>
-        private event ViewChangeHandler bw;
+        private event ViewChangeHandler viewChanged;
         /// <summary>
         /// Event when the logical viewing state of CityLens changes
         /// </summary>
         /// <param name="state">Current logical state of the view</param>
         public event ViewChangeHandler ViewChanged
         {
-            add { this.bw = (ViewChangeHandler)System.Delegate.Combine(this.bw, value); }
+            add { this.viewChanged = (ViewChangeHandler)System.Delegate.Combine(this.viewChanged, value); }
             // Same compare-and-swap retry loop as ClusterTap, so removal stays correct when
             // subscribers change at the same time.
             remove
             {
-                ViewChangeHandler a = this.bw;
+                ViewChangeHandler a = this.viewChanged;
                 ViewChangeHandler b;
                 do
                 {
                     b = a;
                     ViewChangeHandler c = (ViewChangeHandler)System.Delegate.Remove(b, value);
-                    a = System.Threading.Interlocked.CompareExchange<ViewChangeHandler>(ref this.bw, c, b);
+                    a = System.Threading.Interlocked.CompareExchange<ViewChangeHandler>(ref this.viewChanged, c, b);
                 }
                 while ((object)a != (object)b);
             }
@@ -872,9 +872,9 @@ namespace TelmeVik.View
             lastState = State.inTransition;
             this.mapAnimationInProgress = false;
             Render2D();
-            if(this.bw != null)
+            if(this.viewChanged != null)
             {
-                bw(currentState);
+                viewChanged(currentState);
             }
         }
 
@@ -2036,15 +2036,15 @@ namespace TelmeVik.View
             {
                 selPoi = this.transitionControls[Id].Item;
                 this.lastTappedControl = this.transitionControls[Id];
-                if (this.ca != null)
-                    this.ca(selPoi, null);
+                if (this.mapItemOpen != null)
+                    this.mapItemOpen(selPoi, null);
             }
             else if (this.lvControls.ContainsKey(Id))
             {
                 selPoi = lvControls[Id].Item;
                 this.lastTappedControl = lvControls[Id];
-                if (this.ca != null)
-                    this.ca(selPoi, new ItemEventArgs(selPoi, this.lvControls[Id]));
+                if (this.mapItemOpen != null)
+                    this.mapItemOpen(selPoi, new ItemEventArgs(selPoi, this.lvControls[Id]));
             }
         }
 
@@ -2058,14 +2058,14 @@ namespace TelmeVik.View
             if (this.lvControls.ContainsKey(Id))
             {
                 selPoi = this.lvControls[Id].Item;
-                if(this.bz != null)
-                    this.bz(selPoi, new ItemEventArgs(selPoi, this.lvControls[Id]));
+                if(this.mapItemSelect != null)
+                    this.mapItemSelect(selPoi, new ItemEventArgs(selPoi, this.lvControls[Id]));
             }
             else if (this.transitionControls.ContainsKey(Id))
             {
                 selPoi = this.transitionControls[Id].Item;
-                if (this.bz != null)
-                    this.bz(selPoi, new ItemEventArgs(selPoi, this.transitionControls[Id]));    
+                if (this.mapItemSelect != null)
+                    this.mapItemSelect(selPoi, new ItemEventArgs(selPoi, this.transitionControls[Id]));    
             }
         }
 
@@ -2163,9 +2163,9 @@ namespace TelmeVik.View
             this.lastClusterControl.Visibility = Visibility.Visible;
 
             // lastTappedControl is only updated when someone listens to ClusterTap.
-            if (this.bv != null)
+            if (this.clusterTap != null)
             {
-                bv(this, nearestControl);
+                clusterTap(this, nearestControl);
                 lastTappedControl = nearestControl;
             }
         }
@@ -2248,9 +2248,9 @@ namespace TelmeVik.View
             timer.Tick += new EventHandler(DisableClusterView);
             timer.Start();
 
-            if (bv != null)
+            if (clusterTap != null)
             {
-                this.bv(this, null);
+                this.clusterTap(this, null);
             }
         }
 
@@ -2598,9 +2598,9 @@ namespace TelmeVik.View
                             }
                             this.lastState = State.inTransition;
                             this.mapAnimationInProgress = false;
-                            if (this.bw != null)
+                            if (this.viewChanged != null)
                             {
-                                this.bw(this.currentState);
+                                this.viewChanged(this.currentState);
                             }
                         }                        
                     }
@@ -2633,9 +2633,9 @@ namespace TelmeVik.View
                             this.currentState = State.inMap;
                             ShowPoiMarkers();
                             (mapContainer.mapGrid.Projection as PlaneProjection).RotationX = 0;
-                            if (this.bw != null)
+                            if (this.viewChanged != null)
                             {
-                                this.bw(State.inMap);
+                                this.viewChanged(State.inMap);
                             }
                             this.Render2D();
                         }
@@ -2644,9 +2644,9 @@ namespace TelmeVik.View
                             this.mapManager.JumpToBoundingBox();
                             this.lastState = State.inAR;
                             this.currentState = State.inTransition;
-                            if (this.bw != null)
+                            if (this.viewChanged != null)
                             {
-                                this.bw(State.inTransition);
+                                this.viewChanged(State.inTransition);
                             }
                             this.AddTransitionControls();
                             this.Render2D();
@@ -2664,9 +2664,9 @@ namespace TelmeVik.View
                     if (lastState == default(State))
                     {
                         this.currentState = State.inAR;
-                        if (this.bw != null)
+                        if (this.viewChanged != null)
                         {
-                            this.bw(State.inAR);
+                            this.viewChanged(State.inAR);
                         }
                         this.Render2D();
                     }
@@ -2674,9 +2674,9 @@ namespace TelmeVik.View
                     {
                         this.lastState = State.inMap;
                         this.currentState = State.inTransition;
-                        if (this.bw != null)
+                        if (this.viewChanged != null)
                         {
-                            this.bw(State.inTransition);
+                            this.viewChanged(State.inTransition);
                         }
                         this.Render2D();
                     }
@@ -2807,9 +2807,9 @@ namespace TelmeVik.View
             {
                 lvItem = tempHotSpot.Item;
                 this.lastTappedControl = tempHotSpot;
-                if (this.bx != null)
+                if (this.itemSelect != null)
                 {
-                    bx(lvItem, new ItemEventArgs(lvItem, tempHotSpot));
+                    itemSelect(lvItem, new ItemEventArgs(lvItem, tempHotSpot));
                 }
                 e.Handled = true;
             }
@@ -2829,7 +2829,7 @@ namespace TelmeVik.View
         }
         
         #region IViewHandlers
-        private event EventHandler<ItemEventArgs> bx;
+        private event EventHandler<ItemEventArgs> itemSelect;
         /// <summary>
         /// Event for Item selection
         /// </summary>
@@ -2837,16 +2837,16 @@ namespace TelmeVik.View
         /// <param name="e">Item event argument</param>
         public event EventHandler<ItemEventArgs> ItemSelect
         {
-            add { bx = (EventHandler<ItemEventArgs>)Delegate.Combine(bx, value); }
+            add { itemSelect = (EventHandler<ItemEventArgs>)Delegate.Combine(itemSelect, value); }
             remove
             {
-                EventHandler<ItemEventArgs> comparand = bx;
+                EventHandler<ItemEventArgs> comparand = itemSelect;
                 EventHandler<ItemEventArgs> comparand2;
                 do
                 {
                     comparand2 = comparand;
                     EventHandler<ItemEventArgs> value2 = (EventHandler<ItemEventArgs>)Delegate.Remove(comparand2, value);
-                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref bx, value2, comparand2);
+                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref itemSelect, value2, comparand2);
                 }
                 while ((object)comparand != comparand2);
             }
@@ -2858,54 +2858,54 @@ namespace TelmeVik.View
         public void RemoveItemSelectHandlers()
         {
             // Each handler is removed through the accessor, so the compare-and-swap logic applies.
-            if (this.bx != null)
+            if (this.itemSelect != null)
             {
-                foreach (Delegate d in bx.GetInvocationList())
+                foreach (Delegate d in itemSelect.GetInvocationList())
                 {
                     this.ItemSelect -= (EventHandler<ItemEventArgs>)d;
                 }
             }
         }
 
-        private event EventHandler<ItemEventArgs> bz;
+        private event EventHandler<ItemEventArgs> mapItemSelect;
         /// <summary>
         /// Event for item selection from Map view
         /// </summary>
         /// <param name="e">Item event argument</param>
         public event EventHandler<ItemEventArgs> MapItemSelect
         {
-            add { bz = (EventHandler<ItemEventArgs>)Delegate.Combine(bz, value); }
+            add { mapItemSelect = (EventHandler<ItemEventArgs>)Delegate.Combine(mapItemSelect, value); }
             remove
             {
-                EventHandler<ItemEventArgs> comparand = bz;
+                EventHandler<ItemEventArgs> comparand = mapItemSelect;
                 EventHandler<ItemEventArgs> comparand2;
                 do
                 {
                     comparand2 = comparand;
                     EventHandler<ItemEventArgs> value2 = (EventHandler<ItemEventArgs>)Delegate.Remove(comparand2, value);
-                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref bz, value2, comparand2);
+                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref mapItemSelect, value2, comparand2);
                 }
                 while ((object)comparand != comparand2);
             }
         }
 
-        private event EventHandler<ItemEventArgs> ca;
+        private event EventHandler<ItemEventArgs> mapItemOpen;
         /// <summary>
         /// Event for opening of POI item in Map view
         /// </summary>
         /// <param name="e">Item event argument</param>
         public event EventHandler<ItemEventArgs> MapItemOpen
         {
-            add { ca = (EventHandler<ItemEventArgs>)Delegate.Combine(ca, value); }
+            add { mapItemOpen = (EventHandler<ItemEventArgs>)Delegate.Combine(mapItemOpen, value); }
             remove
             {
-                EventHandler<ItemEventArgs> comparand = ca;
+                EventHandler<ItemEventArgs> comparand = mapItemOpen;
                 EventHandler<ItemEventArgs> comparand2;
                 do
                 {
                     comparand2 = comparand;
                     EventHandler<ItemEventArgs> value2 = (EventHandler<ItemEventArgs>)Delegate.Remove(comparand2, value);
-                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref ca, value2, comparand2);
+                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref mapItemOpen, value2, comparand2);
                 }
                 while ((object)comparand != comparand2);
             }
@@ -2916,9 +2916,9 @@ namespace TelmeVik.View
         /// </summary>
         public void RemoveMapItemSelectHandlers()
         {
-            if (this.bz != null)
+            if (this.mapItemSelect != null)
             {
-                foreach (Delegate d in bz.GetInvocationList())
+                foreach (Delegate d in mapItemSelect.GetInvocationList())
                 {
                     this.MapItemSelect -= (EventHandler<ItemEventArgs>)d;
                 }
