@@ -68,15 +68,15 @@ namespace TelmeVik.View
             // read and the exchange, so a concurrent add or remove is not lost.
             remove
             {
-                ClusterTouchEventHandler a = this.clusterTap;
-                ClusterTouchEventHandler b;
+                ClusterTouchEventHandler comparand = this.clusterTap;
+                ClusterTouchEventHandler comparand2;
                 do
                 {
-                    b = a;
-                    ClusterTouchEventHandler c = (ClusterTouchEventHandler)System.Delegate.Remove(b, value);
-                    a = System.Threading.Interlocked.CompareExchange<ClusterTouchEventHandler>(ref this.clusterTap, c, b);
+                    comparand2 = comparand;
+                    ClusterTouchEventHandler value2 = (ClusterTouchEventHandler)System.Delegate.Remove(comparand2, value);
+                    comparand = System.Threading.Interlocked.CompareExchange<ClusterTouchEventHandler>(ref this.clusterTap, value2, comparand2);
                 }
-                while ((object)a != (object)b);
+                while ((object)comparand != (object)comparand2);
             }
         }
 
@@ -96,15 +96,15 @@ namespace TelmeVik.View
             // subscribers change at the same time.
             remove
             {
-                ViewChangeHandler a = this.viewChanged;
-                ViewChangeHandler b;
+                ViewChangeHandler comparand = this.viewChanged;
+                ViewChangeHandler comparand2;
                 do
                 {
-                    b = a;
-                    ViewChangeHandler c = (ViewChangeHandler)System.Delegate.Remove(b, value);
-                    a = System.Threading.Interlocked.CompareExchange<ViewChangeHandler>(ref this.viewChanged, c, b);
+                    comparand2 = comparand;
+                    ViewChangeHandler value2 = (ViewChangeHandler)System.Delegate.Remove(comparand2, value);
+                    comparand = System.Threading.Interlocked.CompareExchange<ViewChangeHandler>(ref this.viewChanged, value2, comparand2);
                 }
-                while ((object)a != (object)b);
+                while ((object)comparand != (object)comparand2);
             }
         }
 
