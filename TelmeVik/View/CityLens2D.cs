@@ -261,10 +261,10 @@ namespace TelmeVik.View
         private float HorizontalcameraAngle = 1.143f;
         private float VerticalcameraAngle = 0.8098f;
         /// <summary>
-        /// Despite the name, this holds pixels per degree: view width divided by the horizontal
+        /// Pixels per degree: view width divided by the horizontal
         /// view angle in degrees. At 800 px and 1.143 rad (about 65.5 degrees), this is about 12.2.
         /// </summary>
-        private float degreePerPixel;
+        private float pixelsPerDegree;
         private double cameraFocalLengthInPixels;
         private Vector2 cameraFocalCenter;
         /// <summary>
@@ -349,10 +349,10 @@ namespace TelmeVik.View
             this.poiWidthAngle = new int[6];
             // Convert each pixel width to degrees and add the overlap buffer. Example at about
             // 12.2 px/degree: 240 / 12.2 -> 19, plus 4 gives 23 degrees; 171 / 12.2 -> 14, plus 4
-            // gives 18. This must run after FindViewFinderDimensions has set degreePerPixel.
+            // gives 18. This must run after FindViewFinderDimensions has set pixelsPerDegree.
             for (int i = 0; i < numberOfBands; i++)
             {
-                this.poiWidthAngle[i] = (int)(this.poiWidthinPixel[i] / this.degreePerPixel) + this.overlapBuffer;
+                this.poiWidthAngle[i] = (int)(this.poiWidthinPixel[i] / this.pixelsPerDegree) + this.overlapBuffer;
             }
 
             this.lastClusterControlY = 0;
@@ -462,13 +462,13 @@ namespace TelmeVik.View
                 float angleFromPlane;
                 if (x < this.cameraAngleEnd)
                 {
-                    angleFromPlane = x * this.degreePerPixel;
+                    angleFromPlane = x * this.pixelsPerDegree;
                 }
                 else
                 {
                     // Bearings past 180 are folded to a negative angle left of centre.
                     x = 360 - x;
-                    angleFromPlane = x * this.degreePerPixel * -1;
+                    angleFromPlane = x * this.pixelsPerDegree * -1;
                 }
                 return ((this.viewFinderWidth / 2) + angleFromPlane) - (this.poiWidth / 2);
             }
@@ -2949,7 +2949,7 @@ namespace TelmeVik.View
                         this.viewFinderWidth = (Application.Current.RootVisual == null) ? 800 : (int)Application.Current.RootVisual.RenderSize.Height;
                         this.viewFinderHeight = (Application.Current.RootVisual == null) ? 480 : (int)Application.Current.RootVisual.RenderSize.Width;
                         this.fov = HorizontalcameraAngle * ((float)viewFinderHeight / (float)viewFinderWidth);
-                        this.degreePerPixel = this.viewFinderWidth / ((float)MathHelper.ToDegrees(this.HorizontalcameraAngle));
+                        this.pixelsPerDegree = this.viewFinderWidth / ((float)MathHelper.ToDegrees(this.HorizontalcameraAngle));
                         break;
                     }
                 case PageOrientation.Portrait:
@@ -2959,7 +2959,7 @@ namespace TelmeVik.View
                         this.viewFinderWidth = (Application.Current.RootVisual == null) ? 480 : (int)Application.Current.RootVisual.RenderSize.Width;
                         this.viewFinderHeight = (Application.Current.RootVisual == null) ? 800 : (int)Application.Current.RootVisual.RenderSize.Height;
                         this.fov = VerticalcameraAngle * ((float)viewFinderHeight / (float)viewFinderWidth);
-                        this.degreePerPixel = this.viewFinderHeight / ((float)MathHelper.ToDegrees(this.VerticalcameraAngle));
+                        this.pixelsPerDegree = this.viewFinderHeight / ((float)MathHelper.ToDegrees(this.VerticalcameraAngle));
                         break;
                     }
             }
