@@ -87,7 +87,7 @@ namespace TelmeVik.View
                     return;
                 }
 
-                var popup = ((FrameworkElement)alert).Parent as System.Windows.Controls.Primitives.Popup;
+                var popup = alert.Parent as System.Windows.Controls.Primitives.Popup;
 
                 if (popup == null)
                 {
@@ -96,7 +96,7 @@ namespace TelmeVik.View
 
                 if (calibrationState == CalibrationState.Uncalibrated && !popup.IsOpen)
                 {
-                    var mapControl = ((FrameworkElement)popup).Parent as FrameworkElement;
+                    var mapControl = popup.Parent as FrameworkElement;
 
                     // A zero size means the parent has no layout yet, so the popup stays closed
                     // until a later change.
@@ -104,8 +104,8 @@ namespace TelmeVik.View
                     {
                         // Centres the alert in the popup's parent, e.g. 480x800 with a 400x200
                         // alert gives offsets 40 and 300.
-                        popup.HorizontalOffset = (mapControl.ActualWidth - ((FrameworkElement)alert).Width) / 2;
-                        popup.VerticalOffset = (mapControl.ActualHeight - ((FrameworkElement)alert).Height) / 2;
+                        popup.HorizontalOffset = (mapControl.ActualWidth - alert.Width) / 2;
+                        popup.VerticalOffset = (mapControl.ActualHeight - alert.Height) / 2;
                         popup.IsOpen = true;
                     }
                 }

@@ -594,7 +594,7 @@ namespace TelmeVik.View
                         {
                             // In AR, labels more than one label width past either edge are
                             // collapsed.
-                            if ((screenPosition.X < -controlWidth) || (screenPosition.X > ((double)this.ActualWidth + controlWidth)))
+                            if ((screenPosition.X < -controlWidth) || (screenPosition.X > (this.ActualWidth + controlWidth)))
                             {
                                 control.ChangeVisibility(Visibility.Collapsed, false);
                                 continue;
@@ -622,18 +622,18 @@ namespace TelmeVik.View
                                 // During a transition a label is hidden when its map point is off
                                 // the sides or below the bottom of the view by more than half a
                                 // label.
-                                if ((poiScreenPoint.X < -controlWidth) || (poiScreenPoint.X > ((double)this.ActualWidth + controlWidth)) || (poiScreenPoint.Y > (((double)this.ActualHeight) + (control.RenderSize.Height / 2))))
+                                if ((poiScreenPoint.X < -controlWidth) || (poiScreenPoint.X > (this.ActualWidth + controlWidth)) || (poiScreenPoint.Y > (this.ActualHeight + (control.RenderSize.Height / 2))))
                                 {
                                     control.ChangeVisibility(Visibility.Collapsed, false);
                                     continue;
                                 }
                             }
 
-                            if (currentState == State.inTransition && (poiScreenPoint.X > 0) && (poiScreenPoint.X < ((double)this.ActualWidth)))
+                            if (currentState == State.inTransition && (poiScreenPoint.X > 0) && (poiScreenPoint.X < this.ActualWidth))
                             {
                                 control.ChangeVisibility(Visibility.Visible, false);
                             }
-                            else if ((screenPosition.X + controlWidth > 0) && (screenPosition.X - controlWidth < ((double)this.ActualWidth)))
+                            else if ((screenPosition.X + controlWidth > 0) && (screenPosition.X - controlWidth < this.ActualWidth))
                             {
                                 // Right after an occlusion setting change, labels fade in with the
                                 // animated variant, once; Render2D resets IsOcclusionTransition at
@@ -714,7 +714,7 @@ namespace TelmeVik.View
                                 // it jumps.
                                 if ((isFirstRenderingOfLayout) && (control.RenderTransform is CompositeTransform))
                                 {
-                                    control.AnimateToNewLayout(controlRenderTransform as CompositeTransform, this.arStoryboard, this.lastState == State.inTransition);
+                                    control.AnimateToNewLayout(controlRenderTransform, this.arStoryboard, this.lastState == State.inTransition);
                                 }
                                 else
                                 {
@@ -767,7 +767,7 @@ namespace TelmeVik.View
                         {
                             control.ChangeVisibility(Visibility.Collapsed, false);
                         }
-                        else if ((screenPosition.X < -controlWidth) || (screenPosition.X > ((double)this.ActualWidth + controlWidth)))
+                        else if ((screenPosition.X < -controlWidth) || (screenPosition.X > (this.ActualWidth + controlWidth)))
                         {
                             control.ChangeVisibility(Visibility.Collapsed, false);
                         }
@@ -777,7 +777,7 @@ namespace TelmeVik.View
                         }
                         else
                         {
-                            if ((screenPosition.X > -controlWidth) && (screenPosition.X < ((double)this.ActualWidth + controlWidth)))
+                            if ((screenPosition.X > -controlWidth) && (screenPosition.X < (this.ActualWidth + controlWidth)))
                             {
                                 if(IsOcclusionTransition)
                                 {
@@ -1931,9 +1931,9 @@ namespace TelmeVik.View
             int topBandDistance = (int)(minCalcDistance * 0.25);
             int fifthBandDistance = (int)(minCalcDistance * 0.50);
             int fourthBandDistance = (int)(minCalcDistance * 0.75);
-            int thirdBandDistance = (int)(minCalcDistance);
+            int thirdBandDistance = minCalcDistance;
             // single step difference to the nearest is to retain POIs to second closest to nearest
-            int secondBandDistance = (int)(minCalcDistance + (items[items.Count - 1].Distance - items[0].Distance)) / 2;
+            int secondBandDistance = (minCalcDistance + (items[items.Count - 1].Distance - items[0].Distance)) / 2;
 
             // comparing the distance of POIs from nearest and setting up the YBand accordingly
             for (int i = 0; i < items.Count; i++)
@@ -2949,7 +2949,7 @@ namespace TelmeVik.View
                         this.viewFinderWidth = (Application.Current.RootVisual == null) ? 800 : (int)Application.Current.RootVisual.RenderSize.Height;
                         this.viewFinderHeight = (Application.Current.RootVisual == null) ? 480 : (int)Application.Current.RootVisual.RenderSize.Width;
                         this.fov = HorizontalcameraAngle * ((float)viewFinderHeight / (float)viewFinderWidth);
-                        this.pixelsPerDegree = this.viewFinderWidth / ((float)MathHelper.ToDegrees(this.HorizontalcameraAngle));
+                        this.pixelsPerDegree = this.viewFinderWidth / MathHelper.ToDegrees(this.HorizontalcameraAngle);
                         break;
                     }
                 case PageOrientation.Portrait:
@@ -2959,7 +2959,7 @@ namespace TelmeVik.View
                         this.viewFinderWidth = (Application.Current.RootVisual == null) ? 480 : (int)Application.Current.RootVisual.RenderSize.Width;
                         this.viewFinderHeight = (Application.Current.RootVisual == null) ? 800 : (int)Application.Current.RootVisual.RenderSize.Height;
                         this.fov = VerticalcameraAngle * ((float)viewFinderHeight / (float)viewFinderWidth);
-                        this.pixelsPerDegree = this.viewFinderHeight / ((float)MathHelper.ToDegrees(this.VerticalcameraAngle));
+                        this.pixelsPerDegree = this.viewFinderHeight / MathHelper.ToDegrees(this.VerticalcameraAngle);
                         break;
                     }
             }

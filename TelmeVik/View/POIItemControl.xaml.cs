@@ -187,16 +187,16 @@ namespace TelmeVik.View
 
             if (oldTransform != null)
             {
-                Storyboard.SetTarget(this.scaleX, (DependencyObject)oldTransform);
+                Storyboard.SetTarget(this.scaleX, oldTransform);
                 this.scaleX.To = newTransform.ScaleX;
 
-                Storyboard.SetTarget(this.scaleY, (DependencyObject)oldTransform);
+                Storyboard.SetTarget(this.scaleY, oldTransform);
                 this.scaleY.To = newTransform.ScaleY;
 
-                Storyboard.SetTarget(this.translateX, (DependencyObject)oldTransform);
+                Storyboard.SetTarget(this.translateX, oldTransform);
                 this.translateX.To = newTransform.TranslateX;
 
-                Storyboard.SetTarget(this.translateY, (DependencyObject)oldTransform);
+                Storyboard.SetTarget(this.translateY, oldTransform);
                 this.translateY.To = newTransform.TranslateY;
 
                 if (fromTransition)
@@ -225,19 +225,19 @@ namespace TelmeVik.View
 
             if (oldTransform != null)
             {
-                Storyboard.SetTarget(this.tscaleX, (DependencyObject)oldTransform);
+                Storyboard.SetTarget(this.tscaleX, oldTransform);
                 this.tscaleX.To = newTransform.ScaleX;
                 this.tscaleX.Duration = duration;
 
-                Storyboard.SetTarget(this.tscaleY, (DependencyObject)oldTransform);
+                Storyboard.SetTarget(this.tscaleY, oldTransform);
                 this.tscaleY.To = newTransform.ScaleY;
                 this.tscaleY.Duration = duration;
 
-                Storyboard.SetTarget(this.ttranslateX, (DependencyObject)oldTransform);
+                Storyboard.SetTarget(this.ttranslateX, oldTransform);
                 this.ttranslateX.To = newTransform.TranslateX;
                 this.ttranslateX.Duration = duration;
 
-                Storyboard.SetTarget(this.ttranslateY, (DependencyObject)oldTransform);
+                Storyboard.SetTarget(this.ttranslateY, oldTransform);
                 this.ttranslateY.To = newTransform.TranslateY;
                 this.ttranslateY.Duration = duration;
                 
