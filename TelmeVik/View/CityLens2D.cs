@@ -1816,9 +1816,7 @@ namespace TelmeVik.View
 
         private double GetYCoordinate(ARItem lvItem)
         {
-            double yCoordinate = 0;
-            yCoordinate = GetYCordinate2D(lvItem.Distance);
-            return yCoordinate;
+            return GetYCordinate2D(lvItem.Distance);
         }
 
         private CompositeTransform Copy(CompositeTransform existingTransform)
@@ -2116,10 +2114,9 @@ namespace TelmeVik.View
 
             foreach (POIItem poiItem in this.lastClusterControl.Source.POIItems)
             {
-                POIItem tempPoiItem = poiItem;
-                String id = tempPoiItem.Id;
+                String id = poiItem.Id;
 
-                POIItemControl tempControl = new POIItemControl(tempPoiItem);
+                POIItemControl tempControl = new POIItemControl(poiItem);
 
                 // Members are shown at the fourth-band scale, matching the scaled size used when
                 // slots are computed.
@@ -2145,9 +2142,9 @@ namespace TelmeVik.View
 
                 // The nearest member is reported to ClusterTap. With <=, the last of equally near
                 // members wins.
-                if (tempPoiItem.Distance <= closestItemDistance)
+                if (poiItem.Distance <= closestItemDistance)
                 {
-                    closestItemDistance = tempPoiItem.Distance;
+                    closestItemDistance = poiItem.Distance;
                     nearestControl = tempControl;
                 }
 

@@ -67,9 +67,7 @@ namespace TelmeVik.View
         /// </summary>
         private void reset() 
         {
-            string title = this.Item.Title;
-
-            this.title.Text = title;
+            this.title.Text = this.Item.Title;
             this.distanceInMeters = this.Item.Distance;
             this.distance.DataContext = this.Item;
             string icon = this.Item.Icon;
