@@ -2190,25 +2190,25 @@ namespace TelmeVik.View
                 this.spokes.Add(spoke);
                 this.Children.Add(spoke);
 
-                DoubleAnimation a = new DoubleAnimation();
-                DoubleAnimation a2 = new DoubleAnimation();
-                a.Duration = this.animationDuration;
-                a2.Duration = this.animationDuration;
+                DoubleAnimation x2Animation = new DoubleAnimation();
+                DoubleAnimation y2Animation = new DoubleAnimation();
+                x2Animation.Duration = this.animationDuration;
+                y2Animation.Duration = this.animationDuration;
 
                 Storyboard storyBoard = new Storyboard();
                 storyBoard.Duration = this.animationDuration;
-                storyBoard.Children.Add(a);
-                storyBoard.Children.Add(a2);
+                storyBoard.Children.Add(x2Animation);
+                storyBoard.Children.Add(y2Animation);
 
-                Storyboard.SetTarget(a, spoke);
-                Storyboard.SetTarget(a2, spoke);
-                Storyboard.SetTargetProperty(a, new PropertyPath("(X2)"));
-                Storyboard.SetTargetProperty(a2, new PropertyPath("(Y2)"));
+                Storyboard.SetTarget(x2Animation, spoke);
+                Storyboard.SetTarget(y2Animation, spoke);
+                Storyboard.SetTargetProperty(x2Animation, new PropertyPath("(X2)"));
+                Storyboard.SetTargetProperty(y2Animation, new PropertyPath("(Y2)"));
 
                 // Slots are top-left corners. Half the unscaled label size is added to reach the
                 // label's middle.
-                a.To = this.clusterPOICordinates[i].X + this.poiWidth / 2;
-                a2.To = this.clusterPOICordinates[i].Y + this.poiHeight / 2;
+                x2Animation.To = this.clusterPOICordinates[i].X + this.poiWidth / 2;
+                y2Animation.To = this.clusterPOICordinates[i].Y + this.poiHeight / 2;
                 storyBoard.Begin();
 
                 i++;
@@ -2296,23 +2296,23 @@ namespace TelmeVik.View
         /// </summary>
         private void AnimateCluster(POIItemControl poiControl, double toX, double toY)
         {
-            DoubleAnimation a = new DoubleAnimation();
-            DoubleAnimation b = new DoubleAnimation();
-            a.Duration = this.animationDuration;
-            b.Duration = this.animationDuration;
+            DoubleAnimation leftAnimation = new DoubleAnimation();
+            DoubleAnimation topAnimation = new DoubleAnimation();
+            leftAnimation.Duration = this.animationDuration;
+            topAnimation.Duration = this.animationDuration;
 
             Storyboard storyBoard = new Storyboard();
             storyBoard.Duration = this.animationDuration;
-            storyBoard.Children.Add(a);
-            storyBoard.Children.Add(b);
+            storyBoard.Children.Add(leftAnimation);
+            storyBoard.Children.Add(topAnimation);
 
-            Storyboard.SetTarget(a, poiControl);
-            Storyboard.SetTarget(b, poiControl);
-            Storyboard.SetTargetProperty(a, new PropertyPath("(Canvas.Left)"));
-            Storyboard.SetTargetProperty(b, new PropertyPath("(Canvas.Top)"));
+            Storyboard.SetTarget(leftAnimation, poiControl);
+            Storyboard.SetTarget(topAnimation, poiControl);
+            Storyboard.SetTargetProperty(leftAnimation, new PropertyPath("(Canvas.Left)"));
+            Storyboard.SetTargetProperty(topAnimation, new PropertyPath("(Canvas.Top)"));
 
-            a.To = toX;
-            b.To = toY;
+            leftAnimation.To = toX;
+            topAnimation.To = toY;
             storyBoard.Begin();
         }
 
