@@ -336,7 +336,7 @@ namespace TelmeVik.View
         public void CameraView2D()
         {
             /*populate deltaX for items with different Ys*/
-            this.poiWidthinPixel = new int[6];
+            this.poiWidthinPixel = new int[numberOfBands];
             // Each band's pixel width is poiWidth scaled. With poiWidth 240: bottom and second
             // 240, third 216, fourth 192, fifth and top 171 (integer truncation).
             this.poiWidthinPixel[bottomBandIndex] = (int)(this.poiWidth * bottomBandScaleFactor);
@@ -346,7 +346,7 @@ namespace TelmeVik.View
             this.poiWidthinPixel[fifthBandIndex] = (int)(this.poiWidth * fifthBandScaleFactor);
             this.poiWidthinPixel[topBandIndex] = (int)(this.poiWidth * topBandScaleFactor);
 
-            this.poiWidthAngle = new int[6];
+            this.poiWidthAngle = new int[numberOfBands];
             // Convert each pixel width to degrees and add the overlap buffer. Example at about
             // 12.2 px/degree: 240 / 12.2 -> 19, plus 4 gives 23 degrees; 171 / 12.2 -> 14, plus 4
             // gives 18. This must run after FindViewFinderDimensions has set pixelsPerDegree.
