@@ -1314,14 +1314,14 @@ namespace TelmeVik.View
             }
 
             /*calculate left POI overlap to determine if need to move/remove poi*/
-            float tempPoiEndPoint = band[curIndx].Azimuth;
+            float azimuth = band[curIndx].Azimuth;
             // poiWidthAngle / 2 is integer division, so a 23 degree width gives a half-width of
             // 11. Example: current 100, left neighbour 90: left end 101 and current start 89 give
             // leftOverlap 12.
-            float tempPoiStartPoint = tempPoiEndPoint - (((float)(this.poiWidthAngle[bandIndx] / 2)));
-            float tempPoiEndPoint2 = tempPoiEndPoint + (((float)(this.poiWidthAngle[bandIndx] / 2)));
-            tempPoiEndPoint = band[leftIndx].Azimuth;
-            float leftPoiEndPoint = tempPoiEndPoint + (((float)(this.poiWidthAngle[bandIndx] / 2)));
+            float tempPoiStartPoint = azimuth - (((float)(this.poiWidthAngle[bandIndx] / 2)));
+            float tempPoiEndPoint = azimuth + (((float)(this.poiWidthAngle[bandIndx] / 2)));
+            azimuth = band[leftIndx].Azimuth;
+            float leftPoiEndPoint = azimuth + (((float)(this.poiWidthAngle[bandIndx] / 2)));
             if (curIndx == 0)
             {
                 // The first item's left neighbour is the last one, seen across north, so it is
@@ -1329,15 +1329,15 @@ namespace TelmeVik.View
                 // start -6, overlap 12.
                 leftPoiEndPoint = leftPoiEndPoint - 360;
             }
-            tempPoiEndPoint = band[rightIndx].Azimuth;
-            float rightPoiStartPoint = tempPoiEndPoint - ((this.poiWidthAngle[bandIndx] / 2));
+            azimuth = band[rightIndx].Azimuth;
+            float rightPoiStartPoint = azimuth - ((this.poiWidthAngle[bandIndx] / 2));
             if (curIndx == band.Count - 1)
             {
                 // Mirror of the wrap above for the last item's right neighbour.
                 rightPoiStartPoint = rightPoiStartPoint + 360;
             }
             leftOverlap = leftPoiEndPoint - tempPoiStartPoint;
-            rightOverlap = tempPoiEndPoint2 - rightPoiStartPoint;
+            rightOverlap = tempPoiEndPoint - rightPoiStartPoint;
         }
 
         /// <summary>
