@@ -323,7 +323,7 @@ namespace TelmeVik.Model
             // Azimuth. The world location must be computed first because Heading2D reads it.
             // Azimuth: 0 is north and 90 is east; a degree of longitude is cos(latitude) of one of latitude.
             azimuth = Canonical_Angle(MathHelper.ToDegrees((float)Math.Atan2((GeoLocation.Longitude - fromLocation.Longitude) * Math.Cos(fromLocation.Latitude * Math.PI / 180.0), GeoLocation.Latitude - fromLocation.Latitude)));
-            Heading2D = Canonical_Angle(MathHelper.ToDegrees((float)Math.Atan2((double)worldLocation.X, (double)worldLocation.Y)));
+            Heading2D = Canonical_Angle(MathHelper.ToDegrees((float)Math.Atan2(worldLocation.X, worldLocation.Y)));
         }
         /// <summary>
         /// Inputs come from Atan2 in degrees, so they are in [-180,180]. One adjustment maps them
