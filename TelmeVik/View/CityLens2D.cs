@@ -1926,34 +1926,34 @@ namespace TelmeVik.View
             int minCalcDistance = meanDistance - items[0].Distance;
 
             // Dividing the above obtained difference in quarters to obtain the maximum distance for the respective layers
-            int topBandDistance = (int)(minCalcDistance * 0.25);
-            int fifthBandDistance = (int)(minCalcDistance * 0.50);
-            int fourthBandDistance = (int)(minCalcDistance * 0.75);
-            int thirdBandDistance = minCalcDistance;
+            int bottomBandDistance = (int)(minCalcDistance * 0.25);
+            int secondBandDistance = (int)(minCalcDistance * 0.50);
+            int thirdBandDistance = (int)(minCalcDistance * 0.75);
+            int fourthBandDistance = minCalcDistance;
             // single step difference to the nearest is to retain POIs to second closest to nearest
-            int secondBandDistance = (minCalcDistance + (items[items.Count - 1].Distance - items[0].Distance)) / 2;
+            int fifthBandDistance = (minCalcDistance + (items[items.Count - 1].Distance - items[0].Distance)) / 2;
 
             // comparing the distance of POIs from nearest and setting up the YBand accordingly
             for (int i = 0; i < items.Count; i++)
             {
                 int distance = items[i].Distance - items[0].Distance;
-                if (distance <= topBandDistance)
+                if (distance <= bottomBandDistance)
                 {
                     items[i].YBand = bottomYBandValue;
                 }
-                else if (distance <= fifthBandDistance)
+                else if (distance <= secondBandDistance)
                 {
                     items[i].YBand = secondYBandValue;
                 }
-                else if (distance <= fourthBandDistance)
+                else if (distance <= thirdBandDistance)
                 {
                     items[i].YBand = thirdYBandValue;
                 }
-                else if (distance <= thirdBandDistance)
+                else if (distance <= fourthBandDistance)
                 {
                     items[i].YBand = fourthYBandValue;
                 }
-                else if (distance <= secondBandDistance)
+                else if (distance <= fifthBandDistance)
                 {
                     items[i].YBand = fifthYBandValue;
                 }
