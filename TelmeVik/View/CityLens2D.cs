@@ -57,26 +57,26 @@ namespace TelmeVik.View
         /// Backing delegate for ClusterTap. It is raised with the nearest member's control when a
         /// cluster fans out, and with null when it folds back.
         /// </summary>
-        private event ClusterTouchEventHandler bv;
+        private event ClusterTouchEventHandler clusterTap;
         /// <summary>
         /// Occurs when the user taps on a cluster.
         /// </summary>
         public event ClusterTouchEventHandler ClusterTap
         {
-            add { this.bv = (ClusterTouchEventHandler)System.Delegate.Combine(this.bv, value); }
+            add { this.clusterTap = (ClusterTouchEventHandler)System.Delegate.Combine(this.clusterTap, value); }
             // Lock-free removal: retry until no other thread has swapped the delegate between the
             // read and the exchange, so a concurrent add or remove is not lost.
             remove
             {
-                ClusterTouchEventHandler a = this.bv;
-                ClusterTouchEventHandler b;
+                ClusterTouchEventHandler comparand = this.clusterTap;
+                ClusterTouchEventHandler comparand2;
                 do
                 {
-                    b = a;
-                    ClusterTouchEventHandler c = (ClusterTouchEventHandler)System.Delegate.Remove(b, value);
-                    a = System.Threading.Interlocked.CompareExchange<ClusterTouchEventHandler>(ref this.bv, c, b);
+                    comparand2 = comparand;
+                    ClusterTouchEventHandler value2 = (ClusterTouchEventHandler)System.Delegate.Remove(comparand2, value);
+                    comparand = System.Threading.Interlocked.CompareExchange<ClusterTouchEventHandler>(ref this.clusterTap, value2, comparand2);
                 }
-                while ((object)a != (object)b);
+                while ((object)comparand != (object)comparand2);
             }
         }
 
@@ -84,27 +84,27 @@ namespace TelmeVik.View
         /// Backing delegate for ViewChanged. It is raised with the new State after every switch
         /// between inAR, inTransition and inMap.
         /// </summary>
-        private event ViewChangeHandler bw;
+        private event ViewChangeHandler viewChanged;
         /// <summary>
         /// Event when the logical viewing state of CityLens changes
         /// </summary>
         /// <param name="state">Current logical state of the view</param>
         public event ViewChangeHandler ViewChanged
         {
-            add { this.bw = (ViewChangeHandler)System.Delegate.Combine(this.bw, value); }
+            add { this.viewChanged = (ViewChangeHandler)System.Delegate.Combine(this.viewChanged, value); }
             // Same compare-and-swap retry loop as ClusterTap, so removal stays correct when
             // subscribers change at the same time.
             remove
             {
-                ViewChangeHandler a = this.bw;
-                ViewChangeHandler b;
+                ViewChangeHandler comparand = this.viewChanged;
+                ViewChangeHandler comparand2;
                 do
                 {
-                    b = a;
-                    ViewChangeHandler c = (ViewChangeHandler)System.Delegate.Remove(b, value);
-                    a = System.Threading.Interlocked.CompareExchange<ViewChangeHandler>(ref this.bw, c, b);
+                    comparand2 = comparand;
+                    ViewChangeHandler value2 = (ViewChangeHandler)System.Delegate.Remove(comparand2, value);
+                    comparand = System.Threading.Interlocked.CompareExchange<ViewChangeHandler>(ref this.viewChanged, value2, comparand2);
                 }
-                while ((object)a != (object)b);
+                while ((object)comparand != (object)comparand2);
             }
         }
 
@@ -261,10 +261,10 @@ namespace TelmeVik.View
         private float HorizontalcameraAngle = 1.143f;
         private float VerticalcameraAngle = 0.8098f;
         /// <summary>
-        /// Despite the name, this holds pixels per degree: view width divided by the horizontal
+        /// Pixels per degree: view width divided by the horizontal
         /// view angle in degrees. At 800 px and 1.143 rad (about 65.5 degrees), this is about 12.2.
         /// </summary>
-        private float degreePerPixel;
+        private float pixelsPerDegree;
         private double cameraFocalLengthInPixels;
         private Vector2 cameraFocalCenter;
         /// <summary>
@@ -336,7 +336,7 @@ namespace TelmeVik.View
         public void CameraView2D()
         {
             /*populate deltaX for items with different Ys*/
-            this.poiWidthinPixel = new int[6];
+            this.poiWidthinPixel = new int[numberOfBands];
             // Each band's pixel width is poiWidth scaled. With poiWidth 240: bottom and second
             // 240, third 216, fourth 192, fifth and top 171 (integer truncation).
             this.poiWidthinPixel[bottomBandIndex] = (int)(this.poiWidth * bottomBandScaleFactor);
@@ -346,13 +346,13 @@ namespace TelmeVik.View
             this.poiWidthinPixel[fifthBandIndex] = (int)(this.poiWidth * fifthBandScaleFactor);
             this.poiWidthinPixel[topBandIndex] = (int)(this.poiWidth * topBandScaleFactor);
 
-            this.poiWidthAngle = new int[6];
+            this.poiWidthAngle = new int[numberOfBands];
             // Convert each pixel width to degrees and add the overlap buffer. Example at about
             // 12.2 px/degree: 240 / 12.2 -> 19, plus 4 gives 23 degrees; 171 / 12.2 -> 14, plus 4
-            // gives 18. This must run after FindViewFinderDimensions has set degreePerPixel.
+            // gives 18. This must run after FindViewFinderDimensions has set pixelsPerDegree.
             for (int i = 0; i < numberOfBands; i++)
             {
-                this.poiWidthAngle[i] = (int)(this.poiWidthinPixel[i] / this.degreePerPixel) + this.overlapBuffer;
+                this.poiWidthAngle[i] = (int)(this.poiWidthinPixel[i] / this.pixelsPerDegree) + this.overlapBuffer;
             }
 
             this.lastClusterControlY = 0;
@@ -462,13 +462,13 @@ namespace TelmeVik.View
                 float angleFromPlane;
                 if (x < this.cameraAngleEnd)
                 {
-                    angleFromPlane = x * this.degreePerPixel;
+                    angleFromPlane = x * this.pixelsPerDegree;
                 }
                 else
                 {
                     // Bearings past 180 are folded to a negative angle left of centre.
                     x = 360 - x;
-                    angleFromPlane = x * this.degreePerPixel * -1;
+                    angleFromPlane = x * this.pixelsPerDegree * -1;
                 }
                 return ((this.viewFinderWidth / 2) + angleFromPlane) - (this.poiWidth / 2);
             }
@@ -594,7 +594,7 @@ namespace TelmeVik.View
                         {
                             // In AR, labels more than one label width past either edge are
                             // collapsed.
-                            if ((screenPosition.X < -controlWidth) || (screenPosition.X > ((double)this.ActualWidth + controlWidth)))
+                            if ((screenPosition.X < -controlWidth) || (screenPosition.X > (this.ActualWidth + controlWidth)))
                             {
                                 control.ChangeVisibility(Visibility.Collapsed, false);
                                 continue;
@@ -622,18 +622,18 @@ namespace TelmeVik.View
                                 // During a transition a label is hidden when its map point is off
                                 // the sides or below the bottom of the view by more than half a
                                 // label.
-                                if ((poiScreenPoint.X < -controlWidth) || (poiScreenPoint.X > ((double)this.ActualWidth + controlWidth)) || (poiScreenPoint.Y > (((double)this.ActualHeight) + (control.RenderSize.Height / 2))))
+                                if ((poiScreenPoint.X < -controlWidth) || (poiScreenPoint.X > (this.ActualWidth + controlWidth)) || (poiScreenPoint.Y > (this.ActualHeight + (control.RenderSize.Height / 2))))
                                 {
                                     control.ChangeVisibility(Visibility.Collapsed, false);
                                     continue;
                                 }
                             }
 
-                            if (currentState == State.inTransition && (poiScreenPoint.X > 0) && (poiScreenPoint.X < ((double)this.ActualWidth)))
+                            if (currentState == State.inTransition && (poiScreenPoint.X > 0) && (poiScreenPoint.X < this.ActualWidth))
                             {
                                 control.ChangeVisibility(Visibility.Visible, false);
                             }
-                            else if ((screenPosition.X + controlWidth > 0) && (screenPosition.X - controlWidth < ((double)this.ActualWidth)))
+                            else if ((screenPosition.X + controlWidth > 0) && (screenPosition.X - controlWidth < this.ActualWidth))
                             {
                                 // Right after an occlusion setting change, labels fade in with the
                                 // animated variant, once; Render2D resets IsOcclusionTransition at
@@ -714,7 +714,7 @@ namespace TelmeVik.View
                                 // it jumps.
                                 if ((isFirstRenderingOfLayout) && (control.RenderTransform is CompositeTransform))
                                 {
-                                    control.AnimateToNewLayout(controlRenderTransform as CompositeTransform, this.arStoryboard, this.lastState == State.inTransition);
+                                    control.AnimateToNewLayout(controlRenderTransform, this.arStoryboard, this.lastState == State.inTransition);
                                 }
                                 else
                                 {
@@ -767,7 +767,7 @@ namespace TelmeVik.View
                         {
                             control.ChangeVisibility(Visibility.Collapsed, false);
                         }
-                        else if ((screenPosition.X < -controlWidth) || (screenPosition.X > ((double)this.ActualWidth + controlWidth)))
+                        else if ((screenPosition.X < -controlWidth) || (screenPosition.X > (this.ActualWidth + controlWidth)))
                         {
                             control.ChangeVisibility(Visibility.Collapsed, false);
                         }
@@ -777,7 +777,7 @@ namespace TelmeVik.View
                         }
                         else
                         {
-                            if ((screenPosition.X > -controlWidth) && (screenPosition.X < ((double)this.ActualWidth + controlWidth)))
+                            if ((screenPosition.X > -controlWidth) && (screenPosition.X < (this.ActualWidth + controlWidth)))
                             {
                                 if(IsOcclusionTransition)
                                 {
@@ -872,9 +872,9 @@ namespace TelmeVik.View
             lastState = State.inTransition;
             this.mapAnimationInProgress = false;
             Render2D();
-            if(this.bw != null)
+            if(this.viewChanged != null)
             {
-                bw(currentState);
+                viewChanged(currentState);
             }
         }
 
@@ -1314,14 +1314,14 @@ namespace TelmeVik.View
             }
 
             /*calculate left POI overlap to determine if need to move/remove poi*/
-            float tempPoiEndPoint = band[curIndx].Azimuth;
+            float azimuth = band[curIndx].Azimuth;
             // poiWidthAngle / 2 is integer division, so a 23 degree width gives a half-width of
             // 11. Example: current 100, left neighbour 90: left end 101 and current start 89 give
             // leftOverlap 12.
-            float tempPoiStartPoint = tempPoiEndPoint - (((float)(this.poiWidthAngle[bandIndx] / 2)));
-            float tempPoiEndPoint2 = tempPoiEndPoint + (((float)(this.poiWidthAngle[bandIndx] / 2)));
-            tempPoiEndPoint = band[leftIndx].Azimuth;
-            float leftPoiEndPoint = tempPoiEndPoint + (((float)(this.poiWidthAngle[bandIndx] / 2)));
+            float tempPoiStartPoint = azimuth - (((float)(this.poiWidthAngle[bandIndx] / 2)));
+            float tempPoiEndPoint = azimuth + (((float)(this.poiWidthAngle[bandIndx] / 2)));
+            azimuth = band[leftIndx].Azimuth;
+            float leftPoiEndPoint = azimuth + (((float)(this.poiWidthAngle[bandIndx] / 2)));
             if (curIndx == 0)
             {
                 // The first item's left neighbour is the last one, seen across north, so it is
@@ -1329,15 +1329,15 @@ namespace TelmeVik.View
                 // start -6, overlap 12.
                 leftPoiEndPoint = leftPoiEndPoint - 360;
             }
-            tempPoiEndPoint = band[rightIndx].Azimuth;
-            float rightPoiStartPoint = tempPoiEndPoint - ((this.poiWidthAngle[bandIndx] / 2));
+            azimuth = band[rightIndx].Azimuth;
+            float rightPoiStartPoint = azimuth - ((this.poiWidthAngle[bandIndx] / 2));
             if (curIndx == band.Count - 1)
             {
                 // Mirror of the wrap above for the last item's right neighbour.
                 rightPoiStartPoint = rightPoiStartPoint + 360;
             }
             leftOverlap = leftPoiEndPoint - tempPoiStartPoint;
-            rightOverlap = tempPoiEndPoint2 - rightPoiStartPoint;
+            rightOverlap = tempPoiEndPoint - rightPoiStartPoint;
         }
 
         /// <summary>
@@ -1816,9 +1816,7 @@ namespace TelmeVik.View
 
         private double GetYCoordinate(ARItem lvItem)
         {
-            double yCoordinate = 0;
-            yCoordinate = GetYCordinate2D(lvItem.Distance);
-            return yCoordinate;
+            return GetYCordinate2D(lvItem.Distance);
         }
 
         private CompositeTransform Copy(CompositeTransform existingTransform)
@@ -1928,34 +1926,34 @@ namespace TelmeVik.View
             int minCalcDistance = meanDistance - items[0].Distance;
 
             // Dividing the above obtained difference in quarters to obtain the maximum distance for the respective layers
-            int topBandDistance = (int)(minCalcDistance * 0.25);
-            int fifthBandDistance = (int)(minCalcDistance * 0.50);
-            int fourthBandDistance = (int)(minCalcDistance * 0.75);
-            int thirdBandDistance = (int)(minCalcDistance);
+            int bottomBandDistance = (int)(minCalcDistance * 0.25);
+            int secondBandDistance = (int)(minCalcDistance * 0.50);
+            int thirdBandDistance = (int)(minCalcDistance * 0.75);
+            int fourthBandDistance = minCalcDistance;
             // single step difference to the nearest is to retain POIs to second closest to nearest
-            int secondBandDistance = (int)(minCalcDistance + (items[items.Count - 1].Distance - items[0].Distance)) / 2;
+            int fifthBandDistance = (minCalcDistance + (items[items.Count - 1].Distance - items[0].Distance)) / 2;
 
             // comparing the distance of POIs from nearest and setting up the YBand accordingly
             for (int i = 0; i < items.Count; i++)
             {
                 int distance = items[i].Distance - items[0].Distance;
-                if (distance <= topBandDistance)
+                if (distance <= bottomBandDistance)
                 {
                     items[i].YBand = bottomYBandValue;
                 }
-                else if (distance <= fifthBandDistance)
+                else if (distance <= secondBandDistance)
                 {
                     items[i].YBand = secondYBandValue;
                 }
-                else if (distance <= fourthBandDistance)
+                else if (distance <= thirdBandDistance)
                 {
                     items[i].YBand = thirdYBandValue;
                 }
-                else if (distance <= thirdBandDistance)
+                else if (distance <= fourthBandDistance)
                 {
                     items[i].YBand = fourthYBandValue;
                 }
-                else if (distance <= secondBandDistance)
+                else if (distance <= fifthBandDistance)
                 {
                     items[i].YBand = fifthYBandValue;
                 }
@@ -2036,15 +2034,15 @@ namespace TelmeVik.View
             {
                 selPoi = this.transitionControls[Id].Item;
                 this.lastTappedControl = this.transitionControls[Id];
-                if (this.ca != null)
-                    this.ca(selPoi, null);
+                if (this.mapItemOpen != null)
+                    this.mapItemOpen(selPoi, null);
             }
             else if (this.lvControls.ContainsKey(Id))
             {
                 selPoi = lvControls[Id].Item;
                 this.lastTappedControl = lvControls[Id];
-                if (this.ca != null)
-                    this.ca(selPoi, new ItemEventArgs(selPoi, this.lvControls[Id]));
+                if (this.mapItemOpen != null)
+                    this.mapItemOpen(selPoi, new ItemEventArgs(selPoi, this.lvControls[Id]));
             }
         }
 
@@ -2058,14 +2056,14 @@ namespace TelmeVik.View
             if (this.lvControls.ContainsKey(Id))
             {
                 selPoi = this.lvControls[Id].Item;
-                if(this.bz != null)
-                    this.bz(selPoi, new ItemEventArgs(selPoi, this.lvControls[Id]));
+                if(this.mapItemSelect != null)
+                    this.mapItemSelect(selPoi, new ItemEventArgs(selPoi, this.lvControls[Id]));
             }
             else if (this.transitionControls.ContainsKey(Id))
             {
                 selPoi = this.transitionControls[Id].Item;
-                if (this.bz != null)
-                    this.bz(selPoi, new ItemEventArgs(selPoi, this.transitionControls[Id]));    
+                if (this.mapItemSelect != null)
+                    this.mapItemSelect(selPoi, new ItemEventArgs(selPoi, this.transitionControls[Id]));    
             }
         }
 
@@ -2116,10 +2114,9 @@ namespace TelmeVik.View
 
             foreach (POIItem poiItem in this.lastClusterControl.Source.POIItems)
             {
-                POIItem tempPoiItem = poiItem;
-                String id = tempPoiItem.Id;
+                String id = poiItem.Id;
 
-                POIItemControl tempControl = new POIItemControl(tempPoiItem);
+                POIItemControl tempControl = new POIItemControl(poiItem);
 
                 // Members are shown at the fourth-band scale, matching the scaled size used when
                 // slots are computed.
@@ -2145,9 +2142,9 @@ namespace TelmeVik.View
 
                 // The nearest member is reported to ClusterTap. With <=, the last of equally near
                 // members wins.
-                if (tempPoiItem.Distance <= closestItemDistance)
+                if (poiItem.Distance <= closestItemDistance)
                 {
-                    closestItemDistance = tempPoiItem.Distance;
+                    closestItemDistance = poiItem.Distance;
                     nearestControl = tempControl;
                 }
 
@@ -2163,9 +2160,9 @@ namespace TelmeVik.View
             this.lastClusterControl.Visibility = Visibility.Visible;
 
             // lastTappedControl is only updated when someone listens to ClusterTap.
-            if (this.bv != null)
+            if (this.clusterTap != null)
             {
-                bv(this, nearestControl);
+                clusterTap(this, nearestControl);
                 lastTappedControl = nearestControl;
             }
         }
@@ -2193,25 +2190,25 @@ namespace TelmeVik.View
                 this.spokes.Add(spoke);
                 this.Children.Add(spoke);
 
-                DoubleAnimation a = new DoubleAnimation();
-                DoubleAnimation a2 = new DoubleAnimation();
-                a.Duration = this.animationDuration;
-                a2.Duration = this.animationDuration;
+                DoubleAnimation x2Animation = new DoubleAnimation();
+                DoubleAnimation y2Animation = new DoubleAnimation();
+                x2Animation.Duration = this.animationDuration;
+                y2Animation.Duration = this.animationDuration;
 
                 Storyboard storyBoard = new Storyboard();
                 storyBoard.Duration = this.animationDuration;
-                storyBoard.Children.Add(a);
-                storyBoard.Children.Add(a2);
+                storyBoard.Children.Add(x2Animation);
+                storyBoard.Children.Add(y2Animation);
 
-                Storyboard.SetTarget(a, spoke);
-                Storyboard.SetTarget(a2, spoke);
-                Storyboard.SetTargetProperty(a, new PropertyPath("(X2)"));
-                Storyboard.SetTargetProperty(a2, new PropertyPath("(Y2)"));
+                Storyboard.SetTarget(x2Animation, spoke);
+                Storyboard.SetTarget(y2Animation, spoke);
+                Storyboard.SetTargetProperty(x2Animation, new PropertyPath("(X2)"));
+                Storyboard.SetTargetProperty(y2Animation, new PropertyPath("(Y2)"));
 
                 // Slots are top-left corners. Half the unscaled label size is added to reach the
                 // label's middle.
-                a.To = this.clusterPOICordinates[i].X + this.poiWidth / 2;
-                a2.To = this.clusterPOICordinates[i].Y + this.poiHeight / 2;
+                x2Animation.To = this.clusterPOICordinates[i].X + this.poiWidth / 2;
+                y2Animation.To = this.clusterPOICordinates[i].Y + this.poiHeight / 2;
                 storyBoard.Begin();
 
                 i++;
@@ -2248,9 +2245,9 @@ namespace TelmeVik.View
             timer.Tick += new EventHandler(DisableClusterView);
             timer.Start();
 
-            if (bv != null)
+            if (clusterTap != null)
             {
-                this.bv(this, null);
+                this.clusterTap(this, null);
             }
         }
 
@@ -2299,23 +2296,23 @@ namespace TelmeVik.View
         /// </summary>
         private void AnimateCluster(POIItemControl poiControl, double toX, double toY)
         {
-            DoubleAnimation a = new DoubleAnimation();
-            DoubleAnimation b = new DoubleAnimation();
-            a.Duration = this.animationDuration;
-            b.Duration = this.animationDuration;
+            DoubleAnimation leftAnimation = new DoubleAnimation();
+            DoubleAnimation topAnimation = new DoubleAnimation();
+            leftAnimation.Duration = this.animationDuration;
+            topAnimation.Duration = this.animationDuration;
 
             Storyboard storyBoard = new Storyboard();
             storyBoard.Duration = this.animationDuration;
-            storyBoard.Children.Add(a);
-            storyBoard.Children.Add(b);
+            storyBoard.Children.Add(leftAnimation);
+            storyBoard.Children.Add(topAnimation);
 
-            Storyboard.SetTarget(a, poiControl);
-            Storyboard.SetTarget(b, poiControl);
-            Storyboard.SetTargetProperty(a, new PropertyPath("(Canvas.Left)"));
-            Storyboard.SetTargetProperty(b, new PropertyPath("(Canvas.Top)"));
+            Storyboard.SetTarget(leftAnimation, poiControl);
+            Storyboard.SetTarget(topAnimation, poiControl);
+            Storyboard.SetTargetProperty(leftAnimation, new PropertyPath("(Canvas.Left)"));
+            Storyboard.SetTargetProperty(topAnimation, new PropertyPath("(Canvas.Top)"));
 
-            a.To = toX;
-            b.To = toY;
+            leftAnimation.To = toX;
+            topAnimation.To = toY;
             storyBoard.Begin();
         }
 
@@ -2598,9 +2595,9 @@ namespace TelmeVik.View
                             }
                             this.lastState = State.inTransition;
                             this.mapAnimationInProgress = false;
-                            if (this.bw != null)
+                            if (this.viewChanged != null)
                             {
-                                this.bw(this.currentState);
+                                this.viewChanged(this.currentState);
                             }
                         }                        
                     }
@@ -2633,9 +2630,9 @@ namespace TelmeVik.View
                             this.currentState = State.inMap;
                             ShowPoiMarkers();
                             (mapContainer.mapGrid.Projection as PlaneProjection).RotationX = 0;
-                            if (this.bw != null)
+                            if (this.viewChanged != null)
                             {
-                                this.bw(State.inMap);
+                                this.viewChanged(State.inMap);
                             }
                             this.Render2D();
                         }
@@ -2644,9 +2641,9 @@ namespace TelmeVik.View
                             this.mapManager.JumpToBoundingBox();
                             this.lastState = State.inAR;
                             this.currentState = State.inTransition;
-                            if (this.bw != null)
+                            if (this.viewChanged != null)
                             {
-                                this.bw(State.inTransition);
+                                this.viewChanged(State.inTransition);
                             }
                             this.AddTransitionControls();
                             this.Render2D();
@@ -2664,9 +2661,9 @@ namespace TelmeVik.View
                     if (lastState == default(State))
                     {
                         this.currentState = State.inAR;
-                        if (this.bw != null)
+                        if (this.viewChanged != null)
                         {
-                            this.bw(State.inAR);
+                            this.viewChanged(State.inAR);
                         }
                         this.Render2D();
                     }
@@ -2674,9 +2671,9 @@ namespace TelmeVik.View
                     {
                         this.lastState = State.inMap;
                         this.currentState = State.inTransition;
-                        if (this.bw != null)
+                        if (this.viewChanged != null)
                         {
-                            this.bw(State.inTransition);
+                            this.viewChanged(State.inTransition);
                         }
                         this.Render2D();
                     }
@@ -2807,9 +2804,9 @@ namespace TelmeVik.View
             {
                 lvItem = tempHotSpot.Item;
                 this.lastTappedControl = tempHotSpot;
-                if (this.bx != null)
+                if (this.itemSelect != null)
                 {
-                    bx(lvItem, new ItemEventArgs(lvItem, tempHotSpot));
+                    itemSelect(lvItem, new ItemEventArgs(lvItem, tempHotSpot));
                 }
                 e.Handled = true;
             }
@@ -2829,7 +2826,7 @@ namespace TelmeVik.View
         }
         
         #region IViewHandlers
-        private event EventHandler<ItemEventArgs> bx;
+        private event EventHandler<ItemEventArgs> itemSelect;
         /// <summary>
         /// Event for Item selection
         /// </summary>
@@ -2837,16 +2834,16 @@ namespace TelmeVik.View
         /// <param name="e">Item event argument</param>
         public event EventHandler<ItemEventArgs> ItemSelect
         {
-            add { bx = (EventHandler<ItemEventArgs>)Delegate.Combine(bx, value); }
+            add { itemSelect = (EventHandler<ItemEventArgs>)Delegate.Combine(itemSelect, value); }
             remove
             {
-                EventHandler<ItemEventArgs> comparand = bx;
+                EventHandler<ItemEventArgs> comparand = itemSelect;
                 EventHandler<ItemEventArgs> comparand2;
                 do
                 {
                     comparand2 = comparand;
                     EventHandler<ItemEventArgs> value2 = (EventHandler<ItemEventArgs>)Delegate.Remove(comparand2, value);
-                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref bx, value2, comparand2);
+                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref itemSelect, value2, comparand2);
                 }
                 while ((object)comparand != comparand2);
             }
@@ -2858,54 +2855,54 @@ namespace TelmeVik.View
         public void RemoveItemSelectHandlers()
         {
             // Each handler is removed through the accessor, so the compare-and-swap logic applies.
-            if (this.bx != null)
+            if (this.itemSelect != null)
             {
-                foreach (Delegate d in bx.GetInvocationList())
+                foreach (Delegate d in itemSelect.GetInvocationList())
                 {
                     this.ItemSelect -= (EventHandler<ItemEventArgs>)d;
                 }
             }
         }
 
-        private event EventHandler<ItemEventArgs> bz;
+        private event EventHandler<ItemEventArgs> mapItemSelect;
         /// <summary>
         /// Event for item selection from Map view
         /// </summary>
         /// <param name="e">Item event argument</param>
         public event EventHandler<ItemEventArgs> MapItemSelect
         {
-            add { bz = (EventHandler<ItemEventArgs>)Delegate.Combine(bz, value); }
+            add { mapItemSelect = (EventHandler<ItemEventArgs>)Delegate.Combine(mapItemSelect, value); }
             remove
             {
-                EventHandler<ItemEventArgs> comparand = bz;
+                EventHandler<ItemEventArgs> comparand = mapItemSelect;
                 EventHandler<ItemEventArgs> comparand2;
                 do
                 {
                     comparand2 = comparand;
                     EventHandler<ItemEventArgs> value2 = (EventHandler<ItemEventArgs>)Delegate.Remove(comparand2, value);
-                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref bz, value2, comparand2);
+                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref mapItemSelect, value2, comparand2);
                 }
                 while ((object)comparand != comparand2);
             }
         }
 
-        private event EventHandler<ItemEventArgs> ca;
+        private event EventHandler<ItemEventArgs> mapItemOpen;
         /// <summary>
         /// Event for opening of POI item in Map view
         /// </summary>
         /// <param name="e">Item event argument</param>
         public event EventHandler<ItemEventArgs> MapItemOpen
         {
-            add { ca = (EventHandler<ItemEventArgs>)Delegate.Combine(ca, value); }
+            add { mapItemOpen = (EventHandler<ItemEventArgs>)Delegate.Combine(mapItemOpen, value); }
             remove
             {
-                EventHandler<ItemEventArgs> comparand = ca;
+                EventHandler<ItemEventArgs> comparand = mapItemOpen;
                 EventHandler<ItemEventArgs> comparand2;
                 do
                 {
                     comparand2 = comparand;
                     EventHandler<ItemEventArgs> value2 = (EventHandler<ItemEventArgs>)Delegate.Remove(comparand2, value);
-                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref ca, value2, comparand2);
+                    comparand = Interlocked.CompareExchange<EventHandler<ItemEventArgs>>(ref mapItemOpen, value2, comparand2);
                 }
                 while ((object)comparand != comparand2);
             }
@@ -2916,9 +2913,9 @@ namespace TelmeVik.View
         /// </summary>
         public void RemoveMapItemSelectHandlers()
         {
-            if (this.bz != null)
+            if (this.mapItemSelect != null)
             {
-                foreach (Delegate d in bz.GetInvocationList())
+                foreach (Delegate d in mapItemSelect.GetInvocationList())
                 {
                     this.MapItemSelect -= (EventHandler<ItemEventArgs>)d;
                 }
@@ -2949,7 +2946,7 @@ namespace TelmeVik.View
                         this.viewFinderWidth = (Application.Current.RootVisual == null) ? 800 : (int)Application.Current.RootVisual.RenderSize.Height;
                         this.viewFinderHeight = (Application.Current.RootVisual == null) ? 480 : (int)Application.Current.RootVisual.RenderSize.Width;
                         this.fov = HorizontalcameraAngle * ((float)viewFinderHeight / (float)viewFinderWidth);
-                        this.degreePerPixel = this.viewFinderWidth / ((float)MathHelper.ToDegrees(this.HorizontalcameraAngle));
+                        this.pixelsPerDegree = this.viewFinderWidth / MathHelper.ToDegrees(this.HorizontalcameraAngle);
                         break;
                     }
                 case PageOrientation.Portrait:
@@ -2959,7 +2956,7 @@ namespace TelmeVik.View
                         this.viewFinderWidth = (Application.Current.RootVisual == null) ? 480 : (int)Application.Current.RootVisual.RenderSize.Width;
                         this.viewFinderHeight = (Application.Current.RootVisual == null) ? 800 : (int)Application.Current.RootVisual.RenderSize.Height;
                         this.fov = VerticalcameraAngle * ((float)viewFinderHeight / (float)viewFinderWidth);
-                        this.degreePerPixel = this.viewFinderHeight / ((float)MathHelper.ToDegrees(this.VerticalcameraAngle));
+                        this.pixelsPerDegree = this.viewFinderHeight / MathHelper.ToDegrees(this.VerticalcameraAngle);
                         break;
                     }
             }
