@@ -119,97 +119,97 @@ namespace TelmeVik.View
             double animationLength = 13;
             double duration = 1;
 
-            var anim0 = new DoubleAnimation();
-            anim0.Duration = new Duration(TimeSpan.FromSeconds(duration));
-            anim0.AutoReverse = true;
-            anim0.From = Canvas.GetLeft(categoryIcon1);
-            anim0.To = Canvas.GetLeft(categoryIcon1) + animationLength;
+            var icon1LeftAnimation = new DoubleAnimation();
+            icon1LeftAnimation.Duration = new Duration(TimeSpan.FromSeconds(duration));
+            icon1LeftAnimation.AutoReverse = true;
+            icon1LeftAnimation.From = Canvas.GetLeft(categoryIcon1);
+            icon1LeftAnimation.To = Canvas.GetLeft(categoryIcon1) + animationLength;
             // Each animation begins 4 s into the storyboard and lasts 1 s out and 1 s back, so one
             // cycle is 6 s.
-            anim0.BeginTime = new TimeSpan(0, 0, 4);
+            icon1LeftAnimation.BeginTime = new TimeSpan(0, 0, 4);
 
-            var anim01 = new DoubleAnimation();
-            anim01.Duration = new Duration(TimeSpan.FromSeconds(duration));
-            anim01.AutoReverse = true;
-            anim01.From = Canvas.GetTop(categoryIcon1);
-            anim01.To = Canvas.GetTop(categoryIcon1) + animationLength;
-            anim01.BeginTime = new TimeSpan(0, 0, 4);
+            var icon1TopAnimation = new DoubleAnimation();
+            icon1TopAnimation.Duration = new Duration(TimeSpan.FromSeconds(duration));
+            icon1TopAnimation.AutoReverse = true;
+            icon1TopAnimation.From = Canvas.GetTop(categoryIcon1);
+            icon1TopAnimation.To = Canvas.GetTop(categoryIcon1) + animationLength;
+            icon1TopAnimation.BeginTime = new TimeSpan(0, 0, 4);
 
-            Storyboard.SetTargetProperty(anim0, new PropertyPath(Canvas.LeftProperty));
-            Storyboard.SetTarget(anim0, categoryIcon1);
-            this.mySB.Children.Add(anim0);
-            Storyboard.SetTargetProperty(anim01, new PropertyPath(Canvas.TopProperty));
-            Storyboard.SetTarget(anim01, categoryIcon1);
-            this.mySB.Children.Add(anim01);
+            Storyboard.SetTargetProperty(icon1LeftAnimation, new PropertyPath(Canvas.LeftProperty));
+            Storyboard.SetTarget(icon1LeftAnimation, categoryIcon1);
+            this.mySB.Children.Add(icon1LeftAnimation);
+            Storyboard.SetTargetProperty(icon1TopAnimation, new PropertyPath(Canvas.TopProperty));
+            Storyboard.SetTarget(icon1TopAnimation, categoryIcon1);
+            this.mySB.Children.Add(icon1TopAnimation);
 
-            var anim1 = new DoubleAnimation();
-            anim1.Duration = new Duration(TimeSpan.FromSeconds(duration));
-            anim1.AutoReverse = true;
-            anim1.From = Canvas.GetLeft(categoryIcon2);
+            var icon2LeftAnimation = new DoubleAnimation();
+            icon2LeftAnimation.Duration = new Duration(TimeSpan.FromSeconds(duration));
+            icon2LeftAnimation.AutoReverse = true;
+            icon2LeftAnimation.From = Canvas.GetLeft(categoryIcon2);
             // Icon 2 sits at left 10, so it moves left and down, from (10,0) to (-3,13).
-            anim1.To = Canvas.GetLeft(categoryIcon2) - animationLength;
-            anim1.BeginTime = new TimeSpan(0, 0, 4);
+            icon2LeftAnimation.To = Canvas.GetLeft(categoryIcon2) - animationLength;
+            icon2LeftAnimation.BeginTime = new TimeSpan(0, 0, 4);
 
-            var anim11 = new DoubleAnimation();
-            anim11.Duration = new Duration(TimeSpan.FromSeconds(duration));
-            anim11.AutoReverse = true;
-            anim11.From = Canvas.GetTop(categoryIcon2);
-            anim11.To = Canvas.GetTop(categoryIcon2) + animationLength;
-            anim11.BeginTime = new TimeSpan(0, 0, 4);
+            var icon2TopAnimation = new DoubleAnimation();
+            icon2TopAnimation.Duration = new Duration(TimeSpan.FromSeconds(duration));
+            icon2TopAnimation.AutoReverse = true;
+            icon2TopAnimation.From = Canvas.GetTop(categoryIcon2);
+            icon2TopAnimation.To = Canvas.GetTop(categoryIcon2) + animationLength;
+            icon2TopAnimation.BeginTime = new TimeSpan(0, 0, 4);
 
 
-            Storyboard.SetTargetProperty(anim1, new PropertyPath(Canvas.LeftProperty));
-            Storyboard.SetTarget(anim1, categoryIcon2);
-            this.mySB.Children.Add(anim1);
-            Storyboard.SetTargetProperty(anim11, new PropertyPath(Canvas.TopProperty));
-            Storyboard.SetTarget(anim11, categoryIcon2);
-            this.mySB.Children.Add(anim11);
+            Storyboard.SetTargetProperty(icon2LeftAnimation, new PropertyPath(Canvas.LeftProperty));
+            Storyboard.SetTarget(icon2LeftAnimation, categoryIcon2);
+            this.mySB.Children.Add(icon2LeftAnimation);
+            Storyboard.SetTargetProperty(icon2TopAnimation, new PropertyPath(Canvas.TopProperty));
+            Storyboard.SetTarget(icon2TopAnimation, categoryIcon2);
+            this.mySB.Children.Add(icon2TopAnimation);
 
-            var anim2 = new DoubleAnimation();
-            anim2.Duration = new Duration(TimeSpan.FromSeconds(duration));
-            anim2.AutoReverse = true;
-            anim2.From = Canvas.GetLeft(categoryIcon3);
-            anim2.To = Canvas.GetLeft(categoryIcon3) + animationLength;
-            anim2.BeginTime = new TimeSpan(0, 0, 4);
+            var icon3LeftAnimation = new DoubleAnimation();
+            icon3LeftAnimation.Duration = new Duration(TimeSpan.FromSeconds(duration));
+            icon3LeftAnimation.AutoReverse = true;
+            icon3LeftAnimation.From = Canvas.GetLeft(categoryIcon3);
+            icon3LeftAnimation.To = Canvas.GetLeft(categoryIcon3) + animationLength;
+            icon3LeftAnimation.BeginTime = new TimeSpan(0, 0, 4);
 
-            var anim21 = new DoubleAnimation();
-            anim21.Duration = new Duration(TimeSpan.FromSeconds(duration));
-            anim21.AutoReverse = true;
-            anim21.From = Canvas.GetTop(categoryIcon3);
+            var icon3TopAnimation = new DoubleAnimation();
+            icon3TopAnimation.Duration = new Duration(TimeSpan.FromSeconds(duration));
+            icon3TopAnimation.AutoReverse = true;
+            icon3TopAnimation.From = Canvas.GetTop(categoryIcon3);
             // Icon 3 sits at (10,10), so it moves right and up, to (23,-3).
-            anim21.To = Canvas.GetTop(categoryIcon3) - animationLength;
-            anim21.BeginTime = new TimeSpan(0, 0, 4);
+            icon3TopAnimation.To = Canvas.GetTop(categoryIcon3) - animationLength;
+            icon3TopAnimation.BeginTime = new TimeSpan(0, 0, 4);
 
 
-            Storyboard.SetTargetProperty(anim2, new PropertyPath(Canvas.LeftProperty));
-            Storyboard.SetTarget(anim2, categoryIcon3);
-            this.mySB.Children.Add(anim2);
-            Storyboard.SetTargetProperty(anim21, new PropertyPath(Canvas.TopProperty));
-            Storyboard.SetTarget(anim21, categoryIcon3);
-            this.mySB.Children.Add(anim21);
+            Storyboard.SetTargetProperty(icon3LeftAnimation, new PropertyPath(Canvas.LeftProperty));
+            Storyboard.SetTarget(icon3LeftAnimation, categoryIcon3);
+            this.mySB.Children.Add(icon3LeftAnimation);
+            Storyboard.SetTargetProperty(icon3TopAnimation, new PropertyPath(Canvas.TopProperty));
+            Storyboard.SetTarget(icon3TopAnimation, categoryIcon3);
+            this.mySB.Children.Add(icon3TopAnimation);
 
-            var anim3 = new DoubleAnimation();
-            anim3.Duration = new Duration(TimeSpan.FromSeconds(duration));
-            anim3.AutoReverse = true;
-            anim3.From = Canvas.GetLeft(categoryIcon4);
+            var icon4LeftAnimation = new DoubleAnimation();
+            icon4LeftAnimation.Duration = new Duration(TimeSpan.FromSeconds(duration));
+            icon4LeftAnimation.AutoReverse = true;
+            icon4LeftAnimation.From = Canvas.GetLeft(categoryIcon4);
             // Icon 4 sits at (0,0) and moves left and up, to (-13,-13).
-            anim3.To = Canvas.GetLeft(categoryIcon4) - animationLength;
-            anim3.BeginTime = new TimeSpan(0, 0, 4);
+            icon4LeftAnimation.To = Canvas.GetLeft(categoryIcon4) - animationLength;
+            icon4LeftAnimation.BeginTime = new TimeSpan(0, 0, 4);
 
-            var anim31 = new DoubleAnimation();
-            anim31.Duration = new Duration(TimeSpan.FromSeconds(duration));
-            anim31.AutoReverse = true;
-            anim31.From = Canvas.GetTop(categoryIcon4);
-            anim31.To = Canvas.GetTop(categoryIcon4) - animationLength;
-            anim31.BeginTime = new TimeSpan(0, 0, 4);
+            var icon4TopAnimation = new DoubleAnimation();
+            icon4TopAnimation.Duration = new Duration(TimeSpan.FromSeconds(duration));
+            icon4TopAnimation.AutoReverse = true;
+            icon4TopAnimation.From = Canvas.GetTop(categoryIcon4);
+            icon4TopAnimation.To = Canvas.GetTop(categoryIcon4) - animationLength;
+            icon4TopAnimation.BeginTime = new TimeSpan(0, 0, 4);
 
 
-            Storyboard.SetTargetProperty(anim3, new PropertyPath(Canvas.LeftProperty));
-            Storyboard.SetTarget(anim3, categoryIcon4);
-            this.mySB.Children.Add(anim3);
-            Storyboard.SetTargetProperty(anim31, new PropertyPath(Canvas.TopProperty));
-            Storyboard.SetTarget(anim31, categoryIcon4);
-            this.mySB.Children.Add(anim31);
+            Storyboard.SetTargetProperty(icon4LeftAnimation, new PropertyPath(Canvas.LeftProperty));
+            Storyboard.SetTarget(icon4LeftAnimation, categoryIcon4);
+            this.mySB.Children.Add(icon4LeftAnimation);
+            Storyboard.SetTargetProperty(icon4TopAnimation, new PropertyPath(Canvas.TopProperty));
+            Storyboard.SetTarget(icon4TopAnimation, categoryIcon4);
+            this.mySB.Children.Add(icon4TopAnimation);
 
             // The repeat is set on the whole storyboard, so the 4 s pause comes back before every
             // cycle.
